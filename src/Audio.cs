@@ -196,7 +196,7 @@ namespace AvatarGrandPrix2
         }
 
         // Draw text relative to centre (default), custom shadow colour, button code scale, flip
-        public static void drawText(string text, byte size, int X, int Y, Color colour, Color shadowColour, float scale, float buttonIconScale, SpriteEffects spriteEffects)
+        public static void drawText(string text, byte size, int X, int Y, Color colour, Color shadowColour, float scale, float buttonIconScale = 1, SpriteEffects spriteEffects = SpriteEffects.None)
         {
             int buttonStart = text.Length < 3 ? -1 : text.IndexOf("{"); // make sure that the text length is large enough for button codes
             int cachedTextIndex = buttonStart > -1 ? 0 : -1; // don't cache if we don't need to

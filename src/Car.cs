@@ -90,7 +90,7 @@ namespace AvatarGrandPrix2 {
 		static readonly Color timeTrialFailTextColour = Color.White;
 
 		// Define the original lap times as strings
-		static string[] originalLapTimesStrings;
+		static string[] originalLapTimesStrings = new string[50];
 
 		// A static variable for the game
 		static Game game;
@@ -173,7 +173,7 @@ namespace AvatarGrandPrix2 {
 		// Question Mark Effect stuff
 		static Texture2D questionImage;
 		public int questionMarkEffect;
-		static Vector3[] questionMarkEffectUpVector;
+		static Vector3[] questionMarkEffectUpVector = new Vector3[120];
 
 		// Magnet (Lightning) and Fireball effect stuff
 		public int lightningEffect;
@@ -197,7 +197,7 @@ namespace AvatarGrandPrix2 {
 		// Avatar stuff
 		public Avatar avatar, networkAvatar;
 		static int avatarDrivingPositionPose;
-		static string[,] lapText;
+		static string[,] lapText = new string[51, 51];
 		int lapFadeCounter;
 		int endOfRaceLapViewTransition, endOfRaceLapView;
 		int spinImmunity;
@@ -229,8 +229,8 @@ namespace AvatarGrandPrix2 {
 		public int avatarMagnetEffectAnimationDelay;
 		bool onKerb;
 		public float CPUOffLineAmount;
-		static int[][] avatarRaceEndAnimations;
-		static int[][] avatarRaceEndTransitionAmounts;
+		static int[][] avatarRaceEndAnimations = new int[3][];
+		static int[][] avatarRaceEndTransitionAmounts = new int[3][];
 
 		// Fonts and other start race stuff
 		float startRaceGamerPictureScale;
@@ -264,7 +264,7 @@ namespace AvatarGrandPrix2 {
 		bool networkCarSkidding, networkDataReceivedLastFrame;
 		float networkDriftYaw;
 		static int networkWaitingForOtherCars;
-		static string[] waitingForOtherCarsToFinishText;
+		static string[] waitingForOtherCarsToFinishText = new string[61];
 		bool networkCarSpinning, networkCarTakingAHit;
 		public int networkCarConnectedToNetwork;
 	}

@@ -218,8 +218,8 @@ namespace AvatarGrandPrix2
         //called after its target menu is added (by title entry to addMenu)
         //only use nextMenu = "" (so doesn't move to a new menu) if you intend to replace menu engine's contents by other means when the delegate is called
         public static void addMenuItem(string menu, string menuItemTitle, string menuItemDescription, string nextMenu,
-                                       MenuItemSelected menuItemSelectedDelegate, MenuItemSelected menuItemSelectedWhenDisabledDelegate,
-                                       MenuItemEnabled menuItemEnabledDelegate, bool callDelegateWithoutLeavingMenu, bool trialModeOnly)
+                                       MenuItemSelected menuItemSelectedDelegate = null, MenuItemSelected menuItemSelectedWhenDisabledDelegate = null,
+                                       MenuItemEnabled menuItemEnabledDelegate = null, bool callDelegateWithoutLeavingMenu = false, bool trialModeOnly = false)
         {
             int menuIndex = menus.IndexOf(menu);
 
@@ -243,7 +243,7 @@ namespace AvatarGrandPrix2
 
         public static void addSelectableMenuItem(string menu, string menuItemTitle, string menuItemDescription,
                                                  string[] options, SelectableMenuOptionChanged selectableOptionChanged,
-                                                 DefaultSelectableMenuOption defaultSelectableMenuOption, string[] optionDescriptions)
+                                                 DefaultSelectableMenuOption defaultSelectableMenuOption, string[] optionDescriptions = null)
         {
             int menuIndex = menus.IndexOf(menu);
 

@@ -76,7 +76,7 @@ namespace AvatarGrandPrix2
 		}
 
 
-		public Storage(Game game, PlayerIndex? playerIndex)
+		public Storage(Game game, PlayerIndex? playerIndex = null)
 			: base(game)
 		{
 			this.game = game;

@@ -180,7 +180,7 @@ namespace AvatarGrandPrix2
                 }
             }
 
-            if (syncOnlineScores == 0 || Network.networkState != Network.NetworkState.NotInNetworkSession || Game1.gameState == Game1.GameState.LoadingContent || sendDataRecipients.Count > 0 || receiveDataPacketReaders.Count > 0 || saveRequired > 1 || registerScoreQueue.Count > 0)
+            if (syncOnlineScores == 0 || Network.networkState != Network.NetworkState.Idle || Game1.gameState == Game1.GameState.LoadingContent || sendDataRecipients.Count > 0 || receiveDataPacketReaders.Count > 0 || saveRequired > 1 || registerScoreQueue.Count > 0)
             {
                 if (saveRequired == 3 && TitleScreen.storage.storageDeviceState == Storage.StorageDeviceState.Idle)
                 {

@@ -11,6 +11,14 @@ namespace AvatarGrandPrix2
     public partial class Car : DrawableGameComponent
     {
         public enum CarType { Human, CPU, NetworkPlayer, Inactive }
+        public static class CarViews { public const int View1 = 0, View2 = 1, View3 = 2, View4 = 3; }
+
+        // The car has done all its laps (or timed out): it drives itself from now on and shows its final time
+        public void finishRace()
+        {
+            autoDriveAfterRace = true;
+            timeString = Race.timeToString(Race.totalLaps > 1 ? "Total: " : "", time, -1).ToString();
+        }
 
         private void deactivatePowerup()
         {

@@ -785,7 +785,7 @@ namespace AvatarGrandPrix2
                         Text.drawText(tournamentPointsTotalString, 0, 1371 - scorebarX, i8, textColour, textOutlineColour);
                         Text.drawText(Tournament.tournamentTotalFastestLapsString[c], 0, 1504 - scorebarX, i8, textColour, textOutlineColour);
 
-                        if (cars[c].carType == Car.CarType.LocalPlayer)
+                        if (cars[c].carType == Car.CarType.Human)
                         {
                             Text.drawText(totalRaceStatistics[c], 0, 1634 - scorebarX, i8, textColour, textOutlineColour);
                         }
@@ -990,7 +990,7 @@ namespace AvatarGrandPrix2
                         addGamerTagToStorage(Input.getGamerTagPlayerIndex(0));
                     }
                 }
-                Race.cars[humanCarIndexInNetworkRace].resetCar(randomGridPositions[humanCarIndexInNetworkRace], 1.0f, 0.0f, 0.0f, Car.CarType.LocalPlayer, cameraAngle);
+                Race.cars[humanCarIndexInNetworkRace].resetCar(randomGridPositions[humanCarIndexInNetworkRace], 1.0f, 0.0f, 0.0f, Car.CarType.Human, cameraAngle);
 
                 int otherDriverIndex = 1;
                 for (int c = 0; c < carsInThisRace; c++)
@@ -1063,7 +1063,7 @@ namespace AvatarGrandPrix2
                         }
                     }
 
-                    Race.cars[c].resetCar(qualifyingLap || gridPositions == GridPositions.SingleCar ? 0 : gridPositions == GridPositions.QualifiedPosition ? qualifyingPositions[c] : randomGridPositions[c], carQuality, Tournament.tournamentType == Tournament.TournamentType.GrandPrix ? 0.0025f : 0.01f, Tournament.tournamentType == Tournament.TournamentType.GrandPrix ? 0.75f : 0.70f, c < Camera.activeCameras ? Car.CarType.LocalPlayer : Car.CarType.LocalComputerDriver, playerCameraAngle);
+                    Race.cars[c].resetCar(qualifyingLap || gridPositions == GridPositions.SingleCar ? 0 : gridPositions == GridPositions.QualifiedPosition ? qualifyingPositions[c] : randomGridPositions[c], carQuality, Tournament.tournamentType == Tournament.TournamentType.GrandPrix ? 0.0025f : 0.01f, Tournament.tournamentType == Tournament.TournamentType.GrandPrix ? 0.75f : 0.70f, c < Camera.activeCameras ? Car.CarType.Human : Car.CarType.CPU, playerCameraAngle);
                 }
             }
 
@@ -1367,7 +1367,7 @@ namespace AvatarGrandPrix2
             bool allFinished = true;
             for (int c = 0; c < carsInThisRace; c++)
             {
-                if ((cars[c].carType == Car.CarType.LocalPlayer && cars[c].autoDriveAfterRace == false) || (cars[c].carType == Car.CarType.NetworkPlayer && cars[c].time <= 0))
+                if ((cars[c].carType == Car.CarType.Human && cars[c].autoDriveAfterRace == false) || (cars[c].carType == Car.CarType.NetworkPlayer && cars[c].time <= 0))
                 {
                     allFinished = false;
                     break;
@@ -1462,7 +1462,7 @@ namespace AvatarGrandPrix2
                                 TitleScreen.storageStructure.networkRaces[c]++;
                                 for (int d = 0; d < carsInThisRace; d++)
                                 {
-                                    if (cars[d].carType == Car.CarType.LocalPlayer && cars[d].racePosition == 0)
+                                    if (cars[d].carType == Car.CarType.Human && cars[d].racePosition == 0)
                                     {
                                         TitleScreen.storageStructure.networkWins[c]++;
                                         break;
@@ -1557,7 +1557,7 @@ namespace AvatarGrandPrix2
                 int lowestRacePosition = int.MaxValue;
                 for (int c = 0; c < carsInThisRace; c++)
                 {
-                    if (cars[c].carType == Car.CarType.LocalPlayer && cars[c].racePosition < lowestRacePosition && Input.playerSignedIn(c))
+                    if (cars[c].carType == Car.CarType.Human && cars[c].racePosition < lowestRacePosition && Input.playerSignedIn(c))
                     {
                         foundHumanCar = c;
                         lowestRacePosition = cars[c].racePosition;
@@ -1855,7 +1855,7 @@ namespace AvatarGrandPrix2
                             {
                                 for (int carCounter = 0; carCounter < Race.carsInThisRace; carCounter++)
                                 {
-                                    if (Race.cars[carCounter].carType == Car.CarType.LocalPlayer)
+                                    if (Race.cars[carCounter].carType == Car.CarType.Human)
                                     {
                                         TitleScreen.storageStructure.cameraAngles[i] = (byte)Race.cars[carCounter].cameraAngle;
                                         break;
@@ -1908,7 +1908,7 @@ namespace AvatarGrandPrix2
             {
                 for (int c = 0; c < 4; c++)
                 {
-                    if (Race.cars[c].carType == Car.CarType.LocalPlayer && Input.playerSignedIn(c))
+                    if (Race.cars[c].carType == Car.CarType.Human && Input.playerSignedIn(c))
                     {
                         for (int i = 0; i < TitleScreen.storageStructure.gamerTags.Count; i++)
                         {

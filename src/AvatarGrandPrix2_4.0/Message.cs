@@ -189,7 +189,7 @@ namespace AvatarGrandPrix2
             base.Draw(gameTime);
         }
 
-        public static void setMessage(string title, string message, string option1Text, string option2Text, int controller, bool fadeOutAfterOption1, bool fadeOutAfterOption2, ButtonPress button1Pressed, ButtonPress button2Pressed)
+        public static void setMessage(string title, string message, string option1Text, string option2Text = "", int controller = 0, bool fadeOutAfterOption1 = true, bool fadeOutAfterOption2 = true, ButtonPress button1Pressed = null, ButtonPress button2Pressed = null)
         {
             Message.title = title;
             Message.message = Text.splitText(message, 0, 875, 1f);

@@ -12,7 +12,7 @@ namespace AvatarGrandPrix2
     {
         public override void Draw(GameTime gameTime)
         {
-            if ((Game1.gameState != Game1.GameState.InGame) || (Game1.drawPass != Game1.DrawPasses._2DPass) || (carType != CarType.HumanPlayer) || (Race.allHumanCarsFinishedCounter == -1))
+            if ((Game1.gameState != Game1.GameState.InGame) || (Game1.drawPass != Game1.DrawPasses._2DPass) || (carType != CarType.Human) || (Race.allHumanCarsFinishedCounter == -1))
             {
                 base.Draw(gameTime);
                 return;
@@ -309,7 +309,7 @@ namespace AvatarGrandPrix2
                 }
             }
 
-            if ((Tournament.tournamentType != Tournament.TournamentType.TestDrive) && (drivingWrongWayCounter > 0) && (carType == CarType.HumanPlayer))
+            if ((Tournament.tournamentType != Tournament.TournamentType.TestDrive) && (drivingWrongWayCounter > 0) && (carType == CarType.Human))
             {
                 float wrongWayFade = UsefulStuff.transition(0, 20, drivingWrongWayCounter);
 

@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.Content;
 
-using AvatarGrandPrix2.gameModels;
 
 namespace AvatarGrandPrix2
 {
@@ -584,7 +583,7 @@ namespace AvatarGrandPrix2
         }
 
         // Required by the databar wind lines
-        public Matrix getBoneWorldRelativeToRoot(int bone, int pose)
+        public Matrix getBoneWorldRelativeToRoot(int bone, int pose = -1)
         {
             Matrix final = Matrix.Identity;
 
@@ -724,7 +723,7 @@ namespace AvatarGrandPrix2
 
         #endregion
 
-        public void activate(Viewport? avatarViewport, Matrix? avatarProjection, int camera)
+        public void activate(Viewport? avatarViewport = null, Matrix? avatarProjection = null, int camera = -1)
         {
             Enabled = true;
             Visible = true;

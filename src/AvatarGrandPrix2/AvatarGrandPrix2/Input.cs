@@ -561,7 +561,7 @@ namespace AvatarGrandPrix2
         #region check states in general
 
 
-        public static bool stateA(bool singlePress)
+        public static bool stateA(bool singlePress = true)
         {
             return stateA(singlePress, -1);
         }
@@ -766,7 +766,7 @@ namespace AvatarGrandPrix2
 
 
 
-        public static bool stateStart(bool singlePress)
+        public static bool stateStart(bool singlePress = true)
         {
             return stateStart(singlePress, -1);
         }
@@ -1045,11 +1045,11 @@ namespace AvatarGrandPrix2
         }
 
         //checks two above and two below mixed
-        public static bool movingUp(bool singlePress, int playerIndex)
+        public static bool movingUp(bool singlePress, int playerIndex = -1)
         {
             return stateDPadUp(singlePress, playerIndex) || stateLeftThumbstickUp(singlePress, playerIndex);
         }
-        public static bool movingDown(bool singlePress, int playerIndex)
+        public static bool movingDown(bool singlePress, int playerIndex = -1)
         {
             return stateDPadDown(singlePress, playerIndex) || stateLeftThumbstickDown(singlePress, playerIndex);
         }

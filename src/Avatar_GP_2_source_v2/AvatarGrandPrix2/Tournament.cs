@@ -267,7 +267,7 @@ namespace AvatarGrandPrix2
                 {
                     for (int i = 0; i<cars; i++)
                     {
-                        if (Race.cars[i].carType == Race.CCTypes.NetworkHost)
+                        if (Race.cars[i].carType == Car.CarType.Human)
                         {
                             networkTournamentPoints = tournamentPoints[i];
                             for (int k = 0; k < 8; k++)

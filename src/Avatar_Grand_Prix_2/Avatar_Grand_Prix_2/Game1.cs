@@ -60,6 +60,7 @@ namespace AvatarGrandPrix2
 			graphics = new GraphicsDeviceManager(this);
 			Content.RootDirectory = "Content";
 			Components.Add(new GamerServicesComponent(this));
+			VirtualGamePads.Connect(this);
 
 			graphics.PreferredBackBufferWidth = SW;
 			graphics.PreferredBackBufferHeight = SH;
@@ -178,10 +179,10 @@ namespace AvatarGrandPrix2
 
 		void drawLoadingContent()
 		{
-			Text.drawText("LOADING".PadRight(((int)(globalAnimationLoopCounter / 25 % 4)) + 7, '.'), Text.TextSize.Size2, 640 - ((int)(Text.fonts[2].MeasureString("LOADING..").X / 2)), -1000035);
+			Text.drawText("LOADING".PadRight(((int)(globalAnimationLoopCounter / 25 % 4)) + 7, '.'), 2, 640 - ((int)(Text.fonts[2].MeasureString("LOADING..").X / 2)), -1000035);
 			spriteBatch.Draw(loadProgressBar, new Vector2(320, 384), new Rectangle(0, 0, (int)(loadProgress * 640), 25), Color.White);
 			spriteBatch.Draw(loadProgressBorder, new Vector2(320, 384), Color.White);
-			Text.drawText((int)(loadProgress * 100) + "%", Text.TextSize.Size0, -999999, 410);
+			Text.drawText((int)(loadProgress * 100) + "%", 0, -999999, 410);
 
 			spriteBatch.Draw(Storage.diskImage, Storage.diskIconPosition, Color.White);
 		}

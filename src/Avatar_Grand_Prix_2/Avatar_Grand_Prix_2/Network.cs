@@ -21,6 +21,8 @@ namespace AvatarGrandPrix2
 
         public static NetworkSession networkSession = null;
         public enum NetworkState { Idle, Hosting, Searching, Joining, JoiningFromInvite }
+        public enum DataType { CarData = 4, LapData = 5, RaceTimedOut = 6 }
+        public enum PacketTypes : byte { CarPowerupChangeState = 8 }
         public static NetworkState networkState = NetworkState.Idle;
 
         public static PacketWriter packetWriter = new PacketWriter();

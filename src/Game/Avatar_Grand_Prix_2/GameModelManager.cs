@@ -112,13 +112,13 @@ namespace AvatarGrandPrix2
                 return;
             }
 
-            if (shadows && Game1.drawPass == Game1.DrawPasses.PrepareShadows)
+            if (shadows && Game1.drawPass == Game1.DrawPasses.CreateShadows)
             {
                 for (int a = 0; a < models.Count; ++a)
                 {
                     if(models[a].Enabled && models[a].camera != -1 && shadowRenderTargetType == ShadowRenderTargetType.One)
                         throw new Exception("BS: Specific camera specified for model, but shadow render target set to one for the whole scene.");
-                    if (models[a].Enabled && models[a].shadowMode != GameModel.ShadowMode.NoShadow && (models[a].camera == -1 || models[a].camera == Game1.currentCameraShadow))
+                    if (models[a].Enabled && models[a].shadowMode != GameModel.ShadowMode.Off && (models[a].camera == -1 || models[a].camera == Game1.currentCameraShadow))
                     {
                         for (int b = 0; b < models[a].model.Meshes.Count; ++b)
                             for (int d = 0; d < models[a].model.Meshes[b].MeshParts.Count; ++d)
@@ -132,7 +132,7 @@ namespace AvatarGrandPrix2
 
                 for (int a = 0; a < models.Count; ++a)
                 {
-                    if (models[a].Enabled && models[a].shadowMode != GameModel.ShadowMode.NoShadow && (models[a].camera == -1 || models[a].camera == Game1.currentCameraShadow))
+                    if (models[a].Enabled && models[a].shadowMode != GameModel.ShadowMode.Off && (models[a].camera == -1 || models[a].camera == Game1.currentCameraShadow))
                     {
                         shadowEffect.Parameters["xLightsWorldViewProjection"].SetValue(models[a].getWorld() * lightViewProjection);
 
@@ -191,7 +191,7 @@ namespace AvatarGrandPrix2
             return models.Count - 1;
         }
 
-        public static void activateModel(int index, int camera)
+        public static void activateModel(int index, int camera = -1)
         {
             models[index].world = Matrix.Identity;
             models[index].pitch = 0;

@@ -27,7 +27,7 @@ namespace AvatarGrandPrix2
 			return transition(minValue, maxValue, currentValue, useTrigonometryAtStart, useTrigonometryAtEnd, MathHelper.TwoPi * turns);
 		}
 
-		public static float transition(int minValue, int maxValue, int currentValue, bool useTrigonometryAtStart, bool useTrigonometryAtEnd, float scale)
+		public static float transition(int minValue, int maxValue, int currentValue, bool useTrigonometryAtStart = false, bool useTrigonometryAtEnd = false, float scale = 1)
 		{
 			if (minValue > maxValue)
 			{
@@ -50,7 +50,7 @@ namespace AvatarGrandPrix2
 			}
 		}
 
-		public static float doubleTransition(int minValue, int maxValue, int currentValue, bool useTrigonometry, float scale)
+		public static float doubleTransition(int minValue, int maxValue, int currentValue, bool useTrigonometry = false, float scale = 1)
 		{
 			float returnValue;
 			long midPoint;
@@ -129,7 +129,7 @@ namespace AvatarGrandPrix2
 			return new Vector3(transitionValue * (xTo - xFrom) + xFrom, transitionValue * (yTo - yFrom) + yFrom, transitionValue * (zTo - zFrom) + zFrom);
 		}
 
-		public static void fadeScreen(int minValue, int maxValue, int currentValue, bool fadeOut)
+		public static void fadeScreen(int minValue, int maxValue, int currentValue, bool fadeOut = true)
 		{
 			fadeScreen(minValue, maxValue, currentValue, fadeOut, 1, Color.Black);
 		}
@@ -156,7 +156,7 @@ namespace AvatarGrandPrix2
 			Game1.spriteBatch.Draw(Game1.whiteScreen, Vector2.Zero, Color.Black * alpha);
 		}
 
-		public static void fadeMediaPlayer(int minValue, int maxValue, int currentValue, bool fadeOut)
+		public static void fadeMediaPlayer(int minValue, int maxValue, int currentValue, bool fadeOut = true)
 		{
 			float fadeValue = MathHelper.Clamp(transition(minValue, maxValue, currentValue, false, false, Audio.masterMediaPlayerVolume), 0, Audio.masterMediaPlayerVolume);
 

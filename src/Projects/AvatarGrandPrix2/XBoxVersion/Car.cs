@@ -53,7 +53,7 @@ namespace AvatarGrandPrix2
                 position = new Vector3((gridPosition % 2 == 0 ? kerbRatio : -0.3f), 0, 7.2f - gridPosition);
             }
 
-            if (carType == CarType.User)
+            if (carType == CarType.Human)
             {
                 if (Camera.activeCameras == 1)
                 {
@@ -159,7 +159,7 @@ namespace AvatarGrandPrix2
             for (int i = 0; i < lapTimes.Length; i++)
             {
                 lapTimes[i] = 0;
-                if (carType == CarType.User)
+                if (carType == CarType.Human)
                 {
                     lapTimesStrings[i] = originalLapTimesStrings[i];
                 }
@@ -184,7 +184,7 @@ namespace AvatarGrandPrix2
             powerup = 0;
             turningAmount = 0;
 
-            if (!Race.qualifyingLap || carType == CarType.User)
+            if (!Race.qualifyingLap || carType == CarType.Human)
             {
                 GameModelManager.activateModel(shadowCar, Race.qualifyingLap ? index : -1);
             }
@@ -240,7 +240,7 @@ namespace AvatarGrandPrix2
                 networkAvatar.activate(null, null, -1);
                 networkAvatar.setPose(avatarDrivingPositionPose);
             }
-            else if (!Race.qualifyingLap || carType == CarType.User)
+            else if (!Race.qualifyingLap || carType == CarType.Human)
             {
                 avatar.activate(null, null, Race.qualifyingLap ? index : -1);
                 avatar.setPose(avatarDrivingPositionPose);

@@ -94,7 +94,7 @@ namespace AvatarGrandPrix2
         }
 
         //Trial mode methods
-        static bool checkTrialModeDoesNotPreventRaceStart() { return !Guide.IsTrialMode || (tournamentType != Tournament.TournamentType.Qr ? Tournament.track < 2 : storageStructure.lastQRTrack < 2); }
+        static bool checkTrialModeDoesNotPreventRaceStart() { return !Guide.IsTrialMode || (tournamentType != Tournament.TournamentType.QuickRace ? Tournament.track < 2 : storageStructure.lastQRTrack < 2); }
         static void cannotStartTrackDueToTrialRestrictions()
         {
             Message.setMessage("Trial Mode", "Only the first two tracks are available in trial mode. Purchase the game to continue racing!", "OK", "Purchase", 0, true, true, null, () => purchaseGame());
@@ -122,7 +122,7 @@ namespace AvatarGrandPrix2
                 }
                 if (tournamentType == Tournament.TournamentType.GrandPrix || tournamentType == Tournament.TournamentType.TimeTrial) { showTrackBackground(Tournament.trackOrder[0]); }
             }
-            if (!Tournament.hadFirstRace || (tournamentType == Tournament.TournamentType.Qr && (gridPositions != Race.GridPositions.QualifiedPosition || Tournament.qualifyingLap))) { save(); }
+            if (!Tournament.hadFirstRace || (tournamentType == Tournament.TournamentType.QuickRace && (gridPositions != Race.GridPositions.QualifiedPosition || Tournament.qualifyingLap))) { save(); }
             if (tournamentType == Tournament.TournamentType.TimeTrial) { Input.clearControllersInGame(true); }
             playerSelection = 1;
             startingOrContinuingTournament = false;
@@ -144,14 +144,14 @@ namespace AvatarGrandPrix2
         //Start the tournament
         static void startTournament()
         {
-            if (tournamentType == Tournament.TournamentType.Qr && CPUCars == Race.CPUCars.NoCPUCars && Input.playerControllers[1] == -1 && gridPositions == Race.GridPositions.QualifiedPosition)
+            if (tournamentType == Tournament.TournamentType.QuickRace && CPUCars == Race.CPUCars.None && Input.playerControllers[1] == -1 && gridPositions == Race.GridPositions.QualifiedPosition)
             {
                 gridPositions = Race.GridPositions.Random;
                 Message.setMessage("Quick Race", "You cannot have qualifying laps turned on when there is only one car in the race. Qualifying laps have been turned off.", "OK", "", -1, true, true, () => startTournament(), null);
                 return;
             }
             int startingPlayers = (tournamentType == Tournament.TournamentType.TimeTrial) ? 1 : 8;
-            if (tournamentType == Tournament.TournamentType.Qr && CPUCars == Race.CPUCars.NoCPUCars)
+            if (tournamentType == Tournament.TournamentType.QuickRace && CPUCars == Race.CPUCars.None)
             {
                 startingPlayers = 0;
                 for (int i = 0; i < 4; ++i) { if (Input.playerControllers[i] != -1) { startingPlayers ++; } }
@@ -483,7 +483,7 @@ namespace AvatarGrandPrix2
             {
                 MenuEngine.resetMenu(justHadQualifying ? "Grand Prix Qualifying" : "Grand Prix Race", true);
             }
-            else if (tournamentType == Tournament.TournamentType.Qr) 
+            else if (tournamentType == Tournament.TournamentType.QuickRace) 
             {
                 MenuEngine.resetMenu(justHadQualifying ? "Quick Race Qualifying" : "Quick Race", true);
             }

@@ -65,7 +65,7 @@ namespace AvatarGrandPrix2
                         if (!Race.qualifyingLap)
                             Race.winningRaceTime = time;
                     }
-                    if (Race.trackRecordAttempt && Race.potentialGhostCarTime < 0 && carType == CarType.LocalPlayer)
+                    if (Race.trackRecordAttempt && Race.potentialGhostCarTime < 0 && carType == CarType.Human)
                         Race.potentialGhostCarTime = time;
                 }
                 if (startLineWheelspin > 0)
@@ -86,7 +86,7 @@ namespace AvatarGrandPrix2
 
                 if (!manualCall && index == 0 && Race.allHumanCarsFinishedCounter >= 60 && Input.stateStart(true, 0))
                     Race.allHumanCarsFinishedCounter = -60;
-                if (!manualCall && carType == CarType.LocalPlayer && autoDriveAfterRace && Race.totalLaps > 3)
+                if (!manualCall && carType == CarType.Human && autoDriveAfterRace && Race.totalLaps > 3)
                 {
                     if (endOfRaceLapViewTransition == 0)
                     {
@@ -122,7 +122,7 @@ namespace AvatarGrandPrix2
                 {
                     carSpin--;
                     yaw += carSpinOrientationFrameChange;
-                    if (carType == CarType.LocalPlayer && TitleScreen.storageStructure.controllerVibration && !Race.networkPaused)
+                    if (carType == CarType.Human && TitleScreen.storageStructure.controllerVibration && !Race.networkPaused)
                         Input.setControllerVibration(index, 0.1f, Input.ControllerVibration.Both);
                     if (carSpin == 0)
                         spinImmunity = 60;
@@ -147,7 +147,7 @@ namespace AvatarGrandPrix2
                 if (questionMarkEffect > 0)
                 {
                     questionMarkEffect--;
-                    if (carType == CarType.LocalPlayer && TitleScreen.storageStructure.controllerVibration && !Race.networkPaused)
+                    if (carType == CarType.Human && TitleScreen.storageStructure.controllerVibration && !Race.networkPaused)
                         Input.setControllerVibration(index, 0.1f, Input.ControllerVibration.Both);
                 }
                 if (invisibilityEffect > 0)
@@ -164,7 +164,7 @@ namespace AvatarGrandPrix2
                         makeCarVisible();
                     else if (invisibilityEffect == 0)
                     {
-                        if (!Race.qualifyingLap || carType == CarType.LocalPlayer)
+                        if (!Race.qualifyingLap || carType == CarType.Human)
                             GameModelManager.activateModel(shadowCar, Race.qualifyingLap ? index : -1);
                     }
                 }
@@ -190,7 +190,7 @@ namespace AvatarGrandPrix2
                 questionMarkEffect = invisibilityEffect = lightningEffect = forcefieldEffect = 0;
             }
             
-            if (carType == CarType.LocalPlayer && !autoDriveAfterRace)
+            if (carType == CarType.Human && !autoDriveAfterRace)
             {
                 if (Race.frameCounter >= 200 && !autoDriveAfterRace && Input.stateLeftShoulder(true, index) && !Race.networkPaused)
                     cameraAngle = (cameraAngle + 1) % 3;
@@ -655,7 +655,7 @@ namespace AvatarGrandPrix2
                                     }
                                 }
 
-                                if (carType == CarType.LocalPlayer && TitleScreen.storageStructure.controllerVibration && !Race.networkPaused)
+                                if (carType == CarType.Human && TitleScreen.storageStructure.controllerVibration && !Race.networkPaused)
                                     Input.setControllerVibration(index, 0.5f, Input.ControllerVibration.Both);
                             }
                         }
@@ -682,7 +682,7 @@ namespace AvatarGrandPrix2
                 }
                 if (frameCounter != 0)
                     trackCollisionIndex = backupTrackCollisionIndex;
-                if (carType == CarType.LocalPlayer && TitleScreen.storageStructure.controllerVibration && !Race.networkPaused)
+                if (carType == CarType.Human && TitleScreen.storageStructure.controllerVibration && !Race.networkPaused)
                 {
                     float speedModifier = speed / terminalVelocity[Race.CC];
                     Input.setControllerVibration(index, leftDeltaWheelsOnGrass * speedModifier, Input.ControllerVibration.Left);
@@ -711,7 +711,7 @@ namespace AvatarGrandPrix2
                                         lapTimes[lap - 1] = (long)((time - lastTime) * ((((Race.reverseMode ? 0 : 8) - lastPosition.Z) / zChange))) + lastTime - completedLapsTime;
                                     else
                                         lapTimes[lap - 1] = time - completedLapsTime;
-                                    if (carType == CarType.LocalPlayer)
+                                    if (carType == CarType.Human)
                                         lapTimesStrings[lap - 1] = (Race.timeToString("Lap " + lap + ": ", lapTimes[lap - 1], -1)).ToString();
                                     completedLapsTime += lapTimes[lap - 1];
                                 }
@@ -749,7 +749,7 @@ namespace AvatarGrandPrix2
                 long originalRacePositionCode = racePositionCode;
                 if (carType != CarType.NetworkPlayer || time <= 0)
                     racePositionCode = (long)(checkpointsPassed * 100000000000000) + (long)((((Race.reverseMode && trackCollisionIndex == 0) ? TrackConstants.trackCollision[Race.track].Length : trackCollisionIndex) * 1000000000L + (long)(percentageThroughQuad * 10000.0f))) * (Race.reverseMode ? -1 : 1);
-                if (carType == CarType.LocalPlayer)
+                if (carType == CarType.Human)
                 {
                     if (((originalRacePositionCode > racePositionCode) && (speed > 0.0f)) || ((originalRacePositionCode < racePositionCode) && (speed < 0.0f)))
                     {
@@ -779,7 +779,7 @@ namespace AvatarGrandPrix2
                 cosYaw = (float)Math.Cos(yaw + endOfRaceCounter / 300.0f * MathHelper.TwoPi);
                 yaw = originalYaw;
             }
-            if (!manualCall && carType == CarType.LocalPlayer)
+            if (!manualCall && carType == CarType.Human)
             {
                 if (carHit == 0)
                 {
@@ -825,7 +825,7 @@ namespace AvatarGrandPrix2
 
             if (!manualCall)
                 setCarMatrices();
-            if (!manualCall && carType == CarType.LocalPlayer && Race.trackRecordAttempt && Race.frameCounter >= 325 && endOfRaceCounter < 60 && Race.frameCounter - 325 < ghostCar.Length)
+            if (!manualCall && carType == CarType.Human && Race.trackRecordAttempt && Race.frameCounter >= 325 && endOfRaceCounter < 60 && Race.frameCounter - 325 < ghostCar.Length)
             {
                 ghostCar[Race.frameCounter - 325] = (long)((pitch + MathHelper.PiOver2) * 128.0f / MathHelper.Pi) 
                     + (long)((MathHelper.WrapAngle(yaw - (float)driftAmount / 100.0f) + MathHelper.Pi) * 255.0f / MathHelper.TwoPi) * 128 
@@ -850,7 +850,7 @@ namespace AvatarGrandPrix2
                     skid();
                 if (carType != CarType.NetworkPlayer && speedBoost > 1.0f && invisibilityEffect <= 30)
                 {
-                    if (!Race.qualifyingLap || carType == CarType.LocalPlayer)
+                    if (!Race.qualifyingLap || carType == CarType.Human)
                     {
                         for (int i = 2; i < 4; i++)
                         {
@@ -983,7 +983,7 @@ namespace AvatarGrandPrix2
                 {
                     carEngineSoundEffectInstance.Pitch = (Race.raceStarted ? MathHelper.Clamp(Math.Abs(speed) / terminalVelocity[2], 0.0f, 2.0f) - 1.0f : revving * 1.25f - 1.0f);
                 }
-                if (Tournament.tournamentType == Tournament.TournamentType.XBoxLive && carType == CarType.LocalPlayer && Game1.globalAnimationLoopCounter % 4 == 0 && Race.frameCounter > 90)
+                if (Tournament.tournamentType == Tournament.TournamentType.XBoxLive && carType == CarType.Human && Game1.globalAnimationLoopCounter % 4 == 0 && Race.frameCounter > 90)
                 {
                     Network.packetWriter.Write((byte)4);
                     Network.packetWriter.Write((float)position.X);

@@ -10,7 +10,6 @@ using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework.Avatar;
-using AvatarGrandPrix.StorageContainer;
 
 
 namespace AvatarGrandPrix2

@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Storage;
+using Xunit;
+
+namespace AvatarGrandPrix2.Tests
+{
+	// The real game, started as Program.Main does, with its saves in a folder of its own; stepped frame by frame.
+	public sealed class GameFixture : IDisposable
+	{
+		public readonly Game1 Game;
+		public readonly string SaveFolder = Path.Combine(Path.GetTempPath(), "AvatarGrandPrix2Tests-" + Guid.NewGuid().ToString("N"));
+
+		public GameFixture()
+		{
+			StorageDevice.RootFolder = SaveFolder;
+			Program.game = Game = new Game1();
+			Game.IsFixedTimeStep = false;
+			Assert.True(StepUntil(() => Game1.gameState == Game1.GameState.TitleScreen, 20000), "the game did not load");
+		}
+
+		// What MonoGame's own loop does after each frame: runs the graphics work queued by other threads (the load thread)
+		static readonly Action runQueuedWork = (Action)Delegate.CreateDelegate(typeof(Action),
+			typeof(Game).Assembly.GetType("Microsoft.Xna.Framework.Threading").GetMethod("Run", BindingFlags.Static | BindingFlags.NonPublic));
+
+		public void Step(int frames = 1)
+		{
+			for (int i = 0; i < frames; i++)
+			{
+				Game.RunOneFrame();
+				runQueuedWork();
+			}
+		}
+
+		public bool StepUntil(Func<bool> condition, int maxFrames)
+		{
+			for (int i = 0; i < maxFrames; i++)
+			{
+				if (condition())
+					return true;
+				Step();
+			}
+			return condition();
+		}
+
+		// A single press: down for one frame, up the next
+		public void Press(Buttons button, PlayerIndex pad = PlayerIndex.One)
+		{
+			VirtualGamePads.Press(pad, button);
+			Step();
+			VirtualGamePads.Release(pad, button);
+			Step();
+		}
+
+		// Waits until the menus settle on the given menu
+		public void WaitForMenu(string menu, int maxFrames = 600)
+		{
+			Assert.True(StepUntil(() => MenuEngine.getCurrentMenu() == menu && !MenuEngine.menuCurrentlyTransitioning(), maxFrames),
+				"expected the menu \"" + menu + "\", on \"" + MenuEngine.getCurrentMenu() + "\"");
+		}
+
+		// Moves the highlight down to the item and presses A on it
+		public void Select(string item, PlayerIndex pad = PlayerIndex.One)
+		{
+			Highlight(item, pad);
+			Press(Buttons.A, pad);
+		}
+
+		public void Highlight(string item, PlayerIndex pad = PlayerIndex.One)
+		{
+			Assert.True(StepUntil(() => !MenuEngine.menuCurrentlyTransitioning(), 600));
+			for (int i = 0; i < 40 && MenuEngine.getCurrentMenuItem() != item; i++)
+				Press(Buttons.DPadDown, pad);
+			Assert.Equal(item, MenuEngine.getCurrentMenuItem());
+		}
+
+		// From anywhere on the title screen: skips the intro, presses Start and waits for the Main Menu
+		public void GoToMainMenu()
+		{
+			Assert.True(StepUntil(() => Game1.gameState == Game1.GameState.TitleScreen, 20000));
+			for (int i = 0; i < 100 && Intro.playingIntro; i++)
+				Press(Buttons.Start);
+			Assert.False(Intro.playingIntro);
+			for (int i = 0; i < 50 && Input.playerControllers[0] == -1; i++)
+				Press(Buttons.Start);
+			WaitForMenu("Main Menu", 2000);
+		}
+
+		public void Dispose()
+		{
+			Game.Exit();
+			Game.RunOneFrame();
+			try { Directory.Delete(SaveFolder, true); } catch (IOException) { }
+		}
+	}
+
+	[CollectionDefinition("Game")]
+	public class GameCollection : ICollectionFixture<GameFixture>
+	{
+	}
+}
