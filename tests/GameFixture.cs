@@ -20,6 +20,10 @@ namespace AvatarGrandPrix2.Tests
 			Program.game = Game = new Game1();
 			Game.IsFixedTimeStep = false;
 			Assert.True(StepUntil(() => Game1.gameState == Game1.GameState.TitleScreen, 20000), "the game did not load");
+			// Start skips the intro, as a player would
+			for (int i = 0; i < 100 && Intro.playingIntro; i++)
+				Press(Buttons.Start);
+			Assert.False(Intro.playingIntro);
 		}
 
 		// What MonoGame's own loop does after each frame: runs the graphics work queued by other threads (the load thread)

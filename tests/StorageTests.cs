@@ -10,7 +10,7 @@ namespace AvatarGrandPrix2.Tests
 	// Every field kind that Storage's writer handles, in one save file of its own
 	public struct AllKinds
 	{
-		public const int Code = 4000044;
+		internal const int Code = 4000044;
 		public int uniqueCode;
 		public bool flag;
 		public bool[] flags;
@@ -91,7 +91,7 @@ namespace AvatarGrandPrix2.Tests
 		{
 			TitleScreen.storage.resetStorage();
 			fixture.Step();
-			Assert.True(fixture.StepUntil(() => TitleScreen.storage.storageDeviceState == Storage.StorageDeviceState.Idle, 3000), "loading did not finish");
+			Assert.True(fixture.StepUntil(() => TitleScreen.storage.storageDeviceState == Storage.StorageDeviceState.Idle, 300), "loading did not finish: " + TitleScreen.storage.storageDeviceState + " " + Guide.LastMessageBoxTitle);
 		}
 
 		void SaveAllKinds()
@@ -134,7 +134,7 @@ namespace AvatarGrandPrix2.Tests
 				LoadEverything();
 
 				Assert.Equal("Failed to Load Game Data", Guide.LastMessageBoxTitle);
-				Assert.Equal(0, loaded.tags.Count);
+				Assert.Empty(loaded.tags);
 				Assert.False(File.Exists(FilePath));
 			}
 
