@@ -25,7 +25,7 @@ namespace AvatarGrandPrix2 {
 		const float threeEighthsTurn = MathHelper.Pi * 3 / 4;
 
 		// Different car speeds
-		public static readonly float[] terminalVelocity = { 0.0004f, 0.0005f, 0.0006f };
+		public static readonly float[] terminalVelocity = { 0.04f, 0.05f, 0.06f };
 		
 		static readonly Matrix wheelHeightMatrix = Matrix.CreateTranslation(0, wheelHeight, 0);
 

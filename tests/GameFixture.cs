@@ -93,6 +93,31 @@ namespace AvatarGrandPrix2.Tests
 			WaitForMenu("Main Menu", 2000);
 		}
 
+		// One frame of driving car c through its pad: the right trigger held and the left stick steering for the centre
+		// line a few quads ahead (behind, to drive the wrong way)
+		public void Drive(int c = 0, PlayerIndex pad = PlayerIndex.One, bool wrongWay = false)
+		{
+			Car car = Race.cars[c];
+			Vector2[] centre = TrackConstants.centrePoints[Race.track];
+			int ahead = Race.reverseMode != wrongWay ? -4 : 4;
+			Vector2 target = centre[((car.trackCollisionIndex / 10 + ahead) % centre.Length + centre.Length) % centre.Length];
+			float change = MathHelper.WrapAngle((float)Math.Atan2(target.X - car.position.X, target.Y - car.position.Z) - car.yaw);
+			VirtualGamePads.SetLeftThumbStick(pad, new Vector2(MathHelper.Clamp(-change * 4, -1, 1) * (Race.mirrorMode ? -1 : 1), 0));
+			VirtualGamePads.SetRightTrigger(pad, 1);
+			Step();
+		}
+
+		// Drives until the condition holds, then lets go of the pad
+		public bool DriveUntil(Func<bool> condition, int maxFrames, int c = 0, PlayerIndex pad = PlayerIndex.One, bool wrongWay = false)
+		{
+			bool done = false;
+			for (int i = 0; i < maxFrames && !(done = condition()); i++)
+				Drive(c, pad, wrongWay);
+			VirtualGamePads.SetLeftThumbStick(pad, Vector2.Zero);
+			VirtualGamePads.SetRightTrigger(pad, 0);
+			return done || condition();
+		}
+
 		public void Dispose()
 		{
 			Game.Exit();
