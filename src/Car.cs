@@ -36,14 +36,14 @@ namespace AvatarGrandPrix2 {
 		static readonly Vector2 backRightWheelOffset = new Vector2(-0.26289639f, -0.34674051f);
 
 		// Matrices for offsetting and returning the matrix of a wheel
-		static readonly Matrix[] wheelOffsetMatrices = new Matrix[] { Matrix.CreateTranslation(new Vector3(frontLeftWheelOffset, 0)),
-																Matrix.CreateTranslation(new Vector3(frontRightWheelOffset, 0)),
-																Matrix.CreateTranslation(new Vector3(backLeftWheelOffset, 0)),
-																Matrix.CreateTranslation(new Vector3(backRightWheelOffset, 0)) };
+		static readonly Matrix[] wheelOffsetMatrices = new Matrix[] { Matrix.CreateTranslation(new Vector3(frontLeftWheelOffset.X, 0, frontLeftWheelOffset.Y)),
+																Matrix.CreateTranslation(new Vector3(frontRightWheelOffset.X, 0, frontRightWheelOffset.Y)),
+																Matrix.CreateTranslation(new Vector3(backLeftWheelOffset.X, 0, backLeftWheelOffset.Y)),
+																Matrix.CreateTranslation(new Vector3(backRightWheelOffset.X, 0, backRightWheelOffset.Y)) };
 
 		// Distance between the front and back wheels and between the left and right wheels
 		static readonly float wheelBase = frontLeftWheelOffset.Y - backLeftWheelOffset.Y;
-		static readonly float axleTrack = frontLeftWheelOffset.X + frontRightWheelOffset.X;
+		static readonly float axleTrack = frontLeftWheelOffset.X - frontRightWheelOffset.X;
 		
 		// These define the vertices of skidmarks relative to the wheel position
 		static readonly Matrix leftSkidVertexRelativeToWheel = Matrix.CreateTranslation(-0.2134f, -wheelHeight - 0.001f, -0.2866f);
@@ -51,7 +51,7 @@ namespace AvatarGrandPrix2 {
 
 		// These define the centres of onscreen objects
 		public static readonly Vector2 racePositionCentre = new Vector2(30, 28);
-		public static readonly Color[] racePositionColours = new Color[] { Color.White, new Color(205, 147, 79), new Color(168, 168, 168), new Color(251, 219, 0), new Color(137, 167, 237) };
+		public static readonly Color[] racePositionColours = new Color[] { Color.White, new Color(205, 147, 79), new Color(168, 168, 168), new Color(251, 219, 0), new Color(137, 167, 237), Color.White, Color.White, Color.White };
 		
 		// These define the positions of offscreen objects (ie shadows)
 		public static readonly Matrix offScreenMatrix = Matrix.CreateTranslation(1000, 0, 0);
@@ -79,7 +79,7 @@ namespace AvatarGrandPrix2 {
 		static readonly Vector3 fixedAvatarCarOffset = new Vector3(0, MathHelper.PiOver2 / -3, 0);
 
 		// Avatar reaction animations for each of the three stages of the race
-		public static readonly int[][] avatarRaceReaction = { new int[] { 1, 2, 3 }, new int[] { 0, 1, 4 }, new int[] { 2, 0, 3 }, new int[] { 4, 1, 3 }, new int[] { 2, 0, 4 }, new int[] { 2, 4, 1 } };
+		public static readonly int[][] avatarRaceReaction = { new int[] { 0 }, new int[] { 0, 2 }, new int[] { 0, 1, 2 }, new int[] { 0, 0, 1, 2 }, new int[] { 0, 0, 1, 2, 2 }, new int[] { 0, 0, 0, 1, 2, 2 }, new int[] { 0, 0, 0, 1, 1, 2, 2 }, new int[] { 0, 0, 0, 1, 1, 2, 2, 2 } };
 		
 		// Define the gamer tag gamer picture centre
 		static readonly Vector2 gamerPictureCentre = new Vector2(38, 40);
