@@ -103,7 +103,8 @@ namespace AvatarGrandPrix2.Tests
 			Vector2 target = centre[((car.trackCollisionIndex / 10 + ahead) % centre.Length + centre.Length) % centre.Length];
 			float change = MathHelper.WrapAngle((float)Math.Atan2(target.X - car.position.X, target.Y - car.position.Z) - car.yaw);
 			VirtualGamePads.SetLeftThumbStick(pad, new Vector2(MathHelper.Clamp(-change * 4, -1, 1) * (Race.mirrorMode ? -1 : 1), 0));
-			VirtualGamePads.SetRightTrigger(pad, 1);
+			// easing off while the way on is behind, so that the car turns round within the road
+			VirtualGamePads.SetRightTrigger(pad, Math.Abs(change) > MathHelper.PiOver2 && car.speed > Car.terminalVelocity[Race.CC] / 4 ? 0 : 1);
 			Step();
 		}
 
