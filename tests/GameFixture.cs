@@ -18,7 +18,7 @@ namespace AvatarGrandPrix2.Tests
 		{
 			StorageDevice.RootFolder = SaveFolder;
 			Program.game = Game = new Game1();
-			Game.IsFixedTimeStep = false;
+			Game.IsFixedTimeStep = true;
 			Assert.True(StepUntil(() => Game1.gameState == Game1.GameState.TitleScreen, 20000), "the game did not load");
 			// Start skips the intro, as a player would
 			for (int i = 0; i < 100 && Intro.playingIntro; i++)
@@ -30,10 +30,22 @@ namespace AvatarGrandPrix2.Tests
 		static readonly Action runQueuedWork = (Action)Delegate.CreateDelegate(typeof(Action),
 			typeof(Game).Assembly.GetType("Microsoft.Xna.Framework.Threading").GetMethod("Run", BindingFlags.Static | BindingFlags.NonPublic));
 
+		// The game counts time (race times, lap times) in the 60 Hz frames of the Xbox: each step is one such frame,
+		// run at once however long the last one took
+		static readonly FieldInfo accumulatedElapsedTime = typeof(Game).GetField("_accumulatedElapsedTime", BindingFlags.Instance | BindingFlags.NonPublic);
+		static readonly FieldInfo previousTicks = typeof(Game).GetField("_previousTicks", BindingFlags.Instance | BindingFlags.NonPublic);
+		static readonly FieldInfo gameTimer = typeof(Game).GetField("_gameTimer", BindingFlags.Instance | BindingFlags.NonPublic);
+
 		public void Step(int frames = 1)
 		{
 			for (int i = 0; i < frames; i++)
 			{
+				System.Diagnostics.Stopwatch timer = (System.Diagnostics.Stopwatch)gameTimer.GetValue(Game);
+				if (timer != null)
+				{
+					accumulatedElapsedTime.SetValue(Game, Game.TargetElapsedTime);
+					previousTicks.SetValue(Game, timer.Elapsed.Ticks);
+				}
 				Game.RunOneFrame();
 				runQueuedWork();
 			}

@@ -40,15 +40,15 @@ namespace AvatarGrandPrix2.Tests
 			Assert.True(chosen(), item);
 		}
 
-		// Main Menu > Quick Race: track 1, 150cc, 1 lap, random grid, with the given orientation, CPU cars and powerups
-		public static void QuickRaceOptions(GameFixture f, bool reverse, int CPUCars, int powerups)
+		// Main Menu > Quick Race: track 1, 150cc, 1 lap, with the given orientation, CPU cars, powerups and grid (0 random, 1 qualifying lap)
+		public static void QuickRaceOptions(GameFixture f, bool reverse, int CPUCars, int powerups, int grid = 0)
 		{
 			f.Select("Quick Race");
 			f.WaitForMenu("Quick Race Options");
 			Choose(f, "Speed", () => TitleScreen.storageStructure.lastQRSpeed == 2);
 			Choose(f, "Orientation", () => !TitleScreen.storageStructure.lastQRMirror && TitleScreen.storageStructure.lastQRReverse == reverse);
 			Choose(f, "Track", () => TitleScreen.storageStructure.lastQRTrack == 0);
-			Choose(f, "Grid Positions", () => TitleScreen.storageStructure.lastQRGridPositions == 0);
+			Choose(f, "Grid Positions", () => TitleScreen.storageStructure.lastQRGridPositions == grid);
 			Choose(f, "Laps", () => TitleScreen.storageStructure.lastQRLaps == 1);
 			Choose(f, "Powerups", () => TitleScreen.storageStructure.lastQRPowerups == powerups);
 			Choose(f, "CPU Cars", () => TitleScreen.storageStructure.lastQRCPUCars == CPUCars);
@@ -235,6 +235,39 @@ namespace AvatarGrandPrix2.Tests
 			finally
 			{
 				QuickRaceSteps.Recover(f);
+			}
+		}
+
+		[Fact]
+		public void OnePlayerWithoutCPUCars_GetsNoQualifyingLap_WithTheGamesMessage()
+		{
+			try
+			{
+				QuickRaceSteps.ToMainMenu(f);
+				QuickRaceSteps.QuickRaceOptions(f, false, 0, 1, 1);
+				f.Select("Start Quick Race");
+				for (int i = 0; i < 60 && !Message.isActive(); i++)
+				{
+					f.Press(Buttons.A);
+					f.Step(5);
+				}
+				Assert.True(Message.isActive(), "no message");
+				Assert.Equal("Quick Race", typeof(Message).GetField("title", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
+				Assert.NotEqual(Game1.GameState.InGame, Game1.gameState);
+
+				// OK: the race starts at once, with the grid drawn at random instead
+				f.Press(Buttons.A);
+				Assert.True(f.StepUntil(() => Game1.gameState == Game1.GameState.InGame, 300));
+				Assert.False(Race.qualifyingLap);
+				Assert.False(Tournament.qualifyingLap);
+				Assert.Equal(1, Race.carsInThisRace);
+				Assert.True(f.StepUntil(() => Race.frameCounter > 30, 200));
+				QuickRaceSteps.QuitRace(f);
+			}
+			finally
+			{
+				QuickRaceSteps.Recover(f);
+				TitleScreen.storageStructure.lastQRGridPositions = 0;
 			}
 		}
 	}
