@@ -81,7 +81,7 @@ namespace AvatarGrandPrix2.Tests
 			Assert.Equal(item, MenuEngine.getCurrentMenuItem());
 		}
 
-		// From anywhere on the title screen: skips the intro, presses Start and waits for the Main Menu
+		// From the title screen (intro, "Press Start", the first run's screens) or from a Main Menu sub screen: reaches the Main Menu
 		public void GoToMainMenu()
 		{
 			Assert.True(StepUntil(() => Game1.gameState == Game1.GameState.TitleScreen, 20000));
@@ -90,7 +90,43 @@ namespace AvatarGrandPrix2.Tests
 			Assert.False(Intro.playingIntro);
 			for (int i = 0; i < 50 && Input.playerControllers[0] == -1; i++)
 				Press(Buttons.Start);
+			Assert.NotEqual(-1, Input.playerControllers[0]);
+
+			// the first run (and a run after the save was lost) shows Set Screen Edges, then offers a Test Drive
+			Assert.True(StepUntil(() => TitleScreen.storage.storageDeviceState == Storage.StorageDeviceState.Idle, 2000), "the save files did not load");
+			Step(2);
+			if (TitleSafe.isActive())
+			{
+				bool firstRun = TitleScreen.storageStructure.firstRun;
+				Step(30);  // the screen takes 30 frames to come in; then A keeps the edges
+				Press(Buttons.A);
+				Assert.True(StepUntil(() => !TitleSafe.isActive(), 100));
+				if (firstRun)
+				{
+					Assert.True(StepUntil(() => Message.isActive(), 600), "no Test Drive offer after the first run's screen edges");
+					Press(Buttons.B);  // Maybe Later
+					Assert.True(StepUntil(() => !Message.isActive(), 100));
+				}
+			}
+
+			// from a sub menu or screen, B goes back until the Main Menu is reached (B on the Main Menu itself would leave it)
+			for (int i = 0; i < 8 && !OnMainMenu(); i++)
+			{
+				StepUntil(() => !MenuEngine.menuCurrentlyTransitioning(), 200);
+				if (OnMainMenu())
+					break;
+				Press(Buttons.B);
+				StepUntil(() => MenuEngine.menuCurrentlyTransitioning(), 100);
+			}
 			WaitForMenu("Main Menu", 2000);
+			Assert.True(OnMainMenu(), "not on the Main Menu");
+		}
+
+		// Player 0 is on the Main Menu, with nothing over it
+		public static bool OnMainMenu()
+		{
+			return Game1.gameState == Game1.GameState.TitleScreen && Input.playerControllers[0] != -1 && MenuEngine.onMainMenu()
+				&& !MenuEngine.menuCurrentlyTransitioning() && !TitleSafe.isActive() && !Message.isActive();
 		}
 
 		public void Dispose()
