@@ -23,16 +23,6 @@ namespace AvatarGrandPrix2.Tests
 			return Field<T>(typeof(TitleScreen), name);
 		}
 
-		public static bool StepUndrawnUntil(this GameFixture fixture, Func<bool> condition, int maxFrames)
-		{
-			for (int i = 0; i < maxFrames && !condition(); i++)
-			{
-				fixture.Game.SuppressDraw();
-				fixture.Step();
-			}
-			return condition();
-		}
-
 		public static string MainDatPath(this GameFixture fixture)
 		{
 			return Path.Combine(fixture.SaveFolder, Game1.storageContainerName, "main.dat");
@@ -47,6 +37,34 @@ namespace AvatarGrandPrix2.Tests
 		public static int PlayerZeroRecord()
 		{
 			return TitleScreen.storageStructure.gamerTags.IndexOf(Input.getGamerTagPlayerIndex(0));
+		}
+	}
+
+	// While it is in the game's components, frames are updated but not drawn (for tests of rules, where the picture does not matter).
+	// While the storage is busy on its threads a frame still takes the time of a real one, so the disk work keeps pace with the frames.
+	sealed class UndrawnFrames : GameComponent
+	{
+		UndrawnFrames(Game game) : base(game) { UpdateOrder = int.MaxValue; }
+
+		public static UndrawnFrames Start(GameFixture fixture)
+		{
+			UndrawnFrames component = new UndrawnFrames(fixture.Game);
+			fixture.Game.Components.Add(component);
+			return component;
+		}
+
+		public override void Update(GameTime gameTime)
+		{
+			Game.SuppressDraw();
+			if (TitleScreen.storage.storageDeviceState != Storage.StorageDeviceState.Idle)
+				System.Threading.Thread.Sleep(16);
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+				Game.Components.Remove(this);
+			base.Dispose(disposing);
 		}
 	}
 
@@ -67,14 +85,14 @@ namespace AvatarGrandPrix2.Tests
 			f.Select("Start Quick Race");
 			Assert.True(f.StepUntil(() => TitleScreen.playerSelection == 30 && TitleScreen.playerChangeZoom[0] == 60, 300), "no player selection");
 			f.Press(Buttons.A);
-			Assert.True(f.StepUndrawnUntil(() => Game1.gameState == Game1.GameState.InGame, 300), "the race did not start");
+			Assert.True(f.StepUntil(() => Game1.gameState == Game1.GameState.InGame, 300), "the race did not start");
 
 			Car car = Race.cars[0];
 			VirtualGamePads.SetRightTrigger(PlayerIndex.One, 1f);
 			try
 			{
 				// steer for the track's direction a few sections ahead, until the lap is done
-				Assert.True(f.StepUndrawnUntil(() =>
+				Assert.True(f.StepUntil(() =>
 				{
 					float[] angles = TrackConstants.trackAnglesInterpolated[Race.track];
 					float ahead = angles[(car.trackCollisionIndex / 10 + 3) % angles.Length];
@@ -89,7 +107,7 @@ namespace AvatarGrandPrix2.Tests
 				VirtualGamePads.SetLeftThumbStick(PlayerIndex.One, Vector2.Zero);
 			}
 			f.Press(Buttons.Start);
-			Assert.True(f.StepUndrawnUntil(() => Game1.gameState == Game1.GameState.TitleScreen, 600), "the race did not end");
+			Assert.True(f.StepUntil(() => Game1.gameState == Game1.GameState.TitleScreen, 600), "the race did not end");
 			f.WaitForMenu("Quick Race");
 			f.Press(Buttons.B);  // Return to Main Menu, then "Yes" to quitting the Quick Race
 			Assert.True(f.StepUntil(() => Message.isActive(), 200));
@@ -111,6 +129,7 @@ namespace AvatarGrandPrix2.Tests
 		[Fact]
 		public void ControlsOpensWithTheProfilesButtonSettingsAndBReturns()
 		{
+			using UndrawnFrames undrawn = UndrawnFrames.Start(f);
 			GameDefaults defaults = Gamer.SignedInGamers[PlayerIndex.One].GameDefaults;
 			try
 			{
@@ -121,7 +140,9 @@ namespace AvatarGrandPrix2.Tests
 
 				// the labels for a profile that accelerates and brakes with buttons are drawn from the signed-in profile
 				defaults.AccelerateWithButtons = defaults.BrakeWithButtons = true;
+				undrawn.Enabled = false;
 				f.Step(2);
+				undrawn.Enabled = true;
 
 				f.Press(Buttons.B);
 				Assert.True(f.StepUntil(GameFixture.OnMainMenu, 200), "B did not return to the Main Menu");
@@ -131,6 +152,138 @@ namespace AvatarGrandPrix2.Tests
 			{
 				defaults.AccelerateWithButtons = defaults.BrakeWithButtons = false;
 			}
+		}
+
+		[Fact]
+		public void TrophyCabinetShowsPlayerZerosSavedRecords()
+		{
+			using UndrawnFrames undrawn = UndrawnFrames.Start(f);
+			f.GoToMainMenu();
+			// player 0's records on disk: first place in the 150cc Mirror Grand Prix, a won 50cc Normal Time Trial
+			if (GamePeek.PlayerZeroRecord() == -1)
+				typeof(Race).GetMethod("addGamerTagToStorage", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { Input.getGamerTagPlayerIndex(0) });
+			int record = GamePeek.PlayerZeroRecord();
+			byte[,] positions = TitleScreen.storageStructure.grandPrixTournamentPositions[record];
+			long[,] times = TitleScreen.storageStructure.timeTrialTournamentTimes[record];
+			byte oldPosition = positions[1, 1];
+			long oldTime = times[2, 0];
+			try
+			{
+				positions[1, 1] = 0;
+				times[2, 0] = 452340000;  // 45.234 s
+				TitleScreen.save();
+				f.WaitForStorage();
+				TitleScreen.storage.resetStorage();
+				f.Step();
+				f.WaitForStorage();
+
+				f.Select("Trophy Cabinet");
+				Assert.True(f.StepUntil(() => GamePeek.TitleScreenField<int>("trophiesScreen") == 30, 200), "the Trophy Cabinet did not open");
+				Assert.Equal(record, GamePeek.TitleScreenField<int>("trophiesAndStatisticsScreenGamerIndex"));
+				Assert.Equal(0, TitleScreen.storageStructure.grandPrixTournamentPositions[record][1, 1]);
+				string[,] timeTexts = GamePeek.TitleScreenField<string[,]>("trophyTimeTrialTimes");
+				Assert.Equal("0:45:234", timeTexts[2, 0]);
+
+				f.Press(Buttons.B);
+				Assert.True(f.StepUntil(GameFixture.OnMainMenu, 200), "B did not return to the Main Menu");
+			}
+			finally
+			{
+				TitleScreen.storageStructure.grandPrixTournamentPositions[record][1, 1] = oldPosition;
+				TitleScreen.storageStructure.timeTrialTournamentTimes[record][2, 0] = oldTime;
+				TitleScreen.save();
+				f.WaitForStorage();
+			}
+		}
+
+		[Fact]
+		public void StatisticsCountOneMoreQuickRaceAfterOneIsRun()
+		{
+			using UndrawnFrames undrawn = UndrawnFrames.Start(f);
+			f.GoToMainMenu();
+			int record = GamePeek.PlayerZeroRecord();
+			int racesBefore = record == -1 ? 0 : TitleScreen.storageStructure.quickRaces[record];
+
+			QuickRaceDriver.RunOneLapQuickRace(f);
+
+			f.Select("Statistics");
+			Assert.True(f.StepUntil(() => GamePeek.TitleScreenField<int>("statisticsScreen") == 30, 200), "the Statistics screen did not open");
+			record = GamePeek.TitleScreenField<int>("trophiesAndStatisticsScreenGamerIndex");
+			Assert.Equal(GamePeek.PlayerZeroRecord(), record);
+			Assert.NotEqual(-1, record);
+			Assert.Equal(racesBefore + 1, TitleScreen.storageStructure.quickRaces[record]);
+			f.Press(Buttons.B);
+			Assert.True(f.StepUntil(GameFixture.OnMainMenu, 200), "B did not return to the Main Menu");
+		}
+
+		[Fact]
+		public void SetScreenEdgesMovesTheEdgesWithTheDPadAndTheHudUsesThem()
+		{
+			using UndrawnFrames undrawn = UndrawnFrames.Start(f);
+			try
+			{
+				f.GoToMainMenu();
+				f.Select("Options");
+				f.WaitForMenu("Options");
+				f.Select("Set Screen Edges");
+				Assert.True(f.StepUntil(() => TitleSafe.isActive(), 100));
+				f.Step(30);
+
+				// B cancels: the edges stay where they were
+				int left = TitleScreen.storageStructure.leftScreenOffset, top = TitleScreen.storageStructure.topScreenOffset;
+				VirtualGamePads.Press(PlayerIndex.One, Buttons.DPadLeft);
+				f.Step(10);
+				VirtualGamePads.Release(PlayerIndex.One, Buttons.DPadLeft);
+				Assert.True(GamePeek.Field<int>(typeof(TitleSafe), "horizontalCutOff") < left);
+				f.Press(Buttons.B);
+				f.WaitForMenu("Options");
+				Assert.Equal(left, TitleScreen.storageStructure.leftScreenOffset);
+
+				// the DPad moves them (every second frame), A keeps them
+				f.Select("Set Screen Edges");
+				Assert.True(f.StepUntil(() => TitleSafe.isActive(), 100));
+				f.Step(30);
+				VirtualGamePads.Press(PlayerIndex.One, Buttons.DPadRight | Buttons.DPadDown);
+				f.Step(20);
+				VirtualGamePads.Release(PlayerIndex.One, Buttons.DPadRight | Buttons.DPadDown);
+				f.Press(Buttons.A);
+				f.WaitForMenu("Options");
+				Assert.InRange(TitleScreen.storageStructure.leftScreenOffset, left + 9, left + 11);
+				Assert.InRange(TitleScreen.storageStructure.topScreenOffset, top + 9, top + 11);
+				left = TitleScreen.storageStructure.leftScreenOffset;
+				top = TitleScreen.storageStructure.topScreenOffset;
+				f.Select("Return to Main Menu");
+				f.WaitForMenu("Main Menu");
+
+				// the HUD of a race is laid out inside them
+				f.Select("Test Drive");
+				Assert.True(f.StepUntil(() => Game1.gameState == Game1.GameState.InGame, 200), "the Test Drive did not start");
+				Vector2 racePosition = GamePeek.Field<Vector2>(typeof(Car), "racePositionPosition", Race.cars[0]);
+				Vector2 centre = GamePeek.Field<Vector2>(typeof(Car), "racePositionCentre", Race.cars[0]);
+				Assert.Equal(new Vector2(left, top) + centre / 2, racePosition);
+				Assert.Equal(left + 8, GamePeek.Field<Microsoft.Xna.Framework.Graphics.Viewport>(typeof(Car), "mapViewport", Race.cars[0]).X);
+				QuitRace();
+			}
+			finally
+			{
+				TitleScreen.storageStructure.leftScreenOffset = 64;
+				TitleScreen.storageStructure.topScreenOffset = 36;
+				TitleScreen.save();
+				f.WaitForStorage();
+			}
+		}
+
+		// Pauses the race with Start and leaves it with "Return to Main Menu", "Yes"
+		void QuitRace()
+		{
+			f.Step(20);
+			f.Press(Buttons.Start);
+			Assert.True(f.StepUntil(() => Race.paused != -1, 50));
+			f.Highlight("Return to Main Menu");
+			f.Press(Buttons.A);
+			Assert.True(f.StepUntil(() => Message.isActive(), 200));
+			f.Press(Buttons.A);
+			f.GoToMainMenu();
 		}
 	}
 }
