@@ -273,6 +273,134 @@ namespace AvatarGrandPrix2.Tests
 			}
 		}
 
+		[Fact]
+		public void EachOptionChangesItsSettingAndTheVolumePreviewsTheEngine()
+		{
+			using UndrawnFrames undrawn = UndrawnFrames.Start(f);
+			TitleScreen.StorageStructure before = TitleScreen.storageStructure;
+			bool music = before.inRaceMusic, vibration = before.controllerVibration, ghosts = before.ghostCars, maps = before.inRaceMaps, speech = before.showNetworkVoices;
+			int volume = before.inRaceSoundEffectVolume;
+			try
+			{
+				f.GoToMainMenu();
+				f.Select("Options");
+				f.WaitForMenu("Options");
+				foreach (string item in new[] { "In-race Music", "Controller Vibration", "Ghost Cars", "In-race Maps", "Show Network Speech" })
+					f.Select(item);
+				Assert.Equal(!music, TitleScreen.storageStructure.inRaceMusic);
+				Assert.Equal(!vibration, TitleScreen.storageStructure.controllerVibration);
+				Assert.Equal(!ghosts, TitleScreen.storageStructure.ghostCars);
+				Assert.Equal(!maps, TitleScreen.storageStructure.inRaceMaps);
+				Assert.Equal(!speech, TitleScreen.storageStructure.showNetworkVoices);
+
+				// the engine sound plays at the chosen volume while the volume is highlighted, in steps of 5%
+				f.Highlight("In-race Sound Volume");
+				f.Press(Buttons.LeftShoulder);
+				f.Step();
+				Assert.Equal(volume - 5, TitleScreen.storageStructure.inRaceSoundEffectVolume);
+				Assert.Equal(Microsoft.Xna.Framework.Audio.SoundState.Playing, Race.cars[0].carEngineSoundEffectInstance.State);
+				Assert.Equal((volume - 5) / 100f, Race.cars[0].carEngineSoundEffectInstance.Volume, 3);
+				f.Press(Buttons.RightShoulder);
+				Assert.Equal(volume, TitleScreen.storageStructure.inRaceSoundEffectVolume);
+				f.Highlight("Return to Main Menu");
+				f.Step();
+				Assert.NotEqual(Microsoft.Xna.Framework.Audio.SoundState.Playing, Race.cars[0].carEngineSoundEffectInstance.State);
+				f.Press(Buttons.A);
+				f.GoToMainMenu();
+			}
+			finally
+			{
+				TitleScreen.storageStructure.inRaceMusic = music;
+				TitleScreen.storageStructure.controllerVibration = vibration;
+				TitleScreen.storageStructure.ghostCars = ghosts;
+				TitleScreen.storageStructure.inRaceMaps = maps;
+				TitleScreen.storageStructure.showNetworkVoices = speech;
+				TitleScreen.storageStructure.inRaceSoundEffectVolume = volume;
+				TitleScreen.save();
+				f.WaitForStorage();
+			}
+		}
+
+		[Fact]
+		public void ReturnFromOptionsSavesMainDatOnlyWhenSomethingChanged()
+		{
+			using UndrawnFrames undrawn = UndrawnFrames.Start(f);
+			int gender = TitleScreen.storageStructure.CPUCarGenders[7];
+			try
+			{
+				f.GoToMainMenu();
+				TitleScreen.save();
+				f.WaitForStorage();
+				DateTime saved = File.GetLastWriteTimeUtc(f.MainDatPath());
+
+				// nothing changed, or Set Screen Edges cancelled, or CPU Driver Names only visited: no save
+				f.Select("Options");
+				f.WaitForMenu("Options");
+				f.Select("Set Screen Edges");
+				Assert.True(f.StepUntil(() => TitleSafe.isActive(), 100));
+				f.Step(30);
+				f.Press(Buttons.B);
+				f.WaitForMenu("Options");
+				f.Select("CPU Driver Names");
+				f.WaitForMenu("CPU Driver Names");
+				f.Select("Return to Options Menu");
+				f.WaitForMenu("Options");
+				f.Select("Return to Main Menu");
+				f.WaitForMenu("Main Menu");
+				Assert.False(f.StepUntil(() => TitleScreen.storage.storageDeviceState != Storage.StorageDeviceState.Idle, 20), "main.dat was saved with nothing changed");
+				Assert.Equal(saved, File.GetLastWriteTimeUtc(f.MainDatPath()));
+
+				// a CPU driver's gender changed: saved, and it loads back
+				f.Select("Options");
+				f.WaitForMenu("Options");
+				f.Select("CPU Driver Names");
+				f.WaitForMenu("CPU Driver Names");
+				f.Select("White Gender");
+				int changed = TitleScreen.storageStructure.CPUCarGenders[7];
+				Assert.Equal((gender + 1) % 3, changed);
+				f.Select("Return to Options Menu");
+				f.WaitForMenu("Options");
+				f.Select("Return to Main Menu");
+				f.WaitForMenu("Main Menu");
+				f.WaitForStorage();
+				Assert.NotEqual(saved, File.GetLastWriteTimeUtc(f.MainDatPath()));
+				TitleScreen.storageStructure.CPUCarGenders[7] = (byte)gender;
+				TitleScreen.storage.resetStorage();
+				f.Step();
+				f.WaitForStorage();
+				Assert.Equal(changed, TitleScreen.storageStructure.CPUCarGenders[7]);
+			}
+			finally
+			{
+				TitleScreen.storageStructure.CPUCarGenders[7] = (byte)gender;
+				TitleScreen.save();
+				f.WaitForStorage();
+			}
+		}
+
+		[Fact]
+		public void ExitGameEndsRun()
+		{
+			using UndrawnFrames undrawn = UndrawnFrames.Start(f);
+			// Run's loop ends once the platform is told to exit (the exit delegates and the threads' ends follow Run's loop);
+			// here the game is stepped frame by frame, so it keeps running after the flag is checked and lowered
+			FieldInfo exiting = GamePeek.Field<object>(typeof(Game), "Platform", f.Game).GetType().GetField("_isExiting", BindingFlags.NonPublic | BindingFlags.Instance);
+			object platform = GamePeek.Field<object>(typeof(Game), "Platform", f.Game);
+			try
+			{
+				f.GoToMainMenu();
+				Assert.Equal(0, (int)exiting.GetValue(platform));
+				f.Highlight("Exit Game");
+				f.Press(Buttons.A);
+				Assert.True((int)exiting.GetValue(platform) > 0, "Exit Game did not end Run's loop");
+				Assert.Equal(Storage.StorageDeviceState.Idle, TitleScreen.storage.storageDeviceState);
+			}
+			finally
+			{
+				exiting.SetValue(platform, 0);
+			}
+		}
+
 		// Pauses the race with Start and leaves it with "Return to Main Menu", "Yes"
 		void QuitRace()
 		{
