@@ -19,11 +19,7 @@ namespace AvatarGrandPrix2.Tests
 		public void StartOnPadOneOnTheTitleScreenMakesItPlayerZeroAndOpensTheMainMenu()
 		{
 			using UndrawnFrames undrawn = UndrawnFrames.Start(f);
-			f.GoToMainMenu();
-			f.Press(Buttons.B);  // back to "Press Start"
-			Assert.True(f.StepUntil(() => Input.playerControllers[0] == -1 && !MenuEngine.menuCurrentlyTransitioning(), 200));
-
-			f.Step(30);
+			f.GoToPressStart();
 			f.Press(Buttons.Start);
 			Assert.Equal(0, Input.playerControllers[0]);  // pad One
 			Assert.True(f.StepUntil(GameFixture.OnMainMenu, 300), "the Main Menu did not open");

@@ -33,6 +33,15 @@ namespace AvatarGrandPrix2.Tests
 			Assert.True(fixture.StepUntil(() => TitleScreen.storage.storageDeviceState == Storage.StorageDeviceState.Idle, 600), "the storage stayed " + TitleScreen.storage.storageDeviceState);
 		}
 
+		// From the Main Menu back to "Press Start", with no player in the game
+		public static void GoToPressStart(this GameFixture fixture)
+		{
+			fixture.GoToMainMenu();
+			fixture.Press(Buttons.B);
+			Assert.True(fixture.StepUntil(() => Input.playerControllers[0] == -1 && !MenuEngine.menuCurrentlyTransitioning(), 200));
+			fixture.Step(30);
+		}
+
 		// The index of player 0's gamertag in the saved records, -1 if they have none
 		public static int PlayerZeroRecord()
 		{
