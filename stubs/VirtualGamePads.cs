@@ -26,6 +26,8 @@ namespace Microsoft.Xna.Framework.Input
         const int joystickTypeGameController = 1;
         const int getEvent = 2;
         const uint joyDeviceAdded = 0x605, joyDeviceRemoved = 0x606, controllerDeviceRemoved = 0x654;
+        // Axis, ball, hat and button events of joysticks and controllers: MonoGame reads the pads' state instead.
+        static readonly uint[] unreadEvents = { 0x600, 0x601, 0x602, 0x603, 0x604, 0x650, 0x651, 0x652 };
 
         static readonly IntPtr[] joysticks = new IntPtr[4];
         static readonly int[] instanceIds = new int[4];
@@ -42,6 +44,7 @@ namespace Microsoft.Xna.Framework.Input
         static delegate* unmanaged[Cdecl]<void> update;
         static delegate* unmanaged[Cdecl]<byte*, int, int, uint, uint, int> peepEvents;
         static delegate* unmanaged[Cdecl]<IntPtr> getError;
+        static delegate* unmanaged[Cdecl]<uint, int, byte> eventState;
         static MethodInfo addJoysticks, removeJoystick, removeGamePad;
 
         /// <summary>Attaches pad One and drives it from the keyboard. Call in the Game constructor.</summary>
@@ -169,6 +172,11 @@ namespace Microsoft.Xna.Framework.Input
             update = (delegate* unmanaged[Cdecl]<void>)export(sdl, "SDL_JoystickUpdate");
             peepEvents = (delegate* unmanaged[Cdecl]<byte*, int, int, uint, uint, int>)export(sdl, "SDL_PeepEvents");
             getError = (delegate* unmanaged[Cdecl]<IntPtr>)export(sdl, "SDL_GetError");
+            eventState = (delegate* unmanaged[Cdecl]<uint, int, byte>)export(sdl, "SDL_EventState");
+            // Nothing reads SDL's queue while a test steps frames with RunOneFrame, so every button and axis change
+            // would stay queued there until the queue is full and drops the next pad's arrival: don't queue them.
+            foreach (uint type in unreadEvents)
+                eventState(type, 0);
             attachVirtual = (delegate* unmanaged[Cdecl]<int, int, int, int, int>)export(sdl, "SDL_JoystickAttachVirtual");
         }
 

@@ -77,6 +77,13 @@ namespace AvatarGrandPrix2.Tests
 			}
 			finally
 			{
+				if (TitleScreen.playerSelection > 0 && !Message.isActive())
+				{
+					f.Press(Buttons.B);
+					f.StepUntil(() => Message.isActive(), 100);
+					f.Press(Buttons.A);
+					f.StepUntil(() => TitleScreen.playerSelection == 0, 200);
+				}
 				Input.clearControllersInGame(true);
 				VirtualGamePads.Detach(PlayerIndex.Two);
 			}
