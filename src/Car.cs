@@ -51,7 +51,7 @@ namespace AvatarGrandPrix2 {
 
 		// These define the centres of onscreen objects
 		public static readonly Vector2 racePositionCentre = new Vector2(30, 28);
-		public static readonly Color[] racePositionColours = new Color[] { Color.White, new Color(205, 147, 79), new Color(168, 168, 168), new Color(251, 219, 0), new Color(137, 167, 237) };
+		public static readonly Color[] racePositionColours = new Color[] { Color.White, new Color(205, 147, 79), new Color(168, 168, 168), new Color(251, 219, 0), new Color(137, 167, 237), Color.White, Color.White, Color.White };
 		
 		// These define the positions of offscreen objects (ie shadows)
 		public static readonly Matrix offScreenMatrix = Matrix.CreateTranslation(1000, 0, 0);
