@@ -99,10 +99,20 @@ namespace AvatarGrandPrix2.Tests
 		void DriveRaceToItsEnd()
 		{
 			Assert.True(f.StepUntil(() => Race.raceStarted, 600));
+			try
+			{
 			Assert.True(f.DriveUntil(() => Race.cars[0].lap > Race.totalLaps, 4000 * Race.totalLaps), "car 0 did not finish: lap " + Race.cars[0].lap);
 			Assert.True(f.StepUntil(() => Race.allHumanCarsFinishedCounter >= 60, 300));
 			f.Press(Buttons.Start);
 			Assert.True(f.StepUntil(() => Race.allHumanCarsFinishedCounter == -1, 120));
+			}
+			catch (Exception e) when (e.Message.Contains("off track"))
+			{
+				string cars = "";
+				for (int c = 0; c < Race.carsInThisRace; c++)
+					cars += " car " + c + " " + Race.cars[c].carType + " lap " + Race.cars[c].lap + " index " + Race.cars[c].trackCollisionIndex + " at " + Race.cars[c].position + " auto " + Race.cars[c].autoDriveAfterRace + ";";
+				throw new Exception(e.Message + " track " + Race.track + " CC " + Race.CC + " frame " + Race.frameCounter + cars, e);
+			}
 			for (int i = 0; i < 30 && Race.raceResultsCounter < 390; i++)
 			{
 				f.Press(Buttons.A);
