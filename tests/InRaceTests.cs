@@ -50,27 +50,6 @@ namespace AvatarGrandPrix2.Tests
 			Assert.Equal(option, Shown());
 		}
 
-		// The Main Menu from the title screen; on the first start the game also asks for the screen edges (A) and offers a test drive (B)
-		public static void ToMainMenu(GameFixture f)
-		{
-			Assert.True(f.StepUntil(() => Game1.gameState == Game1.GameState.TitleScreen, 20000));
-			for (int i = 0; i < 100 && Intro.playingIntro; i++)
-				f.Press(Buttons.Start);
-			for (int i = 0; i < 50 && Input.playerControllers[0] == -1; i++)
-				f.Press(Buttons.Start);
-			Assert.True(f.StepUntil(() => TitleScreen.storage.storageDeviceState == Storage.StorageDeviceState.Idle, 2000));
-			f.Step(2);
-			if (TitleSafe.isActive())
-			{
-				f.Step(30);
-				f.Press(Buttons.A);
-				Assert.True(f.StepUntil(() => Message.isActive(), 600));
-				f.Press(Buttons.B);
-				Assert.True(f.StepUntil(() => !Message.isActive(), 100));
-			}
-			f.GoToMainMenu();
-		}
-
 		// Main Menu > Quick Race on the first track with the given options; pads One.. join at player selection and press A; waits for the start
 		public static void StartQuickRace(GameFixture f, string speed, string laps, string powerups, int players = 1)
 		{
@@ -201,7 +180,7 @@ namespace AvatarGrandPrix2.Tests
 		[Fact]
 		public void PowerupBoxesGivePowerupsThatAFiresInsaneHandsThemOutAndOffHasNone()
 		{
-			InRace.ToMainMenu(f);
+			f.GoToMainMenu();
 			Car car = Race.cars[0];
 			try
 			{
@@ -258,7 +237,7 @@ namespace AvatarGrandPrix2.Tests
 		[Fact]
 		public void StartPausesTheRaceAndThePauseMenuContinuesAsksAndQuitsBackPausesOnReturn()
 		{
-			InRace.ToMainMenu(f);
+			f.GoToMainMenu();
 			Car car = Race.cars[0];
 			try
 			{
@@ -314,7 +293,7 @@ namespace AvatarGrandPrix2.Tests
 		[Fact]
 		public void UnpluggingARacingPadPausesWithItsMessageUntilItIsBack()
 		{
-			InRace.ToMainMenu(f);
+			f.GoToMainMenu();
 			Car car = Race.cars[0];
 			try
 			{
@@ -363,7 +342,7 @@ namespace AvatarGrandPrix2.Tests
 		[Fact]
 		public void PlayersJoinedAtPlayerSelectionRaceInTheirOwnViewportsWithTheirOwnHud()
 		{
-			InRace.ToMainMenu(f);
+			f.GoToMainMenu();
 			try
 			{
 				// Two: top and bottom halves, each car driven by its own pad
@@ -417,7 +396,7 @@ namespace AvatarGrandPrix2.Tests
 		[Fact]
 		public void ATrackRecordLapIsSavedAsAGhostCarAndReplayedOnTheNextAttempt()
 		{
-			InRace.ToMainMenu(f);
+			f.GoToMainMenu();
 			Car car = Race.cars[0];
 			try
 			{
