@@ -13,7 +13,7 @@ namespace Microsoft.Xna.Framework.Storage
         static readonly StorageDevice localDisk = new StorageDevice();
 
         /// <summary>The folder that holds the containers. Tests point it at a folder of their own.</summary>
-        internal static string RootFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AvatarGrandPrix2");
+        internal static string RootFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "AvatarGrandPrix2");
 
         StorageDevice()
         {
