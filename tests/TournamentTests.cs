@@ -258,11 +258,7 @@ namespace AvatarGrandPrix2.Tests
 			// The player waits on the grid until the target time has gone, then drives the lap
 			long target = TrackConstants.timeTrialTargets[Race.CC, Race.reverseMode ? 1 : 0, Race.track];
 			Assert.True(f.StepUntil(() => Race.raceStarted, 600));
-			for (int i = 0; i < 100000 && Race.cars[0].time <= target; i++)
-			{
-				Thread.Sleep(40);
-				f.Step();
-			}
+			Assert.True(f.StepUntil(() => Race.cars[0].time > target, 100000));
 			Assert.True(f.DriveUntil(() => Race.cars[0].lap > Race.totalLaps, 4000), "car 0 did not finish: lap " + Race.cars[0].lap);
 			Assert.True(f.StepUntil(() => Race.allHumanCarsFinishedCounter >= 60, 300));
 			f.Press(Buttons.Start);
