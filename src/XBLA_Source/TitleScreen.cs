@@ -406,7 +406,7 @@ namespace AvatarGrandPrix2
 
                 if (networkGameSelection > 0 && networkGameSelection <= 30)
                 {
-                    if (Network.networkState == Network.NetworkState.Searching)
+                    if (Network.networkState == Network.NetworkState.Idle)
                     {
                         if (Input.stateLeftShoulder(true))
                         {
