@@ -1047,11 +1047,11 @@ namespace AvatarGrandPrix2
         //checks two above and two below mixed
         public static bool movingUp(bool singlePress, int playerIndex = -1)
         {
-            return stateDPadUp(singlePress, playerIndex) || stateLeftThumbstickUp(singlePress, playerIndex);
+            return stateDPadUp(singlePress, playerIndex) || (playerIndex == -1 ? stateLeftThumbstickUp(singlePress) : stateLeftThumbstickUp(singlePress, playerIndex));
         }
         public static bool movingDown(bool singlePress, int playerIndex = -1)
         {
-            return stateDPadDown(singlePress, playerIndex) || stateLeftThumbstickDown(singlePress, playerIndex);
+            return stateDPadDown(singlePress, playerIndex) || (playerIndex == -1 ? stateLeftThumbstickDown(singlePress) : stateLeftThumbstickDown(singlePress, playerIndex));
         }
         public static bool movingLeft(bool singlePress, int playerIndex)
         {
