@@ -127,8 +127,8 @@ namespace AvatarGrandPrix2.Tests
 			GuideSteps.Choose(fx, "Network Session Type", () => TitleScreen.storageStructure.lastXLNetworkTypeForHostAndSearch == 1);
 		}
 
-		// B in the lobby, "Yes" to ending the session: back to the Main Menu
-		void LeaveLobby(Peer peer)
+		// B (in the lobby, or in the network pause), "Yes" to ending the session: back to the Main Menu
+		void EndSession()
 		{
 			fx.Press(Buttons.B);
 			Assert.True(fx.StepUntil(Message.isActive, 100));
@@ -136,6 +136,11 @@ namespace AvatarGrandPrix2.Tests
 			fx.Press(Buttons.A);
 			fx.WaitForMenu("Main Menu", 2000);
 			Assert.False(Network.networkSessionActive());
+		}
+
+		void LeaveLobby(Peer peer)
+		{
+			EndSession();
 			Assert.True(StepUntil(peer, () => peer.Session.AllGamers.Count == 1, 100), "the peer still sees the game");
 		}
 
@@ -287,12 +292,7 @@ namespace AvatarGrandPrix2.Tests
 				// the game, now alone, leaves from its pause: Start, then B and "Yes"
 				fx.Press(Buttons.Start);
 				Assert.True(Race.networkPaused);
-				fx.Press(Buttons.B);
-				Assert.True(fx.StepUntil(Message.isActive, 100));
-				Assert.Equal("End Network Session", GuideSteps.MessageTitle);
-				fx.Press(Buttons.A);
-				fx.WaitForMenu("Main Menu", 2000);
-				Assert.False(Network.networkSessionActive());
+				EndSession();
 			}
 			finally
 			{
