@@ -1,6 +1,7 @@
 // Stand-in for XNA 4.0's Microsoft.Xna.Framework.GamerServices (the Xbox's sign-in, profiles and guide):
-// one local offline profile is signed in on PlayerIndex.One, the guide's message boxes answer with the
-// focus button, its on-screen keyboard takes the text typed into the game window, and the marketplace
+// one local offline profile is signed in on PlayerIndex.One; the guide's message boxes are written to the
+// standard output and stay open until a button's number (1..n) is typed in the game window, or Escape closes
+// them with no button; its on-screen keyboard takes the text typed into the game window; and the marketplace
 // refuses as it does for a profile that is not signed in to Xbox Live. The game runs in trial mode.
 using System;
 using System.Collections.Generic;
@@ -334,6 +335,8 @@ namespace Microsoft.Xna.Framework.GamerServices
         static readonly object gate = new object();
         static AsyncOperation keyboard;
         static readonly StringBuilder keyboardText = new StringBuilder();
+        static AsyncOperation messageBox;
+        static int messageBoxButtons;
         // Enter and Escape keys held down while the keyboard opened, or that closed it: their repeats are not
         // typed, and the guide stays up until they are released so the game does not take them as a press.
         static readonly List<Keys> guideKeysDown = new List<Keys>();
@@ -345,7 +348,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 
         public static bool IsVisible
         {
-            get { lock (gate) return keyboard != null || guideKeysDown.Count > 0; }
+            get { lock (gate) return keyboard != null || messageBox != null || guideKeysDown.Count > 0; }
         }
 
         public static NotificationPosition NotificationPosition { get; set; }
@@ -357,17 +360,21 @@ namespace Microsoft.Xna.Framework.GamerServices
         {
             lock (gate)
             {
-                if (keyboard != null) throw new InvalidOperationException("The guide's keyboard is already open.");
+                if (keyboard != null || messageBox != null) throw new InvalidOperationException("The guide is already visible.");
                 keyboard = new AsyncOperation(callback, state);
                 keyboardText.Clear();
                 keyboardText.Append(defaultText ?? "");
-
-                KeyboardState keys = Keyboard.GetState();
-                guideKeysDown.Clear();
-                if (keys.IsKeyDown(Keys.Enter)) guideKeysDown.Add(Keys.Enter);
-                if (keys.IsKeyDown(Keys.Escape)) guideKeysDown.Add(Keys.Escape);
+                holdGuideKeys();
                 return keyboard;
             }
+        }
+
+        static void holdGuideKeys()
+        {
+            KeyboardState keys = Keyboard.GetState();
+            guideKeysDown.Clear();
+            if (keys.IsKeyDown(Keys.Enter)) guideKeysDown.Add(Keys.Enter);
+            if (keys.IsKeyDown(Keys.Escape)) guideKeysDown.Add(Keys.Escape);
         }
 
         public static string EndShowKeyboardInput(IAsyncResult result)
@@ -375,22 +382,30 @@ namespace Microsoft.Xna.Framework.GamerServices
             return AsyncOperation.End<string>(result);
         }
 
-        /// <summary>The game window's TextInput handler: what is typed goes into the open keyboard.</summary>
+        /// <summary>The game window's TextInput handler: what is typed goes into the open keyboard or message box.</summary>
         internal static void OnTextInput(object sender, TextInputEventArgs e)
         {
             AsyncOperation finished;
-            string text;
+            object text;
             lock (gate)
             {
-                if (keyboard == null) return;
+                if (keyboard == null && messageBox == null) return;
                 if (e.Key != Keys.None && guideKeysDown.Contains(e.Key)) return;
 
                 char c = e.Character;
-                if (c == '\r' || c == '\n' || e.Key == Keys.Enter)
+                bool escape = c == (char)27 || e.Key == Keys.Escape;
+                if (messageBox != null)
+                {
+                    // a button's number chooses it; Escape closes the box with none, as the guide's B did
+                    if (!escape && (c < '1' || c >= '1' + messageBoxButtons)) return;
+                    text = escape ? null : (int?)(c - '1');
+                    Console.WriteLine(escape ? "Escape" : c.ToString());
+                }
+                else if (c == '\r' || c == '\n' || e.Key == Keys.Enter)
                 {
                     text = keyboardText.ToString();
                 }
-                else if (c == (char)27 || e.Key == Keys.Escape)
+                else if (escape)
                 {
                     text = null;
                 }
@@ -407,8 +422,9 @@ namespace Microsoft.Xna.Framework.GamerServices
                     return;
                 }
 
-                finished = keyboard;
+                finished = keyboard ?? messageBox;
                 keyboard = null;
+                messageBox = null;
                 if (e.Key != Keys.None && !guideKeysDown.Contains(e.Key)) guideKeysDown.Add(e.Key);
             }
             finished.Complete(text, null, false);
@@ -425,15 +441,33 @@ namespace Microsoft.Xna.Framework.GamerServices
             }
         }
 
-        /// <summary>The title of the last message box shown, and the button a test chooses for the next one (null: the focus button).</summary>
+        /// <summary>The title of the last message box shown, and the button a test chooses for the next one
+        /// (null: the box stays open for the player).</summary>
         internal static string LastMessageBoxTitle;
         internal static int? NextMessageBoxAnswer;
 
+        /// <summary>Writes the box to the standard output and leaves it open until the player types a button's
+        /// number in the game window (Escape: no button, EndShowMessageBox then returns null).</summary>
         public static IAsyncResult BeginShowMessageBox(string title, string text, IEnumerable<string> buttons, int focusButton,
             MessageBoxIcon icon, AsyncCallback callback, object state)
         {
-            LastMessageBoxTitle = title;
-            int? answer = NextMessageBoxAnswer ?? focusButton;
+            lock (gate)
+            {
+                if (keyboard != null || messageBox != null) throw new InvalidOperationException("The guide is already visible.");
+                LastMessageBoxTitle = title;
+                if (NextMessageBoxAnswer == null)
+                {
+                    messageBox = new AsyncOperation(callback, state);
+                    StringBuilder box = new StringBuilder().AppendLine().AppendLine(title).AppendLine(text);
+                    messageBoxButtons = 0;
+                    foreach (string button in buttons)
+                        box.AppendLine("  " + ++messageBoxButtons + ". " + button);
+                    Console.Write(box.Append("Type 1-" + messageBoxButtons + " in the game window to choose, Escape to close: "));
+                    holdGuideKeys();
+                    return messageBox;
+                }
+            }
+            int? answer = NextMessageBoxAnswer;
             NextMessageBoxAnswer = null;
             return AsyncOperation.Completed(answer, null, callback, state);
         }

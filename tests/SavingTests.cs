@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
@@ -31,8 +32,8 @@ namespace AvatarGrandPrix2.Tests
 				Assert.Equal(!music, TitleScreen.storageStructure.inRaceMusic);
 				DateTime before = File.GetLastWriteTimeUtc(f.MainDatPath());
 
-				// while main.dat can't be written the save fails and is retried ("Retry Save" is the guide's focus button),
-				// the disk icon showing all the while; once it can be written, the retry saves it
+				// while main.dat can't be written the save fails and the guide asks, the disk icon showing all the while;
+				// once it can be written, typing 1 (Retry Save) in the game window saves it
 				using (File.Open(f.MainDatPath(), FileMode.Open, FileAccess.Read, FileShare.None))
 				{
 					Guide.LastMessageBoxTitle = null;
@@ -45,6 +46,10 @@ namespace AvatarGrandPrix2.Tests
 					undrawn.Enabled = true;
 					Assert.Equal(before, File.GetLastWriteTimeUtc(f.MainDatPath()));
 				}
+				f.Step(5);
+				Assert.True(Guide.IsVisible, "the box did not wait for the player");
+				Assert.Equal(before, File.GetLastWriteTimeUtc(f.MainDatPath()));
+				Guide.OnTextInput(null, new TextInputEventArgs('1', Keys.D1));
 				f.WaitForMenu("Main Menu");
 				f.WaitForStorage();
 				Assert.NotEqual(before, File.GetLastWriteTimeUtc(f.MainDatPath()));
@@ -113,11 +118,16 @@ namespace AvatarGrandPrix2.Tests
 				byte[] bytes = File.ReadAllBytes(f.MainDatPath());
 				File.WriteAllBytes(f.MainDatPath(), bytes[..(bytes.Length / 2)]);
 				Guide.LastMessageBoxTitle = null;
-				Guide.NextMessageBoxAnswer = 2;  // Delete Corrupted Files
 
+				// the box waits for the player; typing 3 (Delete Corrupted Files) in the game window deletes the file
 				f.Press(Buttons.Start);
-				f.WaitForStorage();
+				Assert.True(f.StepUntil(() => Guide.LastMessageBoxTitle != null, 300), "no load error");
 				Assert.Equal("Failed to Load Game Data", Guide.LastMessageBoxTitle);
+				f.Step(5);
+				Assert.True(Guide.IsVisible);
+				Assert.True(File.Exists(f.MainDatPath()));
+				Guide.OnTextInput(null, new TextInputEventArgs('3', Keys.D3));
+				f.WaitForStorage();
 				Assert.False(File.Exists(f.MainDatPath()));
 				Assert.True(f.StepUntil(() => TitleSafe.isActive(), 10), "the defaults were not loaded");
 				Assert.True(TitleScreen.storageStructure.firstRun);
