@@ -30,8 +30,8 @@ namespace ContentGenerator
 
         static void Textures()
         {
-            // Game1
-            Xnb.Texture(@"images\fixed\whitescreen", 1280, 720);
+            // Game1; whitescreen is the plain white that the game tints for panels, dimming and fades
+            Xnb.Texture(@"images\fixed\whitescreen", 1280, 720, true);
             Xnb.Texture(@"images\fixed\loadprogressborder", 64, 64);
             Xnb.Texture(@"images\fixed\loadprogressbar", 640, 25);
             Xnb.Texture(@"images\particles", 64, 64);

@@ -49,13 +49,15 @@ namespace ContentGenerator
             return Path.Combine(OutputFolder, asset.Replace('\\', Path.DirectorySeparatorChar)) + extension;
         }
 
-        // Colour texture, every pixel transparent black (premultiplied alpha).
-        public static void Texture(string asset, int width, int height)
+        // Colour texture, every pixel transparent black (premultiplied alpha), or opaque white.
+        public static void Texture(string asset, int width, int height, bool white = false)
         {
+            byte[] rgba = new byte[width * height * 4];
+            if (white) Array.Fill(rgba, (byte)255);
             Save(asset, new[] { P + "Texture2DReader" + Graphics }, 0, w =>
             {
                 w.Write7BitEncodedInt(1);
-                WriteTexture(w, width, height, new byte[width * height * 4]);
+                WriteTexture(w, width, height, rgba);
             });
         }
 
