@@ -337,7 +337,7 @@ namespace Microsoft.Xna.Framework.GamerServices
         static readonly StringBuilder keyboardText = new StringBuilder();
         static AsyncOperation messageBox;
         static int messageBoxButtons;
-        // Enter and Escape keys held down while the keyboard opened, or that closed it: their repeats are not
+        // Enter and Escape keys held down while the keyboard or a message box opened, or that closed one: their repeats are not
         // typed, and the guide stays up until they are released so the game does not take them as a press.
         static readonly List<Keys> guideKeysDown = new List<Keys>();
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
@@ -101,14 +100,9 @@ namespace AvatarGrandPrix2.Tests
 			this.fx = fx;
 		}
 
-		static T TitleScreenField<T>(string name)
-		{
-			return (T)typeof(TitleScreen).GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-		}
-
 		static bool InLobby()
 		{
-			return Game1.gameState == Game1.GameState.TitleScreen && Network.networkSessionActive() && TitleScreenField<int>("inNetworkGame") == 30;
+			return Game1.gameState == Game1.GameState.TitleScreen && Network.networkSessionActive() && GamePeek.TitleScreenField<int>("inNetworkGame") == 30;
 		}
 
 		bool StepUntil(Peer peer, Func<bool> condition, int maxFrames)
@@ -152,7 +146,7 @@ namespace AvatarGrandPrix2.Tests
 			if (Network.networkSessionActive())
 				Network.endNetworkSession();
 			Message.deactivateMessageImmediately();
-			if (Game1.gameState != Game1.GameState.TitleScreen || TitleScreenField<int>("inNetworkGame") != 0)
+			if (Game1.gameState != Game1.GameState.TitleScreen || GamePeek.TitleScreenField<int>("inNetworkGame") != 0)
 				TitleScreen.returnToTitleScreen(false, false, false, false);
 		}
 
@@ -185,7 +179,7 @@ namespace AvatarGrandPrix2.Tests
 				peer.Send(SendDataOptions.ReliableInOrder, (byte)0, (sbyte)0);
 				peer.Send(SendDataOptions.ReliableInOrder, (byte)1, (sbyte)0);
 				Assert.True(StepUntil(peer, () => peer.Last(0) != null && peer.Last(0)[1] == 0 && peer.Last(1) != null && peer.Last(1)[1] == 0, 100), "the game's choice did not reach the peer");
-				Assert.True(fx.StepUntil(() => TitleScreenField<int[]>("networkTracks")[1] == 0 && TitleScreenField<int[]>("networkOrientation")[1] == 0, 10), "the peer's choice did not reach the game");
+				Assert.True(fx.StepUntil(() => GamePeek.TitleScreenField<int[]>("networkTracks")[1] == 0 && GamePeek.TitleScreenField<int[]>("networkOrientation")[1] == 0, 10), "the peer's choice did not reach the game");
 
 				// everyone ready: the host picks whose choice wins, sends the track and grid, and the race starts on both
 				peer.Session.LocalGamers[0].IsReady = true;
@@ -250,7 +244,7 @@ namespace AvatarGrandPrix2.Tests
 				// the peer's session is listed, but has ended by the time the game joins
 				peer.Host(1, 2, Race.PowerupModes.Off);
 				fx.Select("Search for Tournaments");
-				Assert.True(fx.StepUntil(() => TitleScreenField<int>("networkGameSelection") == 30, 200), "no list of games");
+				Assert.True(fx.StepUntil(() => GamePeek.TitleScreenField<int>("networkGameSelection") == 30, 200), "no list of games");
 				Assert.Equal("Peer Search Test", Network.availableNetworkSessionCollection[0].HostGamertag);
 				peer.Session.Dispose();
 				fx.Press(Buttons.A);
@@ -262,7 +256,7 @@ namespace AvatarGrandPrix2.Tests
 				// a new session: found and joined
 				peer.Host(1, 2, Race.PowerupModes.Off);
 				fx.Select("Search for Tournaments");
-				Assert.True(fx.StepUntil(() => TitleScreenField<int>("networkGameSelection") == 30, 200), "no list of games");
+				Assert.True(fx.StepUntil(() => GamePeek.TitleScreenField<int>("networkGameSelection") == 30, 200), "no list of games");
 				fx.Press(Buttons.A);
 				Assert.True(StepUntil(peer, () => InLobby() && peer.Session.AllGamers.Count == 2, 300), "the game did not join");
 				Assert.Equal(1, Network.getNetworkGamerIndex(false));

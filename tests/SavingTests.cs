@@ -109,34 +109,27 @@ namespace AvatarGrandPrix2.Tests
 		public void ADamagedMainDatOffersTheLoadErrorChoicesAndDeletingItStartsAfresh()
 		{
 			using UndrawnFrames undrawn = UndrawnFrames.Start(f);
-			try
-			{
-				f.GoToMainMenu();
-				TitleScreen.save();
-				f.WaitForStorage();
-				f.GoToPressStart();
-				byte[] bytes = File.ReadAllBytes(f.MainDatPath());
-				File.WriteAllBytes(f.MainDatPath(), bytes[..(bytes.Length / 2)]);
-				Guide.LastMessageBoxTitle = null;
+			f.GoToMainMenu();
+			TitleScreen.save();
+			f.WaitForStorage();
+			f.GoToPressStart();
+			byte[] bytes = File.ReadAllBytes(f.MainDatPath());
+			File.WriteAllBytes(f.MainDatPath(), bytes[..(bytes.Length / 2)]);
+			Guide.LastMessageBoxTitle = null;
 
-				// the box waits for the player; typing 3 (Delete Corrupted Files) in the game window deletes the file
-				f.Press(Buttons.Start);
-				Assert.True(f.StepUntil(() => Guide.LastMessageBoxTitle != null, 300), "no load error");
-				Assert.Equal("Failed to Load Game Data", Guide.LastMessageBoxTitle);
-				f.Step(5);
-				Assert.True(Guide.IsVisible);
-				Assert.True(File.Exists(f.MainDatPath()));
-				Guide.OnTextInput(null, new TextInputEventArgs('3', Keys.D3));
-				f.WaitForStorage();
-				Assert.False(File.Exists(f.MainDatPath()));
-				Assert.True(f.StepUntil(() => TitleSafe.isActive(), 10), "the defaults were not loaded");
-				Assert.True(TitleScreen.storageStructure.firstRun);
-				f.GoToMainMenu();
-			}
-			finally
-			{
-				Guide.NextMessageBoxAnswer = null;
-			}
+			// the box waits for the player; typing 3 (Delete Corrupted Files) in the game window deletes the file
+			f.Press(Buttons.Start);
+			Assert.True(f.StepUntil(() => Guide.LastMessageBoxTitle != null, 300), "no load error");
+			Assert.Equal("Failed to Load Game Data", Guide.LastMessageBoxTitle);
+			f.Step(5);
+			Assert.True(Guide.IsVisible);
+			Assert.True(File.Exists(f.MainDatPath()));
+			Guide.OnTextInput(null, new TextInputEventArgs('3', Keys.D3));
+			f.WaitForStorage();
+			Assert.False(File.Exists(f.MainDatPath()));
+			Assert.True(f.StepUntil(() => TitleSafe.isActive(), 10), "the defaults were not loaded");
+			Assert.True(TitleScreen.storageStructure.firstRun);
+			f.GoToMainMenu();
 		}
 	}
 }
