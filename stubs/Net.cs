@@ -181,7 +181,7 @@ namespace Microsoft.Xna.Framework.Net
             }
         }
 
-        /// <summary>Reads the oldest packet that has arrived into data; sender is the gamer who sent it. Returns its length (0 if none).</summary>
+        /// <summary>Reads the oldest packet that has arrived into data; sender is the gamer who sent it (null if they have left the session since). Returns its length (0 if none).</summary>
         public int ReceiveData(PacketReader data, out NetworkGamer sender)
         {
             if (data == null) throw new ArgumentNullException("data");
@@ -198,7 +198,7 @@ namespace Microsoft.Xna.Framework.Net
                 NetworkSession.Packet packet = Member.Inbox[index];
                 Member.Inbox.RemoveAt(index);
                 data.SetData(packet.Data);
-                sender = Session.GamerFor(packet.Sender);
+                sender = Session.SharedSession.Members.Contains(packet.Sender) ? Session.GamerFor(packet.Sender) : null;
                 return packet.Data.Length;
             }
         }

@@ -154,6 +154,7 @@ namespace AvatarGrandPrix2.Tests
 		public void HostedTournament_PeerJoins_ChoicesTravel_RaceRunsOnBoth_HostReturnsEveryoneToTheLobby()
 		{
 			Peer peer = new Peer("Peer Host Test");
+			Peer third = new Peer("Peer Third Test");
 			try
 			{
 				ToNetworkMenu("Host Tournament", "Network - Host");
@@ -172,24 +173,31 @@ namespace AvatarGrandPrix2.Tests
 				peer.Session = NetworkSession.EndJoin(NetworkSession.BeginJoin(found[0], null, null));
 				Assert.True(StepUntil(peer, () => Network.gamerCount() == 2 && peer.Session.AllGamers.Count == 2, 100), "the game did not see the peer join");
 				Assert.Equal(0, Network.getNetworkGamerIndex(false));
+				third.Session = NetworkSession.EndJoin(NetworkSession.BeginJoin(third.Find()[0], null, null));
+				Assert.True(StepUntil(peer, () => Network.gamerCount() == 3, 100), "the game did not see the third gamer join");
 
 				// track and orientation choices travel both ways: the game takes the first track (RB) and orientation (RT)
 				fx.Press(Buttons.RightShoulder);
 				fx.Press(Buttons.RightTrigger);
-				peer.Send(SendDataOptions.ReliableInOrder, (byte)0, (sbyte)0);
-				peer.Send(SendDataOptions.ReliableInOrder, (byte)1, (sbyte)0);
+				foreach (Peer p in new[] { peer, third })
+				{
+					p.Send(SendDataOptions.ReliableInOrder, (byte)0, (sbyte)0);
+					p.Send(SendDataOptions.ReliableInOrder, (byte)1, (sbyte)0);
+				}
+				third.Update();
 				Assert.True(StepUntil(peer, () => peer.Last(0) != null && peer.Last(0)[1] == 0 && peer.Last(1) != null && peer.Last(1)[1] == 0, 100), "the game's choice did not reach the peer");
 				Assert.True(fx.StepUntil(() => GamePeek.TitleScreenField<int[]>("networkTracks")[1] == 0 && GamePeek.TitleScreenField<int[]>("networkOrientation")[1] == 0, 10), "the peer's choice did not reach the game");
 
 				// everyone ready: the host picks whose choice wins, sends the track and grid, and the race starts on both
 				peer.Session.LocalGamers[0].IsReady = true;
+				third.Session.LocalGamers[0].IsReady = true;
 				fx.Press(Buttons.A);
 				Assert.True(StepUntil(peer, () => Game1.gameState == Game1.GameState.InGame, 600), "the race did not start");
 				Assert.Equal(NetworkSessionState.Playing, peer.Session.SessionState);
 				Assert.NotNull(peer.Last(2));
 				Assert.Equal(new byte[] { 3, 0, 0 }, new[] { peer.Last(3)[0], peer.Last(3)[1], peer.Last(3)[2] });
 				Assert.Equal(0, Race.track);
-				Assert.Equal(2, Race.carsInThisRace);
+				Assert.Equal(3, Race.carsInThisRace);
 				Assert.Equal(1, Race.totalLaps);
 
 				// the lights only go out once every machine has reported
@@ -197,14 +205,20 @@ namespace AvatarGrandPrix2.Tests
 				fx.Step(60);
 				Assert.Equal(0, Race.frameCounter);
 				peer.SendRaceReady();
+				third.SendRaceReady();
+				third.Update();
 				Assert.True(StepUntil(peer, () => Race.raceStarted, 600), "the countdown did not end");
 				Assert.True(StepUntil(peer, () => peer.Last(4) != null, 10), "no car data from the game");
 
-				// the peer's car finishes its lap in a second; the game's car times out ten seconds later and says so
+				// the peer's car finishes its lap in a second; the game's car times out ten seconds later and says so; the
+				// third car, which never finishes, is given a time after that, each unfinished car in its own place
 				peer.Send(SendDataOptions.Reliable, (byte)5, (byte)2, 10000000L);
 				Assert.True(StepUntil(peer, () => Race.cars[1].time == 10000000L, 10), "the peer's lap did not arrive");
-				Assert.True(StepUntil(peer, () => Race.allHumanCarsFinishedCounter >= 60, 1200), "the race did not end");
+				Assert.True(StepUntil(peer, () => Race.allHumanCarsFinishedCounter >= 60, 1500), "the race did not end");
 				Assert.NotNull(peer.Last(6));
+				Assert.Equal(Race.cars[0].racePosition, Race.cars[0].time % 10000);
+				Assert.Equal(Race.cars[2].racePosition, Race.cars[2].time % 10000);
+				Assert.NotEqual(Race.cars[0].time, Race.cars[2].time);
 
 				// the results, then the host takes everyone back to the lobby
 				fx.Press(Buttons.Start);
@@ -217,10 +231,13 @@ namespace AvatarGrandPrix2.Tests
 				Assert.Equal(NetworkSessionState.Lobby, peer.Session.SessionState);
 				Assert.False(peer.Session.IsEveryoneReady);
 
+				third.Dispose();
+				Assert.True(StepUntil(peer, () => Network.gamerCount() == 2, 100), "the game still sees the third gamer");
 				LeaveLobby(peer);
 			}
 			finally
 			{
+				third.Dispose();
 				Recover(peer);
 			}
 		}
@@ -277,7 +294,9 @@ namespace AvatarGrandPrix2.Tests
 				peer.SendRaceReady();
 				Assert.True(StepUntil(peer, () => Race.raceStarted, 600), "the countdown did not end");
 
-				// the peer leaves mid-race: its car is marked disconnected and fades away
+				// the peer leaves mid-race, its last lap still on the way: its car is marked disconnected and fades away
+				peer.Send(SendDataOptions.Reliable, (byte)5, (byte)2, 10000000L);
+				peer.Update();
 				peer.Dispose();
 				Assert.True(fx.StepUntil(() => Race.cars[0].networkCarConnectedToNetwork > 0, 20), "the peer's car was not marked disconnected");
 				Assert.Equal(0, Race.cars[1].networkCarConnectedToNetwork);

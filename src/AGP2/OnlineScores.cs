@@ -311,7 +311,8 @@ namespace AvatarGrandPrix2
 
         public static void onlineScoreDataReceived(PacketReader packetReader, int senderIndex)
         {
-            receiveDataPacketReaders.Add(packetReader);
+            lock (receiveDataPacketReaders)
+                receiveDataPacketReaders.Add(packetReader);
             if (senderIndex != -1)
             {
                 Network.packetWriter.Write((byte)networkScoreDataReceivedCode);
@@ -329,8 +330,10 @@ namespace AvatarGrandPrix2
             {
                 if (syncOnlineScores == 0)
                 {
-                    receiveDataPacketReaders.Clear();
-                    sendDataRecipients.Clear();
+                    lock (receiveDataPacketReaders)
+                        receiveDataPacketReaders.Clear();
+                    lock (sendDataRecipients)
+                        sendDataRecipients.Clear();
                 }
 
                 if (receiveDataPacketReaders.Count == 0 && sendDataRecipients.Count == 0 && registerScoreQueue.Count == 0 && saveRequired != 2)
@@ -341,6 +344,7 @@ namespace AvatarGrandPrix2
                 {
                     bool localHighScorePlayerDataHasChanged = false;
                     bool highScorePlayerDataHasChanged = false;
+                    lock (registerScoreQueue)
                     while (registerScoreQueue.Count > 0)
                     {
                         int playerIndex = registerScoreQueue[0].playerIndex;
@@ -363,6 +367,7 @@ namespace AvatarGrandPrix2
                                 if ((higherScoresAreBetter && score > onlineScoresStructure.localHighScoreScores[scoreGroup][scanIndex]) || (higherScoresAreBetter == false && score < onlineScoresStructure.localHighScoreScores[scoreGroup][scanIndex]))
                                 {
                                     onlineScoresStructure.localHighScoreScores[scoreGroup][scanIndex] = score;
+                                    onlineScoresStructure.localHighScoreDates[scoreGroup][scanIndex] = currentDateTime;
                                     for (int currentSlot = scanIndex - 1; currentSlot >= 0; currentSlot--)
                                     {
                                         if ((higherScoresAreBetter && score > onlineScoresStructure.localHighScoreScores[scoreGroup][currentSlot]) || (higherScoresAreBetter == false && score < onlineScoresStructure.localHighScoreScores[scoreGroup][currentSlot]))
@@ -570,7 +575,8 @@ namespace AvatarGrandPrix2
 
                     if (highScorePlayerDataHasChanged)
                     {
-                        gamerTagsWhoHaveBeenSentScores.Clear();
+                        lock (gamerTagsWhoHaveBeenSentScores)
+                            gamerTagsWhoHaveBeenSentScores.Clear();
                     }
 
                     if (highScorePlayerDataHasChanged || localHighScorePlayerDataHasChanged)
@@ -608,7 +614,8 @@ namespace AvatarGrandPrix2
                             if (diagnostics)
                                 diagnosticsString = "R: FAIL: " + e.Message + "*" + diagnosticsString;
                         }
-                        receiveDataPacketReaders.RemoveAt(0);
+                        lock (receiveDataPacketReaders)
+                            receiveDataPacketReaders.RemoveAt(0);
                     }
 
                     counter = 1;
@@ -641,7 +648,8 @@ namespace AvatarGrandPrix2
                             if (diagnostics)
                                 diagnosticsString = "S: FAIL: " + e.Message + "*" + diagnosticsString;
                         }
-                        sendDataRecipients.RemoveAt(0);
+                        lock (sendDataRecipients)
+                            sendDataRecipients.RemoveAt(0);
                     }
                 }
                 else if (saveRequired == 2)
@@ -677,12 +685,11 @@ namespace AvatarGrandPrix2
                     takeFromReceivedScores = false;
                 else if (index1 == scoresPerGroup)
                     takeFromReceivedScores = true;
-                else if ((highScoreScoresToBeMerged[0, index0] > highScoreScoresToBeMerged[1, index1]) ||
-                   (highScoreScoresToBeMerged[0, index0] == highScoreScoresToBeMerged[1, index1] && highScoreDatesToBeMerged[0, index0] < highScoreDatesToBeMerged[1, index1]) ||
-                   (highScoreScoresToBeMerged[0, index0] == highScoreScoresToBeMerged[1, index1] && highScoreDatesToBeMerged[0, index0] == highScoreDatesToBeMerged[1, index1] && String.Compare(highScoreNamesToBeMerged[0, index0], highScoreNamesToBeMerged[1, index1]) < 0))
-                    takeFromReceivedScores = higherScoresAreBetter;
-                else
-                    takeFromReceivedScores = !higherScoresAreBetter;
+                else if (highScoreScoresToBeMerged[0, index0] != highScoreScoresToBeMerged[1, index1])
+                    takeFromReceivedScores = (highScoreScoresToBeMerged[0, index0] > highScoreScoresToBeMerged[1, index1]) == higherScoresAreBetter;
+                else  //equal scores: the earlier date, then the name, wins whichever way the scores are better
+                    takeFromReceivedScores = highScoreDatesToBeMerged[0, index0] < highScoreDatesToBeMerged[1, index1] ||
+                   (highScoreDatesToBeMerged[0, index0] == highScoreDatesToBeMerged[1, index1] && String.Compare(highScoreNamesToBeMerged[0, index0], highScoreNamesToBeMerged[1, index1]) < 0);
 
                 if (takeFromReceivedScores)
                 {
@@ -735,7 +742,8 @@ namespace AvatarGrandPrix2
 
         private static void sendScoreData(NetworkGamer networkGamer)
         {
-            sendDataRecipients.Add(networkGamer);
+            lock (sendDataRecipients)
+                sendDataRecipients.Add(networkGamer);
         }
 
         private static void gamerJoined(NetworkGamer gamer, bool isLocal)
@@ -749,7 +757,8 @@ namespace AvatarGrandPrix2
 
         public static void registerScore(int playerIndex, int scoreGroup, int score, DateTime currentDateTime)
         {
-            registerScoreQueue.Add(new RegisterScoreStructure(playerIndex, scoreGroup, score, currentDateTime));
+            lock (registerScoreQueue)
+                registerScoreQueue.Add(new RegisterScoreStructure(playerIndex, scoreGroup, score, currentDateTime));
         }
 
         private static void saveOnlineScores(bool immediately)
@@ -803,9 +812,12 @@ namespace AvatarGrandPrix2
         private static void onlineScoreDataReceivedConfirmed(PacketReader packetReader, int senderIndex)
         {
             string gamerTag = packetReader.ReadString();
-            if (gamerTagsWhoHaveBeenSentScores.IndexOf(gamerTag) == -1)
+            lock (gamerTagsWhoHaveBeenSentScores)
             {
-                gamerTagsWhoHaveBeenSentScores.Add(gamerTag);
+                if (gamerTagsWhoHaveBeenSentScores.IndexOf(gamerTag) == -1)
+                {
+                    gamerTagsWhoHaveBeenSentScores.Add(gamerTag);
+                }
             }
 
             if (diagnostics)

@@ -578,12 +578,12 @@ namespace AvatarGrandPrix2
                         }
                         else if (cars[c].networkCarConnectedToNetwork < 180)  //Player disconnect - show a message for 3 seconds
                         {
-                            opac *= UsefulStuff.doubleTransition(0, 180, cars[c].networkCarConnectedToNetwork, false, 3f, 0f, 1f);
+                            float disconnectedOpac = opac * UsefulStuff.doubleTransition(0, 180, cars[c].networkCarConnectedToNetwork, false, 3f, 0f, 1f);
                             string gamerTag = Network.getGamerTag(c, true);
                             gamerTagX -= (int)Text.fonts[0].MeasureString(gamerTag).X + (int)Text.fonts[0].MeasureString(" Disconnected!").X;
-                            Text.drawText(gamerTag, 0, gamerTagX + 32, gamerTagY - 4, Car.startRaceTextColours[c] * opac, Color.Black * opac);
+                            Text.drawText(gamerTag, 0, gamerTagX + 32, gamerTagY - 4, Car.startRaceTextColours[c] * disconnectedOpac, Color.Black * disconnectedOpac);
                             gamerTagX += (int)Text.fonts[0].MeasureString(gamerTag).X;
-                            Text.drawText(" Disconnected!", 0, gamerTagX + 32, gamerTagY - 4, Car.startRaceTextColours[c] * opac, Color.Black * opac);
+                            Text.drawText(" Disconnected!", 0, gamerTagX + 32, gamerTagY - 4, Car.startRaceTextColours[c] * disconnectedOpac, Color.Black * disconnectedOpac);
                         }
                     }
                 }

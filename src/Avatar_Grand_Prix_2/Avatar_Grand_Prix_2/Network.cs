@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
@@ -273,7 +274,7 @@ namespace AvatarGrandPrix2
                 for (int j = 0; j < networkSession.LocalGamers.Count; j++)
                     networkSession.LocalGamers[j].EnableSendVoice(networkSession.RemoteGamers[i], enableVoice);
 
-            gettingGamerProfile[e.Gamer.Id] = true;
+            gettingGamerProfile[e.Gamer.Id] = getProfiles;
 
             if (networkSession.SessionState == NetworkSessionState.Lobby && networkSession.IsHost)
                 networkSession.ResetReady();
@@ -327,7 +328,9 @@ namespace AvatarGrandPrix2
             try
             {
                 GamerProfile gamerProfile = gamer.EndGetProfile(result);
-                Texture2D gamerPicture = Texture2D.FromStream(game.GraphicsDevice, gamerProfile.GetGamerPicture());
+                Texture2D gamerPicture;
+                using (Stream gamerPictureStream = gamerProfile.GetGamerPicture())
+                    gamerPicture = Texture2D.FromStream(game.GraphicsDevice, gamerPictureStream);
                 gamerPicture.Tag = networkSession.AllGamers[gamerIndex].Id;
                 gamerPictures.Add(gamerPicture);
                 gamerProfiles.Add(gamerProfile);
@@ -427,6 +430,7 @@ namespace AvatarGrandPrix2
             catch
             {
                 networkJoiningCancelled = true;
+                networkState = NetworkState.Idle;
                 failEvent();
                 return;
             }
@@ -597,7 +601,10 @@ namespace AvatarGrandPrix2
                             throw new Exception("BS: Unrecognized message received: " + messageIndex);
                         continue;
                     }
-                    if (readDataDelegatesReturnToSender[messageIndex] || !sender.IsLocal)
+                    //the sender is null if they have left the session since sending: no fixed index is known for them
+                    if (sender == null && readDataDelegatesReturnFixedSender[messageIndex])
+                        continue;
+                    if (readDataDelegatesReturnToSender[messageIndex] || sender == null || !sender.IsLocal)
                     {
                         if (readDataDelegatesReturnFixedSender[messageIndex])
                             readDataDelegates[messageIndex](packetReaders[nextPacketReader], fixedSenderIndexValues[sender.Id]);

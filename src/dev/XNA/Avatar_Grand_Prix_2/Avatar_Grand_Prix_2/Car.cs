@@ -1008,7 +1008,7 @@ namespace AvatarGrandPrix2
                         for (int i = 0; i < Race.carsInThisRace; i++)
                         {
                             if (Race.cars[i].time <= 0)
-                                Race.cars[i].time = (Race.winningRaceTime / 10000) * 10000 + (((((long)MathHelper.Clamp((float)Race.totalLaps, 1, 6)) * 100000000) + racePosition));
+                                Race.cars[i].time = (Race.winningRaceTime / 10000) * 10000 + (((((long)MathHelper.Clamp((float)Race.totalLaps, 1, 6)) * 100000000) + Race.cars[i].racePosition));
                         }
                     }
                 }
