@@ -221,7 +221,7 @@ namespace AvatarGrandPrix2
                         buttons.Add(new Button(fonts[size].MeasureString(textBeforeButton).X, text.Substring(buttonStart + 1, buttonEnd - buttonStart - 1)));
 
                         // insert the spaces into the string
-                        text = textBeforeButton + controllerButtonSpaces[size].Substring(0, (int)Math.Round(controllerButtonSpaces[size].Length * buttonIconScale)) + textAfterButton;
+                        text = textBeforeButton + new string(' ', (int)Math.Round(controllerButtonSpaces[size].Length * buttonIconScale)) + textAfterButton;
 
                         // get next button
                         buttonStart = text.IndexOf("{");

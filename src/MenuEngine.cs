@@ -382,7 +382,7 @@ namespace AvatarGrandPrix2
                     //change menu now the effect has played
                     if (queuedMenu != null) { resetMenu(Convert.ToString(queuedMenu), false); queuedMenu = null; }
                     //didn't change menu so leave the menus
-                    else { menuCounter = int.MinValue; }
+                    else { menuCounter = int.MinValue; currentMenu = -1; }
                     //back to normal
                     calledFromLeaveMenu = false;
                 }
@@ -491,7 +491,8 @@ namespace AvatarGrandPrix2
                         if (menuItemEnabledDelegates[currentMenu][currentMenuItem] != null && menuItemEnabledDelegates[currentMenu][currentMenuItem]() == false)
                         {
                             //delegate
-                            menuItemSelectedWhenDisabledDelegates[currentMenu][currentMenuItem]();
+                            if (menuItemSelectedWhenDisabledDelegates[currentMenu][currentMenuItem] != null)
+                                menuItemSelectedWhenDisabledDelegates[currentMenu][currentMenuItem]();
                         }
                         //delegate for a menu move (not selectable)
                         else if (selectableMenuOptionChangedDelegates[currentMenu][currentMenuItem] == null)

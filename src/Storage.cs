@@ -418,7 +418,7 @@ namespace AvatarGrandPrix2
 				}
 				else if (structureFields[fileIndex][i].FieldType == typeof(string))
 				{
-					string s = (string)fieldObject;
+					byte[] s = Encoding.UTF8.GetBytes((string)fieldObject);
 					int numberOfBytesThatWillBeRequired = s.Length;
 					for (int j = 0; j < bytesForStringLengths[fileIndex]; j++)
 					{
@@ -429,8 +429,7 @@ namespace AvatarGrandPrix2
 					{
 						throw new Exception("BS: String too long for number of bytes specified");
 					}
-					for (int j = 0; j < s.Length; j++)
-						outputByteList.Add((byte)s[j]);
+					outputByteList.AddRange(s);
 
 				}
 				else if (structureFields[fileIndex][i].FieldType == typeof(byte))
@@ -865,11 +864,11 @@ namespace AvatarGrandPrix2
 					{
 						try
 						{
-							putDataStructureInByteArray(i);
 							if (i == (saveNumber == -1 ? 0 : saveNumber))
 							{
 								saveStorageContainer = storageDevice.EndOpenContainer(saveIAsyncResult);
 							}
+							putDataStructureInByteArray(i);
 							outputFileStream = saveStorageContainer.OpenFile(filenames[i], FileMode.Create);
 							outputFileStream.Write(dataAsByteArray, 0, dataAsByteArray.Length);
 							outputFileStream.Close();

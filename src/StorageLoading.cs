@@ -26,10 +26,9 @@ namespace AvatarGrandPrix2
 				int length = 0;
 				for (int j = 0, multiplier = 1; j < bytesForStringLength; j++, multiplier *= 256)
 					length += readByte() * multiplier;
-				StringBuilder s = new StringBuilder(length);
-				for (int j = 0; j < length; j++)
-					s.Append((char)dataAsByteArray[position++]);
-				return s.ToString();
+				string s = Encoding.UTF8.GetString(dataAsByteArray, position, length);
+				position += length;
+				return s;
 			};
 
 			object loadObject = Activator.CreateInstance(dataTypes[fileIndex]);

@@ -67,6 +67,13 @@ namespace AvatarGrandPrix2.Tests
 				Assert.Equal(1, Input.playerControllers[1]);  // pad Two is player 1
 				Assert.True(f.StepUntil(() => TitleScreen.playerChangeZoom[1] == 60, 100));
 
+				// Back on pad One takes back player 0's ready, and leaves player 1 where they are
+				f.Press(Buttons.A);
+				Assert.True(f.StepUntil(() => TitleScreen.playerReady[0] == 30, 100));
+				f.Press(Buttons.Back);
+				Assert.Equal(1, Input.playerControllers[1]);
+				Assert.True(f.StepUntil(() => TitleScreen.playerReady[0] == 0, 100), "player 0 is still ready");
+
 				// B on pad Two leaves again; B on pad One asks to quit the Quick Race, and A says yes
 				f.Press(Buttons.B, PlayerIndex.Two);
 				Assert.Equal(-1, Input.playerControllers[1]);

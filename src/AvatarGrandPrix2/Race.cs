@@ -147,7 +147,7 @@ namespace AvatarGrandPrix2
             for (int c = 0; c < cars.Length; c++)
             {
                 cars[c] = new Car(game, c);
-                game.Components.Add(cars[c]);
+                Game1.addComponent(game, cars[c]);
             }
 
             Game1.loadProgress = 0.8549f;
@@ -185,7 +185,7 @@ namespace AvatarGrandPrix2
                 MenuEngine.addMenuItem(pausedMenus[p], "Exit Game", "Exit the game and return to the XBox 360 Dashboard.", "", confirmExitGame, null, null, true, false);
             }
 
-            game.Components.Add(new ControllerDisconnect(game, new string[] { "{g0} Controller Disconnected!", "{g1} Controller Disconnected!", "{g2} Controller Disconnected!", "{g3} Controller Disconnected!" }, 1, -999999, 450, Color.Red));
+            Game1.addComponent(game, new ControllerDisconnect(game, new string[] { "{g0} Controller Disconnected!", "{g1} Controller Disconnected!", "{g2} Controller Disconnected!", "{g3} Controller Disconnected!" }, 1, -999999, 450, Color.Red));
             Network.addReadDataDelegateFunction(7, receviedRaceReadyNotification, true, false);
             Game1.loadProgress = 0.8931f;
         }

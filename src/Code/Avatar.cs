@@ -203,8 +203,8 @@ namespace AvatarGrandPrix2
                             startAnimation(queuedAnimationIndex, queuedAnimationTransitionFrames, AvatarAnimationType.PlayImmediately);
                             queuedAnimationIndex = -1;
                         }
-
-                        resetAvatarExpression();
+                        else
+                            resetAvatarExpression();
                     }
                 }
 

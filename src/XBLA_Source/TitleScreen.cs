@@ -314,7 +314,7 @@ namespace AvatarGrandPrix2
                             }
                             if (!Tournament.hadFirstRace && !Input.playerSignedIn(i) && Input.stateX(true, i))
                                 Race.cars[i].avatar.generateRandomAvatar();
-                            if (Input.stateB(true, i) || Input.stateBack(true, 0))
+                            if (Input.stateB(true, i) || Input.stateBack(true, i))
                             {
                                 //Don't reverse because player is ready or already reversing
                                 if (playerReady[i] == 0 || playerReady[i] > 30)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
@@ -218,7 +219,8 @@ namespace AvatarGrandPrix2
             {
                 GamerProfile gamerProfile = gamer.EndGetProfile(result);
 
-                gamerPictures[playerIndexToInt(gamer.PlayerIndex)] = Texture2D.FromStream(game.GraphicsDevice, gamerProfile.GetGamerPicture());
+                using (Stream gamerPicture = gamerProfile.GetGamerPicture())
+                    gamerPictures[playerIndexToInt(gamer.PlayerIndex)] = Texture2D.FromStream(game.GraphicsDevice, gamerPicture);
                 gamerScores[playerIndexToInt(gamer.PlayerIndex)] = gamerProfile.GamerScore;
             }
             catch
@@ -228,13 +230,15 @@ namespace AvatarGrandPrix2
                 gamerScores[playerIndexToInt(gamer.PlayerIndex)] = -1;
             }
 
-            callSignInDelegates = true;
             signInDelegatesGamer = gamer;
+            callSignInDelegates = true;
         }
 
         private void gamerSignedOut(object sender, SignedOutEventArgs e)
         {
             //Remove this gamer's picture.
+            if (gamerPictures[playerIndexToInt(e.Gamer.PlayerIndex)] != null)
+                gamerPictures[playerIndexToInt(e.Gamer.PlayerIndex)].Dispose();
             gamerPictures[playerIndexToInt(e.Gamer.PlayerIndex)] = null;
             gamerScores[playerIndexToInt(e.Gamer.PlayerIndex)] = -1;
 

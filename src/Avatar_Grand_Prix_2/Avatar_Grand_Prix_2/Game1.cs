@@ -111,7 +111,8 @@ namespace AvatarGrandPrix2
 				Thread.Sleep(1);
 			}
 
-			base.Update(gameTime);
+			lock (Components)
+				base.Update(gameTime);
 		}
 
 		protected override void Draw(GameTime gameTime)
@@ -126,23 +127,27 @@ namespace AvatarGrandPrix2
 			for (int i = 0; i < (GameModelManager.shadowRenderTargetType == GameModelManager.ShadowRenderTargetType.OnePerCamera ? Camera.activeCameras : 1); i++)
 			{
 				currentCameraShadow = i;
-				base.Draw(gameTime);
+				lock (Components)
+					base.Draw(gameTime);
 			}
 
 			drawPass = DrawPasses._3DPass;
-			base.Draw(gameTime);
+			lock (Components)
+				base.Draw(gameTime);
 
 			GraphicsDevice.DepthStencilState = DepthStencilState.DepthRead;
 			drawPass = DrawPasses.RenderShadows;
 			for (int i = 0; i < Camera.activeCameras; i++)
 			{
 				currentCameraShadow = i;
-				base.Draw(gameTime);
+				lock (Components)
+					base.Draw(gameTime);
 			}
 
 			GraphicsDevice.SamplerStates[0] = SamplerState.LinearWrap;
 			drawPass = DrawPasses.Final3D;
-			base.Draw(gameTime);
+			lock (Components)
+				base.Draw(gameTime);
 
 			GraphicsDevice.Viewport = Camera.fullScreenViewport;
 			spriteBatch.Begin();
@@ -153,7 +158,8 @@ namespace AvatarGrandPrix2
 			}
 
 			drawPass = DrawPasses._2DPass;
-			base.Draw(gameTime);
+			lock (Components)
+				base.Draw(gameTime);
 
 			spriteBatch.End();
 		}
@@ -163,18 +169,25 @@ namespace AvatarGrandPrix2
 			Thread.CurrentThread.SetProcessorAffinity(5);
 
 			TrackConstants.initialiseTrackConstants(this);
-			Components.Add(new Tournament(this));
-			Components.Add(new DrawCars(this));
-			Components.Add(new Skid(this));
-			Components.Add(new Powerups(this));
-			Components.Add(new Intro(this));
-			Components.Add(new TitleScreen(this));
-			Components.Add(new GhostCar(this));
-			Components.Add(new Race(this));
-			Components.Add(new TestDrive(this));
-			Components.Add(new Podium(this));
+			addComponent(this, new Tournament(this));
+			addComponent(this, new DrawCars(this));
+			addComponent(this, new Skid(this));
+			addComponent(this, new Powerups(this));
+			addComponent(this, new Intro(this));
+			addComponent(this, new TitleScreen(this));
+			addComponent(this, new GhostCar(this));
+			addComponent(this, new Race(this));
+			addComponent(this, new TestDrive(this));
+			addComponent(this, new Podium(this));
 			GC.Collect();
 			gameState = GameState.TitleScreen;
+		}
+
+		// The loading thread adds components while the game thread updates and draws them
+		public static void addComponent(Game game, IGameComponent component)
+		{
+			lock (game.Components)
+				game.Components.Add(component);
 		}
 
 		void drawLoadingContent()

@@ -186,7 +186,7 @@ namespace AvatarGrandPrix2
         {
             models.Add(new GameModel(game, model, lighting, shadowMode));
 
-            game.Components.Add(models[models.Count - 1]);
+            Game1.addComponent(game, models[models.Count - 1]);
 
             return models.Count - 1;
         }

@@ -686,7 +686,7 @@ namespace AvatarGrandPrix2
                     int winsTotal = trophiesAndStatisticsScreenGamerIndex == -1 ? 0 : storageStructure.grandPrixWins[trophiesAndStatisticsScreenGamerIndex] + storageStructure.timeTrialWins[trophiesAndStatisticsScreenGamerIndex] + storageStructure.quickRaceWins[trophiesAndStatisticsScreenGamerIndex] + storageStructure.networkWins[trophiesAndStatisticsScreenGamerIndex];
                     Text.drawText(racesTotal.ToString(), (byte)1, x2, y, colours, coloursShadow);
                     Text.drawText(winsTotal.ToString(), (byte)1, x3, y, colours, coloursShadow);
-                    if (winsTotal == 0)
+                    if (racesTotal == 0)
                     {
                         Text.drawText("-", (byte)1, x4, y, colours, coloursShadow);
                     }
