@@ -41,7 +41,7 @@ namespace AvatarGrandPrix2
 		public static Vector3[] initialTrackCameraTargets = new Vector3[numberOfTracks];
 
 		// Time trial targets in ticks, [CC, reverse ? 1 : 0, track]
-		public static int[, ,] timeTrialTargets = new int[3, 2, numberOfTracks];
+		public static long[, ,] timeTrialTargets = new long[3, 2, numberOfTracks];
 
 		// Powerup boxes (world positions; the road height is the box's height so cars drive through them)
 		public const int maximumPowerupBoxes = 18;
@@ -134,7 +134,7 @@ namespace AvatarGrandPrix2
 				{
 					for (int reverse = 0; reverse < 2; reverse++)
 					{
-						timeTrialTargets[CC, reverse, track] = (int)Math.Round(description.timeTrial[CC, reverse] * TimeSpan.TicksPerSecond);
+						timeTrialTargets[CC, reverse, track] = (long)Math.Round(description.timeTrial[CC, reverse] * TimeSpan.TicksPerSecond);
 					}
 				}
 				mapDrawingSection[track] = new Rectangle((track % 6) * 300, (track / 6) * 300, 300, 300);

@@ -422,7 +422,7 @@ namespace AvatarGrandPrix2
                     }
                     Race.calculateCarCollisions();
                 }
-                if (animationLoopCounter - frameTracksBegin < 12 * framesPerTrack)
+                if (animationLoopCounter - frameTracksBegin < 12 * framesPerTrack + 120)
                 {
                     float volume;
                     if (animationLoopCounter - frameTracksBegin > 12 * framesPerTrack)
@@ -477,7 +477,7 @@ namespace AvatarGrandPrix2
                     }
                     else if (initialTrackPosition[Race.track] == -Vector3.One)
                     {
-                        Game1.cameras[0].setView(Race.cars[7].position + new Vector3(Race.cars[7].sinYaw * 6, 9 - UsefulStuff.transition(0, framesPerTrack, (animationLoopCounter - frameTracksBegin) % framesPerTrack, true, true, 7.5f), Race.cars[0].cosYaw * -6)
+                        Game1.cameras[0].setView(Race.cars[7].position + new Vector3(Race.cars[7].sinYaw * 6, 9 - UsefulStuff.transition(0, framesPerTrack, (animationLoopCounter - frameTracksBegin) % framesPerTrack, true, true, 7.5f), Race.cars[7].cosYaw * -6)
                             , Race.cars[7].position);
                     }
                     else if (initialTrackPosition[Race.track] == Vector3.Up)

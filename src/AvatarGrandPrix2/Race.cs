@@ -98,7 +98,7 @@ namespace AvatarGrandPrix2
         private static Song[] raceSongs = new Song[3];
         private static Song[] lastLapRaceSongs = new Song[3];
 
-        private static int timeTrialTarget;
+        private static long timeTrialTarget;
         private static string timeTrialTargetString;
         private static string trackRecordTargetString;
         public static string timeTrialTargetStringShort;

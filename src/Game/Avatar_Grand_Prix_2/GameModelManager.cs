@@ -92,9 +92,9 @@ namespace AvatarGrandPrix2
                 {
                     shadowEffect.Parameters["pointLightColour"].SetValue(pointLightColour + new Vector4
                     (
-                        MathHelper.Clamp((float)UsefulStuff.random.NextDouble() * pointLightRedRandomness * 2 - pointLightRedRandomness, 0, 1),
-                        MathHelper.Clamp((float)UsefulStuff.random.NextDouble() * pointLightGreenRandomness * 2 - pointLightGreenRandomness, 0, 1),
-                        MathHelper.Clamp((float)UsefulStuff.random.NextDouble() * pointLightBlueRandomness * 2 - pointLightBlueRandomness, 0, 1),
+                        MathHelper.Clamp((float)UsefulStuff.random.NextDouble() * pointLightRedRandomness * 2 - pointLightRedRandomness, -1, 1),
+                        MathHelper.Clamp((float)UsefulStuff.random.NextDouble() * pointLightGreenRandomness * 2 - pointLightGreenRandomness, -1, 1),
+                        MathHelper.Clamp((float)UsefulStuff.random.NextDouble() * pointLightBlueRandomness * 2 - pointLightBlueRandomness, -1, 1),
                         0
                     ));
                 }

@@ -354,7 +354,7 @@ namespace AvatarGrandPrix2
             float percentageBetweenForwardLine = dist1 / (dist1 + dist2);
             if (float.IsNaN(percentageBetweenForwardLine))
             {
-                percentageThroughQuad = 0.5f;
+                percentageBetweenForwardLine = 0.5f;
             }
             bool pointInsideFirstHalf = UsefulStuff.pointIn2DQuad(
                 TrackConstants.trackCollision[Race.track][trackCollisionIndex + 0], TrackConstants.trackCollision[Race.track][trackCollisionIndex + 2], TrackConstants.drivableCentrePoints[Race.track][centrePointIndexInt].X, TrackConstants.drivableCentrePoints[Race.track][centrePointIndexInt].Y,
