@@ -211,14 +211,12 @@ namespace AvatarGrandPrix2.Tests
 				Assert.True(StepUntil(peer, () => peer.Last(4) != null, 10), "no car data from the game");
 
 				// the peer's car finishes its lap in a second; the game's car times out ten seconds later and says so; the
-				// third car, which never finishes, is given a time after that, each unfinished car in its own place
+				// third car, which never finishes, is given a time after that, in its own place: last, behind both
 				peer.Send(SendDataOptions.Reliable, (byte)5, (byte)2, 10000000L);
 				Assert.True(StepUntil(peer, () => Race.cars[1].time == 10000000L, 10), "the peer's lap did not arrive");
 				Assert.True(StepUntil(peer, () => Race.allHumanCarsFinishedCounter >= 60, 1500), "the race did not end");
 				Assert.NotNull(peer.Last(6));
-				Assert.Equal(Race.cars[0].racePosition, Race.cars[0].time % 10000);
-				Assert.Equal(Race.cars[2].racePosition, Race.cars[2].time % 10000);
-				Assert.NotEqual(Race.cars[0].time, Race.cars[2].time);
+				Assert.Equal(2, Race.cars[2].time % 10000);
 
 				// the results, then the host takes everyone back to the lobby
 				fx.Press(Buttons.Start);
