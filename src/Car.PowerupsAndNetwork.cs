@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.Audio;
-using Microsoft.Xna.Framework.Avatar;
 
 namespace AvatarGrandPrix2
 {

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
-using Microsoft.Xna.Framework.Avatar;
 using Microsoft.Xna.Framework.Graphics;
 using System;
 

@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Storage;
-using Microsoft.Xna.Framework.Avatar;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Net;
 

@@ -209,11 +209,3 @@ namespace Microsoft.Xna.Framework.GamerServices
         }
     }
 }
-
-namespace Microsoft.Xna.Framework.Avatar
-{
-    // The game's files name this namespace; it has no types of its own here.
-    internal static class AvatarNamespace
-    {
-    }
-}
