@@ -780,26 +780,26 @@ namespace AvatarGrandPrix2
             int diagnosticsX = 128;
             int diagnosticsYTop = 648;
             int diagnosticsYInc = 20;
-            Text.drawText("SEARCHING", (byte)0, diagnosticsX, diagnosticsYTop, onlineScoreNetworkState == OnlineScoreNetworkState.Searching ? Color.White : Color.Gray);
+            Text.drawText("SEARCHING", 0, diagnosticsX, diagnosticsYTop, onlineScoreNetworkState == OnlineScoreNetworkState.Searching ? Color.White : Color.Gray);
             if (Network.availableNetworkSessionCollection != null)
-                Text.drawText("JOINING " + (indexOfGameBeingJoined) + "/" + Network.availableNetworkSessionCollection.Count, (byte)0, diagnosticsX + 190, diagnosticsYTop, onlineScoreNetworkState == OnlineScoreNetworkState.Joining ? Color.White : Color.Gray);
+                Text.drawText("JOINING " + (indexOfGameBeingJoined) + "/" + Network.availableNetworkSessionCollection.Count, 0, diagnosticsX + 190, diagnosticsYTop, onlineScoreNetworkState == OnlineScoreNetworkState.Joining ? Color.White : Color.Gray);
             else
-                Text.drawText("JOINING", (byte)0, diagnosticsX + 190, diagnosticsYTop, Color.Gray);
-            Text.drawText("HOSTING", (byte)0, diagnosticsX + 390, diagnosticsYTop, onlineScoreNetworkState == OnlineScoreNetworkState.Hosting ? Color.White : Color.Gray);
-            Text.drawText("SENDING", (byte)0, diagnosticsX + 550, diagnosticsYTop, sendDataRecipients.Count > 0 ? Color.White : Color.Gray);
-            Text.drawText("RECEIVING", (byte)0, diagnosticsX + 690, diagnosticsYTop, receiveDataPacketReaders.Count > 0 ? Color.White : Color.Gray);
+                Text.drawText("JOINING", 0, diagnosticsX + 190, diagnosticsYTop, Color.Gray);
+            Text.drawText("HOSTING", 0, diagnosticsX + 390, diagnosticsYTop, onlineScoreNetworkState == OnlineScoreNetworkState.Hosting ? Color.White : Color.Gray);
+            Text.drawText("SENDING", 0, diagnosticsX + 550, diagnosticsYTop, sendDataRecipients.Count > 0 ? Color.White : Color.Gray);
+            Text.drawText("RECEIVING", 0, diagnosticsX + 690, diagnosticsYTop, receiveDataPacketReaders.Count > 0 ? Color.White : Color.Gray);
 
             if (Network.networkSession != null)
             {
-                Text.drawText("BYTES<" + Network.networkSession.BytesPerSecondReceived, (byte)0, diagnosticsX, diagnosticsYTop + diagnosticsYInc);
-                Text.drawText("BYTES>" + Network.networkSession.BytesPerSecondSent, (byte)0, diagnosticsX + 190, diagnosticsYTop + diagnosticsYInc);
+                Text.drawText("BYTES<" + Network.networkSession.BytesPerSecondReceived, 0, diagnosticsX, diagnosticsYTop + diagnosticsYInc);
+                Text.drawText("BYTES>" + Network.networkSession.BytesPerSecondSent, 0, diagnosticsX + 190, diagnosticsYTop + diagnosticsYInc);
             }
 
-            Text.drawText("SAVE: " + (saveRequired == 0 ? "IDLE" : saveRequired == 1 ? "INPUT" : saveRequired == 2 ? "WAIT" : "SAVE"), (byte)0, diagnosticsX + 390, diagnosticsYTop + diagnosticsYInc);
+            Text.drawText("SAVE: " + (saveRequired == 0 ? "IDLE" : saveRequired == 1 ? "INPUT" : saveRequired == 2 ? "WAIT" : "SAVE"), 0, diagnosticsX + 390, diagnosticsYTop + diagnosticsYInc);
 
-            Text.drawText("REC Q: " + receiveDataPacketReaders.Count + " SEND Q: " + sendDataRecipients.Count + " REG Q: " + registerScoreQueue.Count + " #: " + gamerTagsWhoHaveBeenSentScores.Count + "/" + gamerTagsWhoseGamesCannotBeJoined.Count, (byte)0, diagnosticsX + 550, diagnosticsYTop + diagnosticsYInc);
+            Text.drawText("REC Q: " + receiveDataPacketReaders.Count + " SEND Q: " + sendDataRecipients.Count + " REG Q: " + registerScoreQueue.Count + " #: " + gamerTagsWhoHaveBeenSentScores.Count + "/" + gamerTagsWhoseGamesCannotBeJoined.Count, 0, diagnosticsX + 550, diagnosticsYTop + diagnosticsYInc);
 
-            Text.drawText(diagnosticsString, (byte)0, diagnosticsX, diagnosticsYTop + (diagnosticsYInc * 2));
+            Text.drawText(diagnosticsString, 0, diagnosticsX, diagnosticsYTop + (diagnosticsYInc * 2));
 
             base.Draw(gameTime);
         }

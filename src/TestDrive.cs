@@ -197,15 +197,15 @@ namespace AvatarGrandPrix2
             {
                 if (aw && testDriveInstructionsAccelerateWithButtons[index] != "")
                 {
-                    Text.drawText(testDriveInstructionsSplitAccelerateWithButtons[index][i], (byte)0, -1000271, currentHeight, Color.White * aVal, Color.Black * aVal, 1f, 0.7f, SpriteEffects.None);
+                    Text.drawText(testDriveInstructionsSplitAccelerateWithButtons[index][i], 0, -1000271, currentHeight, Color.White * aVal, Color.Black * aVal, 1f, 0.7f, SpriteEffects.None);
                 }
                 else if (bw && testDriveInstructionsBrakeWithButtons[index] != "")
                 {
-                    Text.drawText(testDriveInstructionsSplitBrakeWithButtons[index][i], (byte)0, -1000271, currentHeight, Color.White * aVal, Color.Black * aVal, 1f, 0.7f, SpriteEffects.None);
+                    Text.drawText(testDriveInstructionsSplitBrakeWithButtons[index][i], 0, -1000271, currentHeight, Color.White * aVal, Color.Black * aVal, 1f, 0.7f, SpriteEffects.None);
                 }
                 else
                 {
-                    Text.drawText(testDriveInstructionsSplit[index][i], (byte)0, -1000271, currentHeight, Color.White * aVal, Color.Black * aVal, 1f, 0.7f, SpriteEffects.None);
+                    Text.drawText(testDriveInstructionsSplit[index][i], 0, -1000271, currentHeight, Color.White * aVal, Color.Black * aVal, 1f, 0.7f, SpriteEffects.None);
                 }
                 currentHeight += 24;
             }

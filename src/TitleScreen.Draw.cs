@@ -30,7 +30,7 @@ namespace AvatarGrandPrix2
             if (pressStartZoom > -10 && pressStartZoom < 10)
             {
                 float alpha = UsefulStuff.doubleTransition(-10, 10, pressStartZoom, false);
-                Text.drawText("{start} Press Start", (byte)2, -999999, -999794, Color.White * alpha, Color.Black * alpha, UsefulStuff.wave(150, (int)(Game1.globalAnimationLoopCounter % 300), 0.06f, 1f) * (2f - alpha), 1f, SpriteEffects.None);
+                Text.drawText("{start} Press Start", 2, -999999, -999794, Color.White * alpha, Color.Black * alpha, UsefulStuff.wave(150, (int)(Game1.globalAnimationLoopCounter % 300), 0.06f, 1f) * (2f - alpha), 1f, SpriteEffects.None);
             }
             if (playerSelection > 0)
             {
@@ -78,8 +78,8 @@ namespace AvatarGrandPrix2
                             int imageIndex = i == 0 ? (numberOfPlayers <= 2 ? numberOfPlayers - 1 : 3) : i == 1 ? (numberOfPlayers == 2 ? 2 : 4) : i + 3;
 
                             Game1.spriteBatch.Draw(splitScreens, splitscreenPositions[i] + v, new Rectangle(0, imageIndex * 32, 40, 32), colour);
-                            Text.drawText("Splitscreen", (byte)0, splitscreenTextLeft[i] + x, splitscreenTextTop[i] + y, colour, colourShadow);
-                            Text.drawText(splitscreenNames[imageIndex], (byte)0, splitscreenTextLeft[i] + x, splitscreenTextTop[i] + splitscreenText2TopOffset + y, colour, colourShadow);
+                            Text.drawText("Splitscreen", 0, splitscreenTextLeft[i] + x, splitscreenTextTop[i] + y, colour, colourShadow);
+                            Text.drawText(splitscreenNames[imageIndex], 0, splitscreenTextLeft[i] + x, splitscreenTextTop[i] + splitscreenText2TopOffset + y, colour, colourShadow);
                         }
 
 
@@ -234,33 +234,33 @@ namespace AvatarGrandPrix2
                         {
                             Game1.spriteBatch.Draw(Input.buttonBImage, new Vector2(menuLeft[i] + x + 40, menuTop[i] + 1000381 + y), null, colourLocal, 0, Vector2.Zero, 0.45f, SpriteEffects.None, 0);
                         }
-                        Text.drawText("Ready", (byte)1, menuLeft[i] + 60 + x, menuTop[i] + y, Input.buttonAColour * subFade * (1 - changeFade), colourShadowLocal);
+                        Text.drawText("Ready", 1, menuLeft[i] + 60 + x, menuTop[i] + y, Input.buttonAColour * subFade * (1 - changeFade), colourShadowLocal);
                         if (includeNetworkOptions || i == 0)
                         {
-                            Text.drawText(i == 0 ? "Quit" : "Leave", (byte)1, menuLeft[i] + 80 + x, menuTop[i] + 37 + y, Input.buttonBColour * subFade * (1 - changeFade), colourShadowLocal);
+                            Text.drawText(i == 0 ? "Quit" : "Leave", 1, menuLeft[i] + 80 + x, menuTop[i] + 37 + y, Input.buttonBColour * subFade * (1 - changeFade), colourShadowLocal);
                         }
                         if (!Tournament.hadFirstRace && !Input.playerSignedIn(i))
                         {
                             Game1.spriteBatch.Draw(Input.buttonXImage, new Vector2(menuLeft[i] + x + 60, menuTop[i] + 1000418 + y), null, colourLocal, 0, Vector2.Zero, 0.45f, SpriteEffects.None, 0);
-                            Text.drawText("Change", (byte)0, menuLeft[i] + 100 + x, menuTop[i] + 66 + y, Input.buttonXColour * subFade * (1 - changeFade), colourShadowLocal);
-                            Text.drawText("Avatar", (byte)0, menuLeft[i] + 100 + x, menuTop[i] + 84 + y, Input.buttonXColour * subFade * (1 - changeFade), colourShadowLocal);
+                            Text.drawText("Change", 0, menuLeft[i] + 100 + x, menuTop[i] + 66 + y, Input.buttonXColour * subFade * (1 - changeFade), colourShadowLocal);
+                            Text.drawText("Avatar", 0, menuLeft[i] + 100 + x, menuTop[i] + 84 + y, Input.buttonXColour * subFade * (1 - changeFade), colourShadowLocal);
                         }
-                        Text.drawText("Ready", (byte)1, menuCentre[i] + x, menuTop[i] + 3 + y, colourLocal2, colourShadowLocal2);
-                        Text.drawText("to Race!", (byte)1, menuCentre[i] + x, menuTop[i] + 34 + y, colourLocal2, colourShadowLocal2);
+                        Text.drawText("Ready", 1, menuCentre[i] + x, menuTop[i] + 3 + y, colourLocal2, colourShadowLocal2);
+                        Text.drawText("to Race!", 1, menuCentre[i] + x, menuTop[i] + 34 + y, colourLocal2, colourShadowLocal2);
                         if (!startingOrContinuingTournament)
                         {
                             Game1.spriteBatch.Draw(Input.buttonBImage, new Vector2(menuLeft[i] + x + 42, menuTop[i] + 1000418 + y), null, colourLocal2, 0, Vector2.Zero, 0.45f, SpriteEffects.None, 0);
-                            Text.drawText("Back", (byte)1, menuLeft[i] + 82 + x, menuTop[i] + 74 + y, Input.buttonBColour * subFade * changeFade, colourShadowLocal2);
+                            Text.drawText("Back", 1, menuLeft[i] + 82 + x, menuTop[i] + 74 + y, Input.buttonBColour * subFade * changeFade, colourShadowLocal2);
                         }
                     }
                     else if (playerChangeZoom[i] > 30)
                     {
                         if (includeNetworkOptions)
                         {
-                            Text.drawText("{start}", (byte)2, i * 256 - 1000383 + x, 250 + y, colour);
-                            Text.drawText("Press", (byte)1, i * 256 - 1000383 + x, 350 + y, uncontrolledColour, uncontrolledShadowColour);
-                            Text.drawText("Start", (byte)1, i * 256 - 1000383 + x, 380 + y, uncontrolledColour, uncontrolledShadowColour);
-                            Text.drawText("to Join", (byte)1, i * 256 - 1000383 + x, 410 + y, uncontrolledColour, uncontrolledShadowColour);
+                            Text.drawText("{start}", 2, i * 256 - 1000383 + x, 250 + y, colour);
+                            Text.drawText("Press", 1, i * 256 - 1000383 + x, 350 + y, uncontrolledColour, uncontrolledShadowColour);
+                            Text.drawText("Start", 1, i * 256 - 1000383 + x, 380 + y, uncontrolledColour, uncontrolledShadowColour);
+                            Text.drawText("to Join", 1, i * 256 - 1000383 + x, 410 + y, uncontrolledColour, uncontrolledShadowColour);
                         }
                     }
                 }
@@ -285,21 +285,21 @@ namespace AvatarGrandPrix2
                     Color coloursShadow = Color.Black * alpha;
                     Color coloursGold = Color.CornflowerBlue * alpha;
 
-                    Text.drawText("Available Network Games", (byte)1, -999999, 54, coloursGold, coloursShadow);
+                    Text.drawText("Available Network Games", 1, -999999, 54, coloursGold, coloursShadow);
                     int y = 92;
 
                     int maxPage = (Network.availableNetworkSessionCollection.Count + networkGamesPerPage - 1) / networkGamesPerPage - 1;
 
                     if (maxPage > 9)
                     {
-                        Text.drawText("Showing Page " + (networkGameSelectionPage + 1) + " of " + (maxPage + 1), (byte)0, -999999, y, colours, coloursShadow);
+                        Text.drawText("Showing Page " + (networkGameSelectionPage + 1) + " of " + (maxPage + 1), 0, -999999, y, colours, coloursShadow);
                     }
                     else
                     {
-                        Text.drawText(networkSearchResultsPages[networkGameSelectionPage, maxPage], (byte)0, -999999, y, colours, coloursShadow);
+                        Text.drawText(networkSearchResultsPages[networkGameSelectionPage, maxPage], 0, -999999, y, colours, coloursShadow);
                     }
-                    Text.drawText("{g0}{lb}{rb} Change Page     {ls} Up/Down - Highlight Game", (byte)0, -999999, y + 35, colours, coloursShadow);
-                    Text.drawText("{a} Join Highlighted Game     {b} Exit and Return to Main Menu", (byte)0, -999999, y + 75, colours, coloursShadow);
+                    Text.drawText("{g0}{lb}{rb} Change Page     {ls} Up/Down - Highlight Game", 0, -999999, y + 35, colours, coloursShadow);
+                    Text.drawText("{a} Join Highlighted Game     {b} Exit and Return to Main Menu", 0, -999999, y + 75, colours, coloursShadow);
 
                     y = 215;
 
@@ -359,7 +359,7 @@ namespace AvatarGrandPrix2
                     Color colours2 = networkReadyColour * alpha;
                     Color colours2Off = networkNotReadyColour * alpha;
 
-                    Text.drawText("Network Lobby", (byte)1, -999999, 58, coloursGold, coloursShadow);
+                    Text.drawText("Network Lobby", 1, -999999, 58, coloursGold, coloursShadow);
 
                     int x = 128;
                     int x2 = 185;
@@ -388,7 +388,7 @@ namespace AvatarGrandPrix2
                                 Text.drawText(networkTracks[i] == -1 ? "Random Track" : tracksNamesWithNumberPrefixes[networkTracks[i]], 0, x3, y - 1000335, colours, coloursShadow);
                                 Text.drawText(networkOrientation[i] == -1 ? "Random Orientation" : orientations[networkOrientation[i]], 0, x3, y - 1000315, colours, coloursShadow);
                             }
-                            Text.drawText(Network.playerReady(i) ? "Ready" : "Not Ready", (byte)0, x4, y - 1000325, Network.playerReady(i) ? colours2 : colours2Off, coloursShadow);
+                            Text.drawText(Network.playerReady(i) ? "Ready" : "Not Ready", 0, x4, y - 1000325, Network.playerReady(i) ? colours2 : colours2Off, coloursShadow);
 
                             if (networkPlayerTrackSelect == i && networkReadyCounter >= 30)
                             {
@@ -409,15 +409,15 @@ namespace AvatarGrandPrix2
 
                     if (Network.networkSessionType == NetworkSessionType.SystemLink || Network.networkSession.AllGamers[Network.getNetworkGamerIndex(false)].IsReady)
                     {
-                        Text.drawText("{g0}{a} Change Ready State     {b} Exit", (byte)0, -999999, 143, colours, coloursShadow);
+                        Text.drawText("{g0}{a} Change Ready State     {b} Exit", 0, -999999, 143, colours, coloursShadow);
                     }
                     else
                     {
-                        Text.drawText("{g0}{a} Change Ready State     {b} Exit     {x} Invite Friends", (byte)0, -999999, 143, colours, coloursShadow);
+                        Text.drawText("{g0}{a} Change Ready State     {b} Exit     {x} Invite Friends", 0, -999999, 143, colours, coloursShadow);
                     }
                     if (!Network.networkSession.AllGamers[Network.getNetworkGamerIndex(false)].IsReady)
                     {
-                        Text.drawText("{lb} Change Track {rb}     {lt} Change Orientation {rt}", (byte)0, -999999, 178, colours, coloursShadow);
+                        Text.drawText("{lb} Change Track {rb}     {lt} Change Orientation {rt}", 0, -999999, 178, colours, coloursShadow);
                     }
 
                     UsefulStuff.fadeScreen(2000000090, 2000000120, networkReadyCounter);
@@ -436,95 +436,95 @@ namespace AvatarGrandPrix2
 
                     int bestTimesIndex = getOnlineScoreboardIndex(onlineScoresTrack, onlineScoresCC, onlineScoresMirror, onlineScoresReverse);
 
-                    Text.drawText("Online/Local Best Times", (byte)1, -999999, 52, coloursGold, coloursShadow);
+                    Text.drawText("Online/Local Best Times", 1, -999999, 52, coloursGold, coloursShadow);
 
                     int y = 89;
 
                     if (Input.playerSignedIn(0))
                     {
-                        Text.drawText("Register Local Scores: On", (byte)0, -999999, y, colours2, coloursShadow);
+                        Text.drawText("Register Local Scores: On", 0, -999999, y, colours2, coloursShadow);
                     }
                     else
                     {
-                        Text.drawText("Register Local Scores: Off - Sign in to register local scores", (byte)0, -999999, y, colours2Off, coloursShadow);
+                        Text.drawText("Register Local Scores: Off - Sign in to register local scores", 0, -999999, y, colours2Off, coloursShadow);
                     }
                     y += networkGamesPerPage;
                     if (Input.playerSignedInToLive(0))
                     {
-                        Text.drawText("Register Online Scores: On", (byte)0, -999999, y, colours2, coloursShadow);
+                        Text.drawText("Register Online Scores: On", 0, -999999, y, colours2, coloursShadow);
                     }
                     else
                     {
-                        Text.drawText("Register Online Scores: Off - Sign in to a live account", (byte)0, -999999, y, colours2Off, coloursShadow);
+                        Text.drawText("Register Online Scores: Off - Sign in to a live account", 0, -999999, y, colours2Off, coloursShadow);
                     }
                     y += networkGamesPerPage;
                     if (Microsoft.Xna.Framework.GamerServices.Guide.IsTrialMode)
                     {
-                        Text.drawText("Share Online Scores: Off - Scores are not shared in trial mode", (byte)0, -999999, y, colours2Off, coloursShadow);
+                        Text.drawText("Share Online Scores: Off - Scores are not shared in trial mode", 0, -999999, y, colours2Off, coloursShadow);
                     }
                     else if (!Network.playerAllowedOnline(0))
                     {
-                        Text.drawText("Share Online Scores: Off - Sign in to an account with online access", (byte)0, -999999, y, colours2Off, coloursShadow);
+                        Text.drawText("Share Online Scores: Off - Sign in to an account with online access", 0, -999999, y, colours2Off, coloursShadow);
                     }
                     else
                     {
-                        Text.drawText("Share Online Scores: On", (byte)0, -999999, y, colours2, coloursShadow);
+                        Text.drawText("Share Online Scores: On", 0, -999999, y, colours2, coloursShadow);
                     }
                     y += 24;
 
                     if (onlineScoresGlobal == false)
                     {
-                        Text.drawText(onlineScoresPageHeaders[onlineScoresPage, onlineScoresTotalPages - 1], (byte)0, -999689, y, colours, coloursShadow);
+                        Text.drawText(onlineScoresPageHeaders[onlineScoresPage, onlineScoresTotalPages - 1], 0, -999689, y, colours, coloursShadow);
                     }
                     else
                     {
-                        Text.drawText("Showing Page 1 of 1", (byte)0, -999689, y, colours, coloursShadow);
+                        Text.drawText("Showing Page 1 of 1", 0, -999689, y, colours, coloursShadow);
                     }
 
-                    Text.drawText(trackNamesForOnlineScoresScreen[onlineScoresTrack], (byte)0, -1000200, y, colours, coloursShadow);
+                    Text.drawText(trackNamesForOnlineScoresScreen[onlineScoresTrack], 0, -1000200, y, colours, coloursShadow);
                     y += 30;
 
-                    Text.drawText(onlinescoresButtons[onlineScoresGlobal == true ? 1 : 0, onlineScoresMirror == true ? 1 : 0, onlineScoresReverse == true ? 1 : 0, onlineScoresCC], (byte)0, -999999, y, colours, coloursShadow);
+                    Text.drawText(onlinescoresButtons[onlineScoresGlobal == true ? 1 : 0, onlineScoresMirror == true ? 1 : 0, onlineScoresReverse == true ? 1 : 0, onlineScoresCC], 0, -999999, y, colours, coloursShadow);
                     y += 30;
                     for (int i = 0; i < 21; i++)
                     {
                         Game1.spriteBatch.Draw(Game1.whiteScreen, new Vector2(0, y + (i) * networkGamesPerPage + (fontSize1And0HeightDifference)), new Rectangle(0, 0, 1280, networkGamesPerPage), i % 2 == 0 ? colours * 0.2f : coloursShadow * 0.2f);
                     }
-                    Text.drawText("#", (byte)0, -1000426, y, coloursGold, coloursShadow);
-                    Text.drawText("Gamertag", (byte)0, 252, y, coloursGold, coloursShadow);
-                    Text.drawText("Time", (byte)0, -999820, y, coloursGold, coloursShadow);
-                    Text.drawText("Date", (byte)0, -999638, y, coloursGold, coloursShadow);
+                    Text.drawText("#", 0, -1000426, y, coloursGold, coloursShadow);
+                    Text.drawText("Gamertag", 0, 252, y, coloursGold, coloursShadow);
+                    Text.drawText("Time", 0, -999820, y, coloursGold, coloursShadow);
+                    Text.drawText("Date", 0, -999638, y, coloursGold, coloursShadow);
                     y += networkGamesPerPage;
                     for (int i = onlineScoresPage * networkGamesPerPage; i < (onlineScoresPage + 1) * networkGamesPerPage; i++)
                     {
                         if (onlineScoresGlobal == true)
                         {
-                            Text.drawText(Convert.ToString(i + 1), (byte)0, -1000426, y, OnlineScores.onlineScoresStructure.highScoreScores[bestTimesIndex, i] == int.MaxValue ? coloursGrey : colours, coloursShadow);
+                            Text.drawText(Convert.ToString(i + 1), 0, -1000426, y, OnlineScores.onlineScoresStructure.highScoreScores[bestTimesIndex, i] == int.MaxValue ? coloursGrey : colours, coloursShadow);
                             if (OnlineScores.onlineScoresStructure.highScoreScores[bestTimesIndex, i] == int.MaxValue)
                             {
-                                Text.drawText("No time posted", (byte)0, 252, y, coloursGrey, coloursShadow);
+                                Text.drawText("No time posted", 0, 252, y, coloursGrey, coloursShadow);
                             }
                             else
                             {
-                                Text.drawText(OnlineScores.onlineScoresStructure.highScoreNames[bestTimesIndex, i], (byte)0, 252, y, colours, coloursShadow);
-                                Text.drawText(Race.timeToString("", OnlineScores.onlineScoresStructure.highScoreScores[bestTimesIndex, i], -1), (byte)0, -999820, y, colours, coloursShadow);
-                                Text.drawText(OnlineScores.onlineScoresStructure.highScoreDates[bestTimesIndex, i].ToString("dd MMM yyyy"), (byte)0, -999638, y, colours, coloursShadow);
+                                Text.drawText(OnlineScores.onlineScoresStructure.highScoreNames[bestTimesIndex, i], 0, 252, y, colours, coloursShadow);
+                                Text.drawText(Race.timeToString("", OnlineScores.onlineScoresStructure.highScoreScores[bestTimesIndex, i], -1), 0, -999820, y, colours, coloursShadow);
+                                Text.drawText(OnlineScores.onlineScoresStructure.highScoreDates[bestTimesIndex, i].ToString("dd MMM yyyy"), 0, -999638, y, colours, coloursShadow);
                             }
                         }
                         else
                         {
                             if (i < OnlineScores.onlineScoresStructure.localHighScoreScores[bestTimesIndex].Count)
                             {
-                                Text.drawText(Convert.ToString(i + 1), (byte)0, -1000426, y, colours, coloursShadow);
-                                Text.drawText(OnlineScores.onlineScoresStructure.localHighScoreNames[bestTimesIndex][i], (byte)0, 252, y, colours, coloursShadow);
-                                Text.drawText(Race.timeToString("", OnlineScores.onlineScoresStructure.localHighScoreScores[bestTimesIndex][i], -1), (byte)0, -999820, y, colours, coloursShadow);
-                                Text.drawText(OnlineScores.onlineScoresStructure.localHighScoreDates[bestTimesIndex][i].ToString("dd MMM yyyy"), (byte)0, -999638, y, colours, coloursShadow);
+                                Text.drawText(Convert.ToString(i + 1), 0, -1000426, y, colours, coloursShadow);
+                                Text.drawText(OnlineScores.onlineScoresStructure.localHighScoreNames[bestTimesIndex][i], 0, 252, y, colours, coloursShadow);
+                                Text.drawText(Race.timeToString("", OnlineScores.onlineScoresStructure.localHighScoreScores[bestTimesIndex][i], -1), 0, -999820, y, colours, coloursShadow);
+                                Text.drawText(OnlineScores.onlineScoresStructure.localHighScoreDates[bestTimesIndex][i].ToString("dd MMM yyyy"), 0, -999638, y, colours, coloursShadow);
                             }
                             else
                             {
                                 if (i == 0)
                                 {
-                                    Text.drawText("No times have been posted for this track yet", (byte)0, -999999, y, coloursGrey, coloursShadow);
+                                    Text.drawText("No times have been posted for this track yet", 0, -999999, y, coloursGrey, coloursShadow);
                                 }
                                 break;
                             }
@@ -542,24 +542,24 @@ namespace AvatarGrandPrix2
                     Color coloursShadow = Color.Black * alpha;
 
                     // grand prix
-                    Text.drawText("GRAND PRIX", (byte)1, -1000261, 68, coloursBlue, coloursShadow);
-                    Text.drawText("TIME TRIAL", (byte)1, -999730, 68, coloursBlue, coloursShadow);
+                    Text.drawText("GRAND PRIX", 1, -1000261, 68, coloursBlue, coloursShadow);
+                    Text.drawText("TIME TRIAL", 1, -999730, 68, coloursBlue, coloursShadow);
                     Game1.spriteBatch.Draw(starsImages, new Vector2(128, 60), getStarRectangle(0), coloursBlue);
                     Game1.spriteBatch.Draw(starsImages, new Vector2(1084, 60), getStarRectangle(0), coloursBlue);
 
                     int leftColumn = 127;
 
-                    Text.drawText("Normal", (byte)0, -1000456, leftColumn, coloursGrey, coloursShadow);
-                    Text.drawText("Mirror", (byte)0, -1000331, leftColumn, coloursGrey, coloursShadow);
-                    Text.drawText("Reverse", (byte)0, -1000206, leftColumn, coloursGrey, coloursShadow);
-                    Text.drawText("Reverse", (byte)0, -1000081, leftColumn - 10, coloursGrey, coloursShadow);
-                    Text.drawText("Mirror", (byte)0, -1000081, leftColumn + 10, coloursGrey, coloursShadow);
+                    Text.drawText("Normal", 0, -1000456, leftColumn, coloursGrey, coloursShadow);
+                    Text.drawText("Mirror", 0, -1000331, leftColumn, coloursGrey, coloursShadow);
+                    Text.drawText("Reverse", 0, -1000206, leftColumn, coloursGrey, coloursShadow);
+                    Text.drawText("Reverse", 0, -1000081, leftColumn - 10, coloursGrey, coloursShadow);
+                    Text.drawText("Mirror", 0, -1000081, leftColumn + 10, coloursGrey, coloursShadow);
 
-                    Text.drawText("Normal", (byte)0, -999925, leftColumn, coloursGrey, coloursShadow);
-                    Text.drawText("Mirror", (byte)0, -999800, leftColumn, coloursGrey, coloursShadow);
-                    Text.drawText("Reverse", (byte)0, -999675, leftColumn, coloursGrey, coloursShadow);
-                    Text.drawText("Reverse", (byte)0, -999550, leftColumn - 10, coloursGrey, coloursShadow);
-                    Text.drawText("Mirror", (byte)0, -999550, leftColumn + 10, coloursGrey, coloursShadow);
+                    Text.drawText("Normal", 0, -999925, leftColumn, coloursGrey, coloursShadow);
+                    Text.drawText("Mirror", 0, -999800, leftColumn, coloursGrey, coloursShadow);
+                    Text.drawText("Reverse", 0, -999675, leftColumn, coloursGrey, coloursShadow);
+                    Text.drawText("Reverse", 0, -999550, leftColumn - 10, coloursGrey, coloursShadow);
+                    Text.drawText("Mirror", 0, -999550, leftColumn + 10, coloursGrey, coloursShadow);
 
                     for (int i = 0; i < 2; i++)
                     {
@@ -569,15 +569,15 @@ namespace AvatarGrandPrix2
                             {
                                 if (j == 0)
                                 {
-                                    Text.drawText(CCStrings[k], (byte)0, -1000017, k * 155 + 154 + x, coloursGrey, coloursShadow);
+                                    Text.drawText(CCStrings[k], 0, -1000017, k * 155 + 154 + x, coloursGrey, coloursShadow);
                                 }
                                 // if there is no selected player on the trophy/statistics screen, show the blank normal cup image
                                 if (trophiesAndStatisticsScreenGamerIndex == -1)
                                 {
                                     int image1 = i == 0 ? 4 : 5;
                                     Game1.spriteBatch.Draw(trophiesImage, new Vector2(i * 532 + j * 125 + 135, k * 155 + 125 + x), new Rectangle(image1 * 94, 0, 94, 94), coloursBlue);
-                                    Text.drawText("Not", (byte)0, i * 532 + j * 125 + (-1000458), k * 155 + 210 + x, coloursBlue, coloursShadow);
-                                    Text.drawText("Done", (byte)0, i * 532 + j * 125 + (-1000458), k * 155 + 230 + x, coloursBlue, coloursShadow);
+                                    Text.drawText("Not", 0, i * 532 + j * 125 + (-1000458), k * 155 + 210 + x, coloursBlue, coloursShadow);
+                                    Text.drawText("Done", 0, i * 532 + j * 125 + (-1000458), k * 155 + 230 + x, coloursBlue, coloursShadow);
                                 }
                                 // if there is a player on the trophies/statistics screen, show their trophies
                                 else
@@ -589,19 +589,19 @@ namespace AvatarGrandPrix2
                                     // header for the block of text describing the status '1st'/'Not'
                                     if (i == 0)
                                     {
-                                        Text.drawText(storageStructure.grandPrixTournamentPositions[trophiesAndStatisticsScreenGamerIndex][k, j] == byte.MaxValue ? "Not" : positionsWithSuffixes[(int)storageStructure.grandPrixTournamentPositions[trophiesAndStatisticsScreenGamerIndex][k, j]], (byte)0, i * 532 + j * 125 + (-1000458), k * 155 + 210 + x, coloursBlue, coloursShadow);
-                                        Text.drawText(storageStructure.grandPrixTournamentPositions[trophiesAndStatisticsScreenGamerIndex][k, j] == byte.MaxValue ? "Done" : Tournament.pointsStrings[(int)storageStructure.grandPrixTournamentPoints[trophiesAndStatisticsScreenGamerIndex][k, j], 0], (byte)0, i * 532 + j * 125 + (-1000458), k * 155 + 230 + x, coloursBlue, coloursShadow);
+                                        Text.drawText(storageStructure.grandPrixTournamentPositions[trophiesAndStatisticsScreenGamerIndex][k, j] == byte.MaxValue ? "Not" : positionsWithSuffixes[(int)storageStructure.grandPrixTournamentPositions[trophiesAndStatisticsScreenGamerIndex][k, j]], 0, i * 532 + j * 125 + (-1000458), k * 155 + 210 + x, coloursBlue, coloursShadow);
+                                        Text.drawText(storageStructure.grandPrixTournamentPositions[trophiesAndStatisticsScreenGamerIndex][k, j] == byte.MaxValue ? "Done" : Tournament.pointsStrings[(int)storageStructure.grandPrixTournamentPoints[trophiesAndStatisticsScreenGamerIndex][k, j], 0], 0, i * 532 + j * 125 + (-1000458), k * 155 + 230 + x, coloursBlue, coloursShadow);
                                     }
                                     else
                                     {
-                                        Text.drawText(storageStructure.timeTrialTournamentTimes[trophiesAndStatisticsScreenGamerIndex][k, j] == long.MaxValue ? "Not" : "Won", (byte)0, i * 532 + j * 125 + (-1000458), k * 155 + 210 + x, coloursBlue, coloursShadow);
-                                        Text.drawText(storageStructure.timeTrialTournamentTimes[trophiesAndStatisticsScreenGamerIndex][k, j] == long.MaxValue ? "Done" : trophyTimeTrialTimes[k, j], (byte)0, i * 532 + j * 125 + ((-1000458)), k * 155 + 230 + x, coloursBlue, coloursShadow);
+                                        Text.drawText(storageStructure.timeTrialTournamentTimes[trophiesAndStatisticsScreenGamerIndex][k, j] == long.MaxValue ? "Not" : "Won", 0, i * 532 + j * 125 + (-1000458), k * 155 + 210 + x, coloursBlue, coloursShadow);
+                                        Text.drawText(storageStructure.timeTrialTournamentTimes[trophiesAndStatisticsScreenGamerIndex][k, j] == long.MaxValue ? "Done" : trophyTimeTrialTimes[k, j], 0, i * 532 + j * 125 + ((-1000458)), k * 155 + 230 + x, coloursBlue, coloursShadow);
                                     }
                                 }
                             }
                         }
                     }
-                    Text.drawText("{g0}{b} Back to Main Menu", (byte)0, -999999, 619, coloursBlue, coloursShadow);
+                    Text.drawText("{g0}{b} Back to Main Menu", 0, -999999, 619, coloursBlue, coloursShadow);
                 }
                 else if (statisticsScreen > 0)
                 {
@@ -617,98 +617,98 @@ namespace AvatarGrandPrix2
 
                     int y = 71;
 
-                    Text.drawText("Race Statistics", (byte)1, -999999, y, colours, coloursShadow);
+                    Text.drawText("Race Statistics", 1, -999999, y, colours, coloursShadow);
                     y += 26;
 
 
                     y += 52;
-                    Text.drawText("Races", (byte)1, x2, y, coloursGold, coloursShadow);
-                    Text.drawText("Wins", (byte)1, x3, y, coloursGold, coloursShadow);
-                    Text.drawText("%", (byte)1, x4, y, coloursGold, coloursShadow);
+                    Text.drawText("Races", 1, x2, y, coloursGold, coloursShadow);
+                    Text.drawText("Wins", 1, x3, y, coloursGold, coloursShadow);
+                    Text.drawText("%", 1, x4, y, coloursGold, coloursShadow);
                     y += 52;
 
 
-                    Text.drawText("Grand Prix", (byte)1, x1, y, coloursGold, coloursShadow);
-                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.grandPrixRaces[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", (byte)1, x2, y, colours, coloursShadow);
-                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.grandPrixWins[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", (byte)1, x3, y, colours, coloursShadow);
+                    Text.drawText("Grand Prix", 1, x1, y, coloursGold, coloursShadow);
+                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.grandPrixRaces[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x2, y, colours, coloursShadow);
+                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.grandPrixWins[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x3, y, colours, coloursShadow);
                     if (trophiesAndStatisticsScreenGamerIndex == -1 || storageStructure.grandPrixRaces[trophiesAndStatisticsScreenGamerIndex] == 0)
                     {
-                        Text.drawText("-", (byte)1, x4, y, colours, coloursShadow);
+                        Text.drawText("-", 1, x4, y, colours, coloursShadow);
                     }
                     else
                     {
-                        Text.drawText(percentages[storageStructure.grandPrixWins[trophiesAndStatisticsScreenGamerIndex] * 100 / storageStructure.grandPrixRaces[trophiesAndStatisticsScreenGamerIndex]], (byte)1, x4, y, colours, coloursShadow);
+                        Text.drawText(percentages[storageStructure.grandPrixWins[trophiesAndStatisticsScreenGamerIndex] * 100 / storageStructure.grandPrixRaces[trophiesAndStatisticsScreenGamerIndex]], 1, x4, y, colours, coloursShadow);
                     }
                     y += 52;
 
-                    Text.drawText("Time Trial", (byte)1, x1, y, coloursGold, coloursShadow);
-                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.timeTrialRaces[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", (byte)1, x2, y, colours, coloursShadow);
-                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.timeTrialWins[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", (byte)1, x3, y, colours, coloursShadow);
+                    Text.drawText("Time Trial", 1, x1, y, coloursGold, coloursShadow);
+                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.timeTrialRaces[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x2, y, colours, coloursShadow);
+                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.timeTrialWins[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x3, y, colours, coloursShadow);
                     if (trophiesAndStatisticsScreenGamerIndex == -1 || storageStructure.timeTrialRaces[trophiesAndStatisticsScreenGamerIndex] == 0)
                     {
-                        Text.drawText("-", (byte)1, x4, y, colours, coloursShadow);
+                        Text.drawText("-", 1, x4, y, colours, coloursShadow);
                     }
                     else
                     {
-                        Text.drawText(percentages[storageStructure.timeTrialWins[trophiesAndStatisticsScreenGamerIndex] * 100 / storageStructure.timeTrialRaces[trophiesAndStatisticsScreenGamerIndex]], (byte)1, x4, y, colours, coloursShadow);
+                        Text.drawText(percentages[storageStructure.timeTrialWins[trophiesAndStatisticsScreenGamerIndex] * 100 / storageStructure.timeTrialRaces[trophiesAndStatisticsScreenGamerIndex]], 1, x4, y, colours, coloursShadow);
                     }
                     y += 52;
 
-                    Text.drawText("Quick Race", (byte)1, x1, y, coloursGold, coloursShadow);
-                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.quickRaces[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", (byte)1, x2, y, colours, coloursShadow);
-                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.quickRaceWins[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", (byte)1, x3, y, colours, coloursShadow);
+                    Text.drawText("Quick Race", 1, x1, y, coloursGold, coloursShadow);
+                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.quickRaces[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x2, y, colours, coloursShadow);
+                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.quickRaceWins[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x3, y, colours, coloursShadow);
                     if (trophiesAndStatisticsScreenGamerIndex == -1 || storageStructure.quickRaces[trophiesAndStatisticsScreenGamerIndex] == 0)
                     {
-                        Text.drawText("-", (byte)1, x4, y, colours, coloursShadow);
+                        Text.drawText("-", 1, x4, y, colours, coloursShadow);
                     }
                     else
                     {
-                        Text.drawText(percentages[storageStructure.quickRaceWins[trophiesAndStatisticsScreenGamerIndex] * 100 / storageStructure.quickRaces[trophiesAndStatisticsScreenGamerIndex]], (byte)1, x4, y, colours, coloursShadow);
+                        Text.drawText(percentages[storageStructure.quickRaceWins[trophiesAndStatisticsScreenGamerIndex] * 100 / storageStructure.quickRaces[trophiesAndStatisticsScreenGamerIndex]], 1, x4, y, colours, coloursShadow);
                     }
                     y += 52;
 
-                    Text.drawText("Network Race", (byte)1, x1, y, coloursGold, coloursShadow);
-                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.networkRaces[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", (byte)1, x2, y, colours, coloursShadow);
-                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.networkWins[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", (byte)1, x3, y, colours, coloursShadow);
+                    Text.drawText("Network Race", 1, x1, y, coloursGold, coloursShadow);
+                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.networkRaces[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x2, y, colours, coloursShadow);
+                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.networkWins[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x3, y, colours, coloursShadow);
                     if (trophiesAndStatisticsScreenGamerIndex == -1 || storageStructure.networkRaces[trophiesAndStatisticsScreenGamerIndex] == 0)
                     {
-                        Text.drawText("-", (byte)1, x4, y, colours, coloursShadow);
+                        Text.drawText("-", 1, x4, y, colours, coloursShadow);
                     }
                     else
                     {
-                        Text.drawText(percentages[storageStructure.networkWins[trophiesAndStatisticsScreenGamerIndex] * 100 / storageStructure.networkRaces[trophiesAndStatisticsScreenGamerIndex]], (byte)1, x4, y, colours, coloursShadow);
+                        Text.drawText(percentages[storageStructure.networkWins[trophiesAndStatisticsScreenGamerIndex] * 100 / storageStructure.networkRaces[trophiesAndStatisticsScreenGamerIndex]], 1, x4, y, colours, coloursShadow);
                     }
                     y += 52;
 
-                    Text.drawText("Total", (byte)1, x1, y, coloursGold, coloursShadow);
+                    Text.drawText("Total", 1, x1, y, coloursGold, coloursShadow);
                     int racesTotal = trophiesAndStatisticsScreenGamerIndex == -1 ? 0 : storageStructure.grandPrixRaces[trophiesAndStatisticsScreenGamerIndex] + storageStructure.timeTrialRaces[trophiesAndStatisticsScreenGamerIndex] + storageStructure.quickRaces[trophiesAndStatisticsScreenGamerIndex] + storageStructure.networkRaces[trophiesAndStatisticsScreenGamerIndex];
                     int winsTotal = trophiesAndStatisticsScreenGamerIndex == -1 ? 0 : storageStructure.grandPrixWins[trophiesAndStatisticsScreenGamerIndex] + storageStructure.timeTrialWins[trophiesAndStatisticsScreenGamerIndex] + storageStructure.quickRaceWins[trophiesAndStatisticsScreenGamerIndex] + storageStructure.networkWins[trophiesAndStatisticsScreenGamerIndex];
-                    Text.drawText(racesTotal.ToString(), (byte)1, x2, y, colours, coloursShadow);
-                    Text.drawText(winsTotal.ToString(), (byte)1, x3, y, colours, coloursShadow);
+                    Text.drawText(racesTotal.ToString(), 1, x2, y, colours, coloursShadow);
+                    Text.drawText(winsTotal.ToString(), 1, x3, y, colours, coloursShadow);
                     if (racesTotal == 0)
                     {
-                        Text.drawText("-", (byte)1, x4, y, colours, coloursShadow);
+                        Text.drawText("-", 1, x4, y, colours, coloursShadow);
                     }
                     else
                     {
-                        Text.drawText(percentages[winsTotal * 100 / racesTotal], (byte)1, x4, y, colours, coloursShadow);
+                        Text.drawText(percentages[winsTotal * 100 / racesTotal], 1, x4, y, colours, coloursShadow);
                     }
                     y += 52;
 
-                    Text.drawText("Laps", (byte)1, x2, y, coloursGold, coloursShadow);
-                    Text.drawText("Poles", (byte)1, x3, y, coloursGold, coloursShadow);
+                    Text.drawText("Laps", 1, x2, y, coloursGold, coloursShadow);
+                    Text.drawText("Poles", 1, x3, y, coloursGold, coloursShadow);
                     y += 52;
 
-                    Text.drawText("Qualifying", (byte)1, x1, y, coloursGold, coloursShadow);
-                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.qualifyingLaps[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", (byte)1, x2, y, colours, coloursShadow);
-                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.polePositions[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", (byte)1, x3, y, colours, coloursShadow);
+                    Text.drawText("Qualifying", 1, x1, y, coloursGold, coloursShadow);
+                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.qualifyingLaps[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x2, y, colours, coloursShadow);
+                    Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.polePositions[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x3, y, colours, coloursShadow);
                     if (trophiesAndStatisticsScreenGamerIndex == -1 || storageStructure.qualifyingLaps[trophiesAndStatisticsScreenGamerIndex] == 0)
                     {
-                        Text.drawText("-", (byte)1, x4, y, colours, coloursShadow);
+                        Text.drawText("-", 1, x4, y, colours, coloursShadow);
                     }
                     else
                     {
-                        Text.drawText(percentages[storageStructure.polePositions[trophiesAndStatisticsScreenGamerIndex] * 100 / storageStructure.qualifyingLaps[trophiesAndStatisticsScreenGamerIndex]], (byte)1, x4, y, colours, coloursShadow);
+                        Text.drawText(percentages[storageStructure.polePositions[trophiesAndStatisticsScreenGamerIndex] * 100 / storageStructure.qualifyingLaps[trophiesAndStatisticsScreenGamerIndex]], 1, x4, y, colours, coloursShadow);
                     }
 
                     Text.drawText("{g0}{b} Back to Main Menu", 0, -999999, 610, colours, coloursShadow);
@@ -719,7 +719,7 @@ namespace AvatarGrandPrix2
                     Color coloursBlue = Color.White * alpha;
                     Color coloursShadow = Color.Black * alpha;
 
-                    Text.drawText("Controls", (byte)1, -999999, 62, Color.CornflowerBlue * alpha, coloursShadow);
+                    Text.drawText("Controls", 1, -999999, 62, Color.CornflowerBlue * alpha, coloursShadow);
 
                     Game1.spriteBatch.Draw(controlsImage, new Vector2((1280 - controlsImage.Width) / 2, (720 - controlsImage.Height) / 2), coloursBlue);
 
@@ -805,7 +805,7 @@ namespace AvatarGrandPrix2
                 if (Network.networkState == Network.NetworkState.Hosting || Network.networkState == Network.NetworkState.Joining || Network.networkState == Network.NetworkState.Searching || Network.networkState == Network.NetworkState.JoiningFromInvite)
                 {
                     UsefulStuff.blackBackground(0.75f);
-                    Text.drawText(Network.networkState == Network.NetworkState.Hosting ? "Hosting..." : Network.networkState == Network.NetworkState.Joining || Network.networkState == Network.NetworkState.JoiningFromInvite ? "Joining..." : "Searching...", (byte)2, -999999, 162);
+                    Text.drawText(Network.networkState == Network.NetworkState.Hosting ? "Hosting..." : Network.networkState == Network.NetworkState.Joining || Network.networkState == Network.NetworkState.JoiningFromInvite ? "Joining..." : "Searching...", 2, -999999, 162);
                     Game1.spriteBatch.Draw(ticker, new Vector2(544, 274), new Rectangle((int)(Game1.globalAnimationLoopCounter % 64) / 8 * 192, 0, 192, 192), Color.White);
                     Text.drawText("{b} Cancel", 0, -999999, 479);
                 }
