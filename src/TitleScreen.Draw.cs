@@ -46,9 +46,9 @@ namespace AvatarGrandPrix2
                     float playerChangeZoomUnadjusted = 1 - UsefulStuff.doubleTransition(0, 60, playerChangeZoom[i], true);
                     float subFade = Math.Min(fade, playerChangeZoomUnadjusted);
 
-                     Vector2 v = new Vector2((i <= 1 ? -600 : 600) * (1 - subFade), (i % 2 == 0 ? -600 : 600) * (1 - subFade));
-                    int x = (int)v.X;
-                    int y = (int)v.Y;
+                     Vector2 offset = new Vector2((i <= 1 ? -600 : 600) * (1 - subFade), (i % 2 == 0 ? -600 : 600) * (1 - subFade));
+                    int x = (int)offset.X;
+                    int y = (int)offset.Y;
 
                     // controller of the player we are drawing the information for as per the selection screen, -1 if they have no controller
                     int controllerNumber = playerChangeZoom[i] < 30 ? playerChangePrevious[i] : Input.playerControllers[i];
@@ -61,12 +61,12 @@ namespace AvatarGrandPrix2
                     Color uncontrolledShadowColour = Color.Black * subFade * waveDecimal;
 
 
-                    Game1.spriteBatch.Draw(i % 2 == 0 ? playerSelectionBorder1 : playerSelectionBorder2, new Vector2(i < 2 ? 128 : 640, 72) + v, controllerNumber == -1 ? Color.Gray * 0.5f : playerColours[i] * subFade);
+                    Game1.spriteBatch.Draw(i % 2 == 0 ? playerSelectionBorder1 : playerSelectionBorder2, new Vector2(i < 2 ? 128 : 640, 72) + offset, controllerNumber == -1 ? Color.Gray * 0.5f : playerColours[i] * subFade);
                     if (controllerNumber != -1)
                     {
-                        Game1.spriteBatch.Draw(Input.getGamerPictureControllerIndex(controllerNumber), gamerPicturePositions[i] + v, colour);
+                        Game1.spriteBatch.Draw(Input.getGamerPictureControllerIndex(controllerNumber), gamerPicturePositions[i] + offset, colour);
 
-                        Game1.spriteBatch.Draw(Input.buttonGuideImage, guideIconPositions[i] + v, new Rectangle(80 * (controllerNumber + 1), 0, 80, 80), colour, 0, Vector2.Zero, 0.8f, SpriteEffects.None, 0);
+                        Game1.spriteBatch.Draw(Input.buttonGuideImage, guideIconPositions[i] + offset, new Rectangle(80 * (controllerNumber + 1), 0, 80, 80), colour, 0, Vector2.Zero, 0.8f, SpriteEffects.None, 0);
                         bool size0uses27px = Text.fonts[1].MeasureString(Input.getGamerTagControllerIndex(controllerNumber)).X > 350;
                         Text.drawText(Input.getGamerTagControllerIndex(controllerNumber), (byte)(size0uses27px ? 0 : 1), gamerTagLeft[i] + x, gamerTagTop[i] + (size0uses27px ? fontSize1And0HeightDifference : 0) + y, colour, colourShadow);
 
@@ -77,7 +77,7 @@ namespace AvatarGrandPrix2
                             // row number in the splitscreen image
                             int imageIndex = i == 0 ? (numberOfPlayers <= 2 ? numberOfPlayers - 1 : 3) : i == 1 ? (numberOfPlayers == 2 ? 2 : 4) : i + 3;
 
-                            Game1.spriteBatch.Draw(splitScreens, splitscreenPositions[i] + v, new Rectangle(0, imageIndex * 32, 40, 32), colour);
+                            Game1.spriteBatch.Draw(splitScreens, splitscreenPositions[i] + offset, new Rectangle(0, imageIndex * 32, 40, 32), colour);
                             Text.drawText("Splitscreen", 0, splitscreenTextLeft[i] + x, splitscreenTextTop[i] + y, colour, colourShadow);
                             Text.drawText(splitscreenNames[imageIndex], 0, splitscreenTextLeft[i] + x, splitscreenTextTop[i] + splitscreenText2TopOffset + y, colour, colourShadow);
                         }
@@ -108,7 +108,7 @@ namespace AvatarGrandPrix2
                             int statsNumber = (playerSelectionStatsCounter / 180) % 12;
                             int displayX = playerSelectStatisticsX[i] + x;
                             int displayY = playerSelectStatisticsY[i] + y;
-                            int delta = networkGamesPerPage; // using this to allow new lines to be added the the statistics display
+                            int delta = 20; // using this to allow new lines to be added the the statistics display
                             if (statsNumber == 0 || statsNumber == 1)
                             {
                                 Text.drawText("Grand", 0, displayX, displayY, colourLocal, colourShadowLocal);
@@ -217,7 +217,7 @@ namespace AvatarGrandPrix2
                             {
                                 Text.drawText(UsefulStuff.intToStringBuilderWithoutGarbage(storageStructure.qualifyingLaps[storageStructureIndex]), 0, displayX, displayY, colourLocal, colourShadowLocal);
                             }
-                            else if (statsNumber == fontSize1And0HeightDifference)
+                            else if (statsNumber == 11)
                             {
                                 Text.drawText(UsefulStuff.intToStringBuilderWithoutGarbage(storageStructure.polePositions[storageStructureIndex]), 0, displayX, displayY, colourLocal, colourShadowLocal);
                             }
@@ -229,7 +229,7 @@ namespace AvatarGrandPrix2
                         colourLocal = colour * (1 - changeFade);
                         colourShadowLocal = colourShadow * (1 - changeFade);
 
-                        Game1.spriteBatch.Draw(Input.buttonAImage, new Vector2(menuLeft[i] + x + networkGamesPerPage, menuTop[i] + 1000344 + y), null, colourLocal, 0, Vector2.Zero, 0.45f, SpriteEffects.None, 0);
+                        Game1.spriteBatch.Draw(Input.buttonAImage, new Vector2(menuLeft[i] + x + 20, menuTop[i] + 1000344 + y), null, colourLocal, 0, Vector2.Zero, 0.45f, SpriteEffects.None, 0);
                         if (includeNetworkOptions || i == 0)
                         {
                             Game1.spriteBatch.Draw(Input.buttonBImage, new Vector2(menuLeft[i] + x + 40, menuTop[i] + 1000381 + y), null, colourLocal, 0, Vector2.Zero, 0.45f, SpriteEffects.None, 0);
@@ -283,9 +283,9 @@ namespace AvatarGrandPrix2
                     // colours primarily based off an alpha variable, then dependent on whether they are shadow or another colour
                     Color colours = Color.White * alpha;
                     Color coloursShadow = Color.Black * alpha;
-                    Color coloursGold = Color.CornflowerBlue * alpha;
+                    Color coloursBlue = Color.CornflowerBlue * alpha;
 
-                    Text.drawText("Available Network Games", 1, -999999, 54, coloursGold, coloursShadow);
+                    Text.drawText("Available Network Games", 1, -999999, 54, coloursBlue, coloursShadow);
                     int y = 92;
 
                     int maxPage = (Network.availableNetworkSessionCollection.Count + networkGamesPerPage - 1) / networkGamesPerPage - 1;
@@ -316,21 +316,21 @@ namespace AvatarGrandPrix2
                     int x6 = -999662;
                     int x7 = -999559;
 
-                    Text.drawText("#", 0, x01, y, coloursGold, coloursShadow);
-                    Text.drawText("Host", 0, x1, y, coloursGold, coloursShadow);
-                    Text.drawText("Total", 0, x2, y - networkGamesPerPage, coloursGold, coloursShadow);
-                    Text.drawText("Gamers", 0, x2, y, coloursGold, coloursShadow);
-                    Text.drawText("Public", 0, x3, y - networkGamesPerPage, coloursGold, coloursShadow);
-                    Text.drawText("Slots", 0, x3, y, coloursGold, coloursShadow);
-                    Text.drawText("Private", 0, x4, y - networkGamesPerPage, coloursGold, coloursShadow);
-                    Text.drawText("Slots", 0, x4, y, coloursGold, coloursShadow);
-                    Text.drawText("Laps", 0, x5, y, coloursGold, coloursShadow);
-                    Text.drawText("CC", 0, x6, y, coloursGold, coloursShadow);
-                    Text.drawText("Powerups", 0, x7, y, coloursGold, coloursShadow);
-                    y += networkGamesPerPage;
+                    Text.drawText("#", 0, x01, y, coloursBlue, coloursShadow);
+                    Text.drawText("Host", 0, x1, y, coloursBlue, coloursShadow);
+                    Text.drawText("Total", 0, x2, y - 20, coloursBlue, coloursShadow);
+                    Text.drawText("Gamers", 0, x2, y, coloursBlue, coloursShadow);
+                    Text.drawText("Public", 0, x3, y - 20, coloursBlue, coloursShadow);
+                    Text.drawText("Slots", 0, x3, y, coloursBlue, coloursShadow);
+                    Text.drawText("Private", 0, x4, y - 20, coloursBlue, coloursShadow);
+                    Text.drawText("Slots", 0, x4, y, coloursBlue, coloursShadow);
+                    Text.drawText("Laps", 0, x5, y, coloursBlue, coloursShadow);
+                    Text.drawText("CC", 0, x6, y, coloursBlue, coloursShadow);
+                    Text.drawText("Powerups", 0, x7, y, coloursBlue, coloursShadow);
+                    y += 20;
                     for (int i = 0; i < networkGamesPerPage; i++)
                     {
-                        Game1.spriteBatch.Draw(Game1.whiteScreen, new Vector2(0, y + (i) * networkGamesPerPage + (fontSize1And0HeightDifference)), new Rectangle(0, 0, 1280, networkGamesPerPage), i % 2 == 1 ? colours * 0.2f : coloursShadow * 0.2f);
+                        Game1.spriteBatch.Draw(Game1.whiteScreen, new Vector2(0, y + (i) * 20 + 11), new Rectangle(0, 0, 1280, 20), i % 2 == 1 ? colours * 0.2f : coloursShadow * 0.2f);
                     }
                     for (int i = networkGameSelectionPage * networkGamesPerPage; i < Math.Min((networkGameSelectionPage + 1) * networkGamesPerPage, Network.availableNetworkSessionCollection.Count); i++)
                     {
@@ -344,9 +344,9 @@ namespace AvatarGrandPrix2
                         Text.drawText((Network.availableNetworkSessionCollection[i].SessionProperties[3] == 0 ? "Off" : Network.availableNetworkSessionCollection[i].SessionProperties[3] == 1 ? "On" : "Insane"), 0, x7, y, colours, coloursShadow);
                         if (i == currentlySelectedNetworkGame)
                         {
-                            Game1.spriteBatch.Draw(networkGameSelectionBox, new Vector2(128, y + fontSize1And0HeightDifference), colours);
+                            Game1.spriteBatch.Draw(networkGameSelectionBox, new Vector2(128, y + 11), colours);
                         }
-                        y += networkGamesPerPage;
+                        y += 20;
                     }
                 }
                 else if (inNetworkGame > 0)
@@ -354,12 +354,12 @@ namespace AvatarGrandPrix2
                     float alpha = UsefulStuff.doubleTransition(0, 60, inNetworkGame, false);
                     Color colours = Color.White * alpha;
                     Color coloursShadow = Color.Black * alpha;
-                    Color coloursGold = Color.CornflowerBlue * alpha;
+                    Color coloursBlue = Color.CornflowerBlue * alpha;
 
                     Color colours2 = networkReadyColour * alpha;
                     Color colours2Off = networkNotReadyColour * alpha;
 
-                    Text.drawText("Network Lobby", 1, -999999, 58, coloursGold, coloursShadow);
+                    Text.drawText("Network Lobby", 1, -999999, 58, coloursBlue, coloursShadow);
 
                     int x = 128;
                     int x2 = 185;
@@ -396,7 +396,7 @@ namespace AvatarGrandPrix2
                             }
                             if (Network.isChatting(i, false))
                             {
-                                Game1.spriteBatch.Draw(speakerImage, new Vector2(626, y + networkGamesPerPage), colours);
+                                Game1.spriteBatch.Draw(speakerImage, new Vector2(626, y + 20), colours);
                             }
                         }
                     }
@@ -428,7 +428,7 @@ namespace AvatarGrandPrix2
                     float alpha = UsefulStuff.doubleTransition(0, 60, onlineScores, false);
                     Color colours = Color.White * alpha;
                     Color coloursShadow = Color.Black * alpha;
-                    Color coloursGold = Color.CornflowerBlue * alpha;
+                    Color coloursBlue = Color.CornflowerBlue * alpha;
                     Color coloursGrey = Color.Gray * alpha;
 
                     Color colours2 = networkReadyColour * alpha;
@@ -436,7 +436,7 @@ namespace AvatarGrandPrix2
 
                     int bestTimesIndex = getOnlineScoreboardIndex(onlineScoresTrack, onlineScoresCC, onlineScoresMirror, onlineScoresReverse);
 
-                    Text.drawText("Online/Local Best Times", 1, -999999, 52, coloursGold, coloursShadow);
+                    Text.drawText("Online/Local Best Times", 1, -999999, 52, coloursBlue, coloursShadow);
 
                     int y = 89;
 
@@ -448,7 +448,7 @@ namespace AvatarGrandPrix2
                     {
                         Text.drawText("Register Local Scores: Off - Sign in to register local scores", 0, -999999, y, colours2Off, coloursShadow);
                     }
-                    y += networkGamesPerPage;
+                    y += 20;
                     if (Input.playerSignedInToLive(0))
                     {
                         Text.drawText("Register Online Scores: On", 0, -999999, y, colours2, coloursShadow);
@@ -457,7 +457,7 @@ namespace AvatarGrandPrix2
                     {
                         Text.drawText("Register Online Scores: Off - Sign in to a live account", 0, -999999, y, colours2Off, coloursShadow);
                     }
-                    y += networkGamesPerPage;
+                    y += 20;
                     if (Microsoft.Xna.Framework.GamerServices.Guide.IsTrialMode)
                     {
                         Text.drawText("Share Online Scores: Off - Scores are not shared in trial mode", 0, -999999, y, colours2Off, coloursShadow);
@@ -488,14 +488,14 @@ namespace AvatarGrandPrix2
                     y += 30;
                     for (int i = 0; i < 21; i++)
                     {
-                        Game1.spriteBatch.Draw(Game1.whiteScreen, new Vector2(0, y + (i) * networkGamesPerPage + (fontSize1And0HeightDifference)), new Rectangle(0, 0, 1280, networkGamesPerPage), i % 2 == 0 ? colours * 0.2f : coloursShadow * 0.2f);
+                        Game1.spriteBatch.Draw(Game1.whiteScreen, new Vector2(0, y + (i) * 20 + 11), new Rectangle(0, 0, 1280, 20), i % 2 == 0 ? colours * 0.2f : coloursShadow * 0.2f);
                     }
-                    Text.drawText("#", 0, -1000426, y, coloursGold, coloursShadow);
-                    Text.drawText("Gamertag", 0, 252, y, coloursGold, coloursShadow);
-                    Text.drawText("Time", 0, -999820, y, coloursGold, coloursShadow);
-                    Text.drawText("Date", 0, -999638, y, coloursGold, coloursShadow);
-                    y += networkGamesPerPage;
-                    for (int i = onlineScoresPage * networkGamesPerPage; i < (onlineScoresPage + 1) * networkGamesPerPage; i++)
+                    Text.drawText("#", 0, -1000426, y, coloursBlue, coloursShadow);
+                    Text.drawText("Gamertag", 0, 252, y, coloursBlue, coloursShadow);
+                    Text.drawText("Time", 0, -999820, y, coloursBlue, coloursShadow);
+                    Text.drawText("Date", 0, -999638, y, coloursBlue, coloursShadow);
+                    y += 20;
+                    for (int i = onlineScoresPage * 20; i < (onlineScoresPage + 1) * 20; i++)
                     {
                         if (onlineScoresGlobal == true)
                         {
@@ -529,7 +529,7 @@ namespace AvatarGrandPrix2
                                 break;
                             }
                         }
-                        y += networkGamesPerPage;
+                        y += 20;
                     }
                 }
                 else if (trophiesScreen > 0)
@@ -537,29 +537,29 @@ namespace AvatarGrandPrix2
                     float alpha = UsefulStuff.doubleTransition(0, 60, trophiesScreen, false);
 
                     int x = 45;
-                    Color coloursGrey = Color.CornflowerBlue * alpha;
-                    Color coloursBlue = Color.White * alpha;
+                    Color coloursBlue = Color.CornflowerBlue * alpha;
+                    Color colours = Color.White * alpha;
                     Color coloursShadow = Color.Black * alpha;
 
                     // grand prix
-                    Text.drawText("GRAND PRIX", 1, -1000261, 68, coloursBlue, coloursShadow);
-                    Text.drawText("TIME TRIAL", 1, -999730, 68, coloursBlue, coloursShadow);
-                    Game1.spriteBatch.Draw(starsImages, new Vector2(128, 60), getStarRectangle(0), coloursBlue);
-                    Game1.spriteBatch.Draw(starsImages, new Vector2(1084, 60), getStarRectangle(0), coloursBlue);
+                    Text.drawText("GRAND PRIX", 1, -1000261, 68, colours, coloursShadow);
+                    Text.drawText("TIME TRIAL", 1, -999730, 68, colours, coloursShadow);
+                    Game1.spriteBatch.Draw(starsImages, new Vector2(128, 60), getStarRectangle(0), colours);
+                    Game1.spriteBatch.Draw(starsImages, new Vector2(1084, 60), getStarRectangle(0), colours);
 
                     int leftColumn = 127;
 
-                    Text.drawText("Normal", 0, -1000456, leftColumn, coloursGrey, coloursShadow);
-                    Text.drawText("Mirror", 0, -1000331, leftColumn, coloursGrey, coloursShadow);
-                    Text.drawText("Reverse", 0, -1000206, leftColumn, coloursGrey, coloursShadow);
-                    Text.drawText("Reverse", 0, -1000081, leftColumn - 10, coloursGrey, coloursShadow);
-                    Text.drawText("Mirror", 0, -1000081, leftColumn + 10, coloursGrey, coloursShadow);
+                    Text.drawText("Normal", 0, -1000456, leftColumn, coloursBlue, coloursShadow);
+                    Text.drawText("Mirror", 0, -1000331, leftColumn, coloursBlue, coloursShadow);
+                    Text.drawText("Reverse", 0, -1000206, leftColumn, coloursBlue, coloursShadow);
+                    Text.drawText("Reverse", 0, -1000081, leftColumn - 10, coloursBlue, coloursShadow);
+                    Text.drawText("Mirror", 0, -1000081, leftColumn + 10, coloursBlue, coloursShadow);
 
-                    Text.drawText("Normal", 0, -999925, leftColumn, coloursGrey, coloursShadow);
-                    Text.drawText("Mirror", 0, -999800, leftColumn, coloursGrey, coloursShadow);
-                    Text.drawText("Reverse", 0, -999675, leftColumn, coloursGrey, coloursShadow);
-                    Text.drawText("Reverse", 0, -999550, leftColumn - 10, coloursGrey, coloursShadow);
-                    Text.drawText("Mirror", 0, -999550, leftColumn + 10, coloursGrey, coloursShadow);
+                    Text.drawText("Normal", 0, -999925, leftColumn, coloursBlue, coloursShadow);
+                    Text.drawText("Mirror", 0, -999800, leftColumn, coloursBlue, coloursShadow);
+                    Text.drawText("Reverse", 0, -999675, leftColumn, coloursBlue, coloursShadow);
+                    Text.drawText("Reverse", 0, -999550, leftColumn - 10, coloursBlue, coloursShadow);
+                    Text.drawText("Mirror", 0, -999550, leftColumn + 10, coloursBlue, coloursShadow);
 
                     for (int i = 0; i < 2; i++)
                     {
@@ -569,15 +569,15 @@ namespace AvatarGrandPrix2
                             {
                                 if (j == 0)
                                 {
-                                    Text.drawText(CCStrings[k], 0, -1000017, k * 155 + 154 + x, coloursGrey, coloursShadow);
+                                    Text.drawText(CCStrings[k], 0, -1000017, k * 155 + 154 + x, coloursBlue, coloursShadow);
                                 }
                                 // if there is no selected player on the trophy/statistics screen, show the blank normal cup image
                                 if (trophiesAndStatisticsScreenGamerIndex == -1)
                                 {
-                                    int image1 = i == 0 ? 4 : 5;
-                                    Game1.spriteBatch.Draw(trophiesImage, new Vector2(i * 532 + j * 125 + 135, k * 155 + 125 + x), new Rectangle(image1 * 94, 0, 94, 94), coloursBlue);
-                                    Text.drawText("Not", 0, i * 532 + j * 125 + (-1000458), k * 155 + 210 + x, coloursBlue, coloursShadow);
-                                    Text.drawText("Done", 0, i * 532 + j * 125 + (-1000458), k * 155 + 230 + x, coloursBlue, coloursShadow);
+                                    int image = i == 0 ? 4 : 5;
+                                    Game1.spriteBatch.Draw(trophiesImage, new Vector2(i * 532 + j * 125 + 135, k * 155 + 125 + x), new Rectangle(image * 94, 0, 94, 94), colours);
+                                    Text.drawText("Not", 0, i * 532 + j * 125 + (-1000458), k * 155 + 210 + x, colours, coloursShadow);
+                                    Text.drawText("Done", 0, i * 532 + j * 125 + (-1000458), k * 155 + 230 + x, colours, coloursShadow);
                                 }
                                 // if there is a player on the trophies/statistics screen, show their trophies
                                 else
@@ -585,29 +585,29 @@ namespace AvatarGrandPrix2
                                     // image that represents the trophy
                                     int image = i == 0 ? (storageStructure.grandPrixTournamentPositions[trophiesAndStatisticsScreenGamerIndex][k, j] > 2 ? 4 : storageStructure.grandPrixTournamentPositions[trophiesAndStatisticsScreenGamerIndex][k, j]) : (storageStructure.timeTrialTournamentTimes[trophiesAndStatisticsScreenGamerIndex][k, j] == long.MaxValue ? 5 : 3);
 
-                                    Game1.spriteBatch.Draw(trophiesImage, new Vector2(i * 532 + j * 125 + 135, k * 155 + 125 + x), new Rectangle(image * 94, 0, 94, 94), coloursBlue);
+                                    Game1.spriteBatch.Draw(trophiesImage, new Vector2(i * 532 + j * 125 + 135, k * 155 + 125 + x), new Rectangle(image * 94, 0, 94, 94), colours);
                                     // header for the block of text describing the status '1st'/'Not'
                                     if (i == 0)
                                     {
-                                        Text.drawText(storageStructure.grandPrixTournamentPositions[trophiesAndStatisticsScreenGamerIndex][k, j] == byte.MaxValue ? "Not" : positionsWithSuffixes[(int)storageStructure.grandPrixTournamentPositions[trophiesAndStatisticsScreenGamerIndex][k, j]], 0, i * 532 + j * 125 + (-1000458), k * 155 + 210 + x, coloursBlue, coloursShadow);
-                                        Text.drawText(storageStructure.grandPrixTournamentPositions[trophiesAndStatisticsScreenGamerIndex][k, j] == byte.MaxValue ? "Done" : Tournament.pointsStrings[(int)storageStructure.grandPrixTournamentPoints[trophiesAndStatisticsScreenGamerIndex][k, j], 0], 0, i * 532 + j * 125 + (-1000458), k * 155 + 230 + x, coloursBlue, coloursShadow);
+                                        Text.drawText(storageStructure.grandPrixTournamentPositions[trophiesAndStatisticsScreenGamerIndex][k, j] == byte.MaxValue ? "Not" : positionsWithSuffixes[storageStructure.grandPrixTournamentPositions[trophiesAndStatisticsScreenGamerIndex][k, j]], 0, i * 532 + j * 125 + (-1000458), k * 155 + 210 + x, colours, coloursShadow);
+                                        Text.drawText(storageStructure.grandPrixTournamentPositions[trophiesAndStatisticsScreenGamerIndex][k, j] == byte.MaxValue ? "Done" : Tournament.pointsStrings[storageStructure.grandPrixTournamentPoints[trophiesAndStatisticsScreenGamerIndex][k, j], 0], 0, i * 532 + j * 125 + (-1000458), k * 155 + 230 + x, colours, coloursShadow);
                                     }
                                     else
                                     {
-                                        Text.drawText(storageStructure.timeTrialTournamentTimes[trophiesAndStatisticsScreenGamerIndex][k, j] == long.MaxValue ? "Not" : "Won", 0, i * 532 + j * 125 + (-1000458), k * 155 + 210 + x, coloursBlue, coloursShadow);
-                                        Text.drawText(storageStructure.timeTrialTournamentTimes[trophiesAndStatisticsScreenGamerIndex][k, j] == long.MaxValue ? "Done" : trophyTimeTrialTimes[k, j], 0, i * 532 + j * 125 + ((-1000458)), k * 155 + 230 + x, coloursBlue, coloursShadow);
+                                        Text.drawText(storageStructure.timeTrialTournamentTimes[trophiesAndStatisticsScreenGamerIndex][k, j] == long.MaxValue ? "Not" : "Won", 0, i * 532 + j * 125 + (-1000458), k * 155 + 210 + x, colours, coloursShadow);
+                                        Text.drawText(storageStructure.timeTrialTournamentTimes[trophiesAndStatisticsScreenGamerIndex][k, j] == long.MaxValue ? "Done" : trophyTimeTrialTimes[k, j], 0, i * 532 + j * 125 + (-1000458), k * 155 + 230 + x, colours, coloursShadow);
                                     }
                                 }
                             }
                         }
                     }
-                    Text.drawText("{g0}{b} Back to Main Menu", 0, -999999, 619, coloursBlue, coloursShadow);
+                    Text.drawText("{g0}{b} Back to Main Menu", 0, -999999, 619, colours, coloursShadow);
                 }
                 else if (statisticsScreen > 0)
                 {
                     float alpha = UsefulStuff.doubleTransition(0, 60, statisticsScreen, false);
 
-                    Color coloursGold = Color.CornflowerBlue * alpha;
+                    Color coloursBlue = Color.CornflowerBlue * alpha;
                     Color colours = Color.White * alpha;
                     Color coloursShadow = Color.Black * alpha;
                     int x1 = -1000284; //x-position for the name of each game mode 
@@ -622,13 +622,13 @@ namespace AvatarGrandPrix2
 
 
                     y += 52;
-                    Text.drawText("Races", 1, x2, y, coloursGold, coloursShadow);
-                    Text.drawText("Wins", 1, x3, y, coloursGold, coloursShadow);
-                    Text.drawText("%", 1, x4, y, coloursGold, coloursShadow);
+                    Text.drawText("Races", 1, x2, y, coloursBlue, coloursShadow);
+                    Text.drawText("Wins", 1, x3, y, coloursBlue, coloursShadow);
+                    Text.drawText("%", 1, x4, y, coloursBlue, coloursShadow);
                     y += 52;
 
 
-                    Text.drawText("Grand Prix", 1, x1, y, coloursGold, coloursShadow);
+                    Text.drawText("Grand Prix", 1, x1, y, coloursBlue, coloursShadow);
                     Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.grandPrixRaces[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x2, y, colours, coloursShadow);
                     Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.grandPrixWins[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x3, y, colours, coloursShadow);
                     if (trophiesAndStatisticsScreenGamerIndex == -1 || storageStructure.grandPrixRaces[trophiesAndStatisticsScreenGamerIndex] == 0)
@@ -641,7 +641,7 @@ namespace AvatarGrandPrix2
                     }
                     y += 52;
 
-                    Text.drawText("Time Trial", 1, x1, y, coloursGold, coloursShadow);
+                    Text.drawText("Time Trial", 1, x1, y, coloursBlue, coloursShadow);
                     Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.timeTrialRaces[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x2, y, colours, coloursShadow);
                     Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.timeTrialWins[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x3, y, colours, coloursShadow);
                     if (trophiesAndStatisticsScreenGamerIndex == -1 || storageStructure.timeTrialRaces[trophiesAndStatisticsScreenGamerIndex] == 0)
@@ -654,7 +654,7 @@ namespace AvatarGrandPrix2
                     }
                     y += 52;
 
-                    Text.drawText("Quick Race", 1, x1, y, coloursGold, coloursShadow);
+                    Text.drawText("Quick Race", 1, x1, y, coloursBlue, coloursShadow);
                     Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.quickRaces[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x2, y, colours, coloursShadow);
                     Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.quickRaceWins[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x3, y, colours, coloursShadow);
                     if (trophiesAndStatisticsScreenGamerIndex == -1 || storageStructure.quickRaces[trophiesAndStatisticsScreenGamerIndex] == 0)
@@ -667,7 +667,7 @@ namespace AvatarGrandPrix2
                     }
                     y += 52;
 
-                    Text.drawText("Network Race", 1, x1, y, coloursGold, coloursShadow);
+                    Text.drawText("Network Race", 1, x1, y, coloursBlue, coloursShadow);
                     Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.networkRaces[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x2, y, colours, coloursShadow);
                     Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.networkWins[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x3, y, colours, coloursShadow);
                     if (trophiesAndStatisticsScreenGamerIndex == -1 || storageStructure.networkRaces[trophiesAndStatisticsScreenGamerIndex] == 0)
@@ -680,7 +680,7 @@ namespace AvatarGrandPrix2
                     }
                     y += 52;
 
-                    Text.drawText("Total", 1, x1, y, coloursGold, coloursShadow);
+                    Text.drawText("Total", 1, x1, y, coloursBlue, coloursShadow);
                     int racesTotal = trophiesAndStatisticsScreenGamerIndex == -1 ? 0 : storageStructure.grandPrixRaces[trophiesAndStatisticsScreenGamerIndex] + storageStructure.timeTrialRaces[trophiesAndStatisticsScreenGamerIndex] + storageStructure.quickRaces[trophiesAndStatisticsScreenGamerIndex] + storageStructure.networkRaces[trophiesAndStatisticsScreenGamerIndex];
                     int winsTotal = trophiesAndStatisticsScreenGamerIndex == -1 ? 0 : storageStructure.grandPrixWins[trophiesAndStatisticsScreenGamerIndex] + storageStructure.timeTrialWins[trophiesAndStatisticsScreenGamerIndex] + storageStructure.quickRaceWins[trophiesAndStatisticsScreenGamerIndex] + storageStructure.networkWins[trophiesAndStatisticsScreenGamerIndex];
                     Text.drawText(racesTotal.ToString(), 1, x2, y, colours, coloursShadow);
@@ -695,11 +695,11 @@ namespace AvatarGrandPrix2
                     }
                     y += 52;
 
-                    Text.drawText("Laps", 1, x2, y, coloursGold, coloursShadow);
-                    Text.drawText("Poles", 1, x3, y, coloursGold, coloursShadow);
+                    Text.drawText("Laps", 1, x2, y, coloursBlue, coloursShadow);
+                    Text.drawText("Poles", 1, x3, y, coloursBlue, coloursShadow);
                     y += 52;
 
-                    Text.drawText("Qualifying", 1, x1, y, coloursGold, coloursShadow);
+                    Text.drawText("Qualifying", 1, x1, y, coloursBlue, coloursShadow);
                     Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.qualifyingLaps[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x2, y, colours, coloursShadow);
                     Text.drawText(trophiesAndStatisticsScreenGamerIndex != -1 ? storageStructure.polePositions[trophiesAndStatisticsScreenGamerIndex].ToString() : "0", 1, x3, y, colours, coloursShadow);
                     if (trophiesAndStatisticsScreenGamerIndex == -1 || storageStructure.qualifyingLaps[trophiesAndStatisticsScreenGamerIndex] == 0)
@@ -716,37 +716,37 @@ namespace AvatarGrandPrix2
                 else if (controlsScreen > 0)
                 {
                     float alpha = UsefulStuff.doubleTransition(0, 60, controlsScreen, false);
-                    Color coloursBlue = Color.White * alpha;
+                    Color colours = Color.White * alpha;
                     Color coloursShadow = Color.Black * alpha;
 
                     Text.drawText("Controls", 1, -999999, 62, Color.CornflowerBlue * alpha, coloursShadow);
 
-                    Game1.spriteBatch.Draw(controlsImage, new Vector2((1280 - controlsImage.Width) / 2, (720 - controlsImage.Height) / 2), coloursBlue);
+                    Game1.spriteBatch.Draw(controlsImage, new Vector2((1280 - controlsImage.Width) / 2, (720 - controlsImage.Height) / 2), colours);
 
-                    Text.drawText("Right Trigger -", 0, 790, 209, coloursBlue, coloursShadow);
+                    Text.drawText("Right Trigger -", 0, 790, 209, colours, coloursShadow);
 
                     bool invertButtons = Input.playerSignedIn(0) && Gamer.SignedInGamers[Input.intToPlayerIndex(Input.playerControllers[0])].GameDefaults.AccelerateWithButtons;
                     bool invertAndBrake = Input.playerSignedIn(0) && Gamer.SignedInGamers[Input.intToPlayerIndex(Input.playerControllers[0])].GameDefaults.BrakeWithButtons;
-                    Text.drawText(invertButtons ? "Use Powerup" : "Accelerate", 0, 790, 229, coloursBlue, coloursShadow);
+                    Text.drawText(invertButtons ? "Use Powerup" : "Accelerate", 0, 790, 229, colours, coloursShadow);
 
                     Text.drawText(invertButtons ? "A - Accelerate" : "A - Use Powerup", 0, 759, 485, Input.buttonAColour * alpha, coloursShadow);
 
                     Text.drawText(invertAndBrake ? "B - Brake/Drift" : "B - Rear View Camera", 0, 843, 455, Input.buttonBColour * alpha, coloursShadow);
 
-                    Text.drawText(invertAndBrake ? "Left Trigger - Rear View Camera" : "Left Trigger - Brake/Drift", 0, -1000144, 173, coloursBlue, coloursShadow);
+                    Text.drawText(invertAndBrake ? "Left Trigger - Rear View Camera" : "Left Trigger - Brake/Drift", 0, -1000144, 173, colours, coloursShadow);
 
                     string stringX = "Left Shoulder -";
-                    Text.drawText(stringX, 0, 418 - (int)Text.fonts[0].MeasureString(stringX).X, 233, coloursBlue, coloursShadow);
+                    Text.drawText(stringX, 0, 418 - (int)Text.fonts[0].MeasureString(stringX).X, 233, colours, coloursShadow);
                     stringX = "Change Camera Angle";
-                    Text.drawText(stringX, 0, 430 - (int)Text.fonts[0].MeasureString(stringX).X, 253, coloursBlue, coloursShadow);
+                    Text.drawText(stringX, 0, 430 - (int)Text.fonts[0].MeasureString(stringX).X, 253, colours, coloursShadow);
 
-                    Text.drawText("Start -", 0, -999988, 220, coloursBlue, coloursShadow);
-                    Text.drawText("Pause", 0, -999988, 240, coloursBlue, coloursShadow);
+                    Text.drawText("Start -", 0, -999988, 220, colours, coloursShadow);
+                    Text.drawText("Pause", 0, -999988, 240, colours, coloursShadow);
 
-                    Text.drawText("Left Stick/DPad/Right Stick -", 0, -1000111, 504, coloursBlue, coloursShadow);
-                    Text.drawText("Steer Car", 0, -1000111, 526, coloursBlue, coloursShadow);
+                    Text.drawText("Left Stick/DPad/Right Stick -", 0, -1000111, 504, colours, coloursShadow);
+                    Text.drawText("Steer Car", 0, -1000111, 526, colours, coloursShadow);
 
-                    Text.drawText("{g0}{b} Back to Main Menu", 0, -999999, 610, coloursBlue, coloursShadow);
+                    Text.drawText("{g0}{b} Back to Main Menu", 0, -999999, 610, colours, coloursShadow);
                 }
                 else if (MenuEngine.getCurrentMenu() == "CPU Driver Names")
                 {
@@ -769,12 +769,12 @@ namespace AvatarGrandPrix2
                     float alpha = MenuEngine.menuScrollIn(30);
                     Color colours = Color.White * alpha;
                     Color coloursShadow = Color.Black * alpha;
-                    Color coloursGold = Color.CornflowerBlue * alpha;
+                    Color coloursBlue = Color.CornflowerBlue * alpha;
 
-                    Text.drawText("Next Track", 1, -999999, 426, coloursGold, coloursShadow);
+                    Text.drawText("Next Track", 1, -999999, 426, coloursBlue, coloursShadow);
                     Text.drawText(Tournament.nextTrackString, 1, -999999, 459, colours, coloursShadow);
                     Text.drawText(TrackConstants.trackNames[Tournament.track], 1, -999999, 492, colours, coloursShadow);
-                    Text.drawText("Race", 1, -999999, 525, coloursGold, coloursShadow);
+                    Text.drawText("Race", 1, -999999, 525, coloursBlue, coloursShadow);
 
                 }
                 else if (MenuEngine.getCurrentMenu() == "Grand Prix Race")
@@ -782,12 +782,12 @@ namespace AvatarGrandPrix2
                     float alpha = MenuEngine.menuScrollIn(30);
                     Color colours = Color.White * alpha;
                     Color coloursShadow = Color.Black * alpha;
-                    Color coloursGold = Color.CornflowerBlue * alpha;
+                    Color coloursBlue = Color.CornflowerBlue * alpha;
 
-                    Text.drawText("Next Track", 1, -999999, 426, coloursGold, coloursShadow);
+                    Text.drawText("Next Track", 1, -999999, 426, coloursBlue, coloursShadow);
                     Text.drawText(Tournament.nextTrackString, 1, -999999, 459, colours, coloursShadow);
                     Text.drawText(TrackConstants.trackNames[Tournament.track], 1, -999999, 492, colours, coloursShadow);
-                    Text.drawText("Qualifying", 1, -999999, 525, coloursGold, coloursShadow);
+                    Text.drawText("Qualifying", 1, -999999, 525, coloursBlue, coloursShadow);
                 }
                 else if (MenuEngine.getCurrentMenu() == "Time Trial")
                 {

@@ -156,7 +156,7 @@ namespace AvatarGrandPrix2
 		
 		private static void trackChanged(string track)
 		{
-			for(int i = 0; i < 12; ++i)
+			for(int i = 0; i < TrackConstants.numberOfTracks; ++i)
 			{
 				if(tracksNamesWithNumberPrefixes[i] == track)
 				{
@@ -482,7 +482,7 @@ namespace AvatarGrandPrix2
 		
 		private static void ongoingTournamentTrackChanged(string track)
 		{
-			for(int i = 0; i < 12; ++i)
+			for(int i = 0; i < TrackConstants.numberOfTracks; ++i)
 			{
 				if(tracksNamesWithNumberPrefixes[i] == track)
 				{
@@ -831,43 +831,43 @@ namespace AvatarGrandPrix2
 		
 		private static void setDriver7NameFromKeyboard(string name)
 		{
-			storageStructure.CPUCarNames[7] = ((name.Length > networkGamesPerPage) ? name.Substring(0, networkGamesPerPage) : name);
+			storageStructure.CPUCarNames[7] = ((name.Length > 20) ? name.Substring(0, 20) : name);
 			++TitleScreen.optionsChanged;
 		}
 		
 		private static void setDriver6NameFromKeyboard(string name)
 		{
-			storageStructure.CPUCarNames[6] = ((name.Length > networkGamesPerPage) ? name.Substring(0, networkGamesPerPage) : name);
+			storageStructure.CPUCarNames[6] = ((name.Length > 20) ? name.Substring(0, 20) : name);
 			++TitleScreen.optionsChanged;
 		}
 		
 		private static void setDriver5NameFromKeyboard(string name)
 		{
-			storageStructure.CPUCarNames[5] = ((name.Length > networkGamesPerPage) ? name.Substring(0, networkGamesPerPage) : name);
+			storageStructure.CPUCarNames[5] = ((name.Length > 20) ? name.Substring(0, 20) : name);
 			++TitleScreen.optionsChanged;
 		}
 		
 		private static void setDriver4NameFromKeyboard(string name)
 		{
-			storageStructure.CPUCarNames[4] = ((name.Length > networkGamesPerPage) ? name.Substring(0, networkGamesPerPage) : name);
+			storageStructure.CPUCarNames[4] = ((name.Length > 20) ? name.Substring(0, 20) : name);
 			++TitleScreen.optionsChanged;
 		}
 		
 		private static void setDriver3NameFromKeyboard(string name)
 		{
-			storageStructure.CPUCarNames[3] = ((name.Length > networkGamesPerPage) ? name.Substring(0, networkGamesPerPage) : name);
+			storageStructure.CPUCarNames[3] = ((name.Length > 20) ? name.Substring(0, 20) : name);
 			++TitleScreen.optionsChanged;
 		}
 		
 		private static void setDriver2NameFromKeyboard(string name)
 		{
-			storageStructure.CPUCarNames[2] = ((name.Length > networkGamesPerPage) ? name.Substring(0, networkGamesPerPage) : name);
+			storageStructure.CPUCarNames[2] = ((name.Length > 20) ? name.Substring(0, 20) : name);
 			++TitleScreen.optionsChanged;
 		}
 		
 		private static void setDriver1NameFromKeyboard(string name)
 		{
-			storageStructure.CPUCarNames[1] = ((name.Length > networkGamesPerPage) ? name.Substring(0, networkGamesPerPage) : name);
+			storageStructure.CPUCarNames[1] = ((name.Length > 20) ? name.Substring(0, 20) : name);
 			++TitleScreen.optionsChanged;
 		}
 
@@ -1079,7 +1079,7 @@ namespace AvatarGrandPrix2
 		
 		private static void returnFromOptionsScreen()
 		{
-			if(optionsChanged > 6)
+			if(optionsChanged > totalOptions)
 			{
 				save();
 			}

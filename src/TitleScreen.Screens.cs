@@ -307,9 +307,9 @@ namespace AvatarGrandPrix2
 
         public static readonly Color[] carColours = new Color[] {Color.Red, Color.Blue, Color.Green, Color.Yellow, Color.Purple, Color.Orange, Color.Aqua, Color.White };
 
-        static String[] trackNamesForOnlineScoresScreen = new String[12]; static String[,] onlineScoresPageHeaders = new String[networkGamesPerPage,networkGamesPerPage];
+        static String[] trackNamesForOnlineScoresScreen = new String[TrackConstants.numberOfTracks]; static String[,] onlineScoresPageHeaders = new String[20,20];
 
-        static int[] playerChangeTemp = new int[4];
+        static int[] playerControllersBeforeChange = new int[4];
         public static int[] playerChangeZoom = new int[4];
         public static int[] playerChangePrevious = new int[4];
         public static int[] playerReady = new int[4];
@@ -470,7 +470,7 @@ namespace AvatarGrandPrix2
         static void resetOnlineScoresPage()
         {
             onlineScoresPage = 0;
-            onlineScoresTotalPages = onlineScoresGlobal ? 1 : Math.Min(((OnlineScores.onlineScoresStructure.localHighScoreScores[getOnlineScoreboardIndex(onlineScoresTrack, onlineScoresCC, onlineScoresMirror, onlineScoresReverse)].Count - 1) / networkGamesPerPage) + 1, networkGamesPerPage);
+            onlineScoresTotalPages = onlineScoresGlobal ? 1 : Math.Min(((OnlineScores.onlineScoresStructure.localHighScoreScores[getOnlineScoreboardIndex(onlineScoresTrack, onlineScoresCC, onlineScoresMirror, onlineScoresReverse)].Count - 1) / 20) + 1, 20);
         }
 
         //Starting QR/GP that has had qualifying method, resulting from end of race or qualifying
@@ -555,7 +555,7 @@ namespace AvatarGrandPrix2
             MenuEngine.resetMenu("Options", false);
         }
 
-        static void cancelTitleSafeFromOptionsMenu() { optionsChanged -= 6; MenuEngine.resetMenu("Options", false); }
+        static void cancelTitleSafeFromOptionsMenu() { optionsChanged -= totalOptions; MenuEngine.resetMenu("Options", false); }
 
         static void changeTitleSafeFromTitleScreen(int horizontalCutOff,int verticalCutOff)
         {

@@ -256,7 +256,7 @@ namespace AvatarGrandPrix2
                 {
                     for (int i = 1; i < 4; i++)
                     {
-                        playerChangeTemp[i] = Input.playerControllers[i];
+                        playerControllersBeforeChange[i] = Input.playerControllers[i];
                     }
 
                     bool controllerMutation = tournamentType != Tournament.TournamentType.TimeTrial && !hadOneTournamentRace;
@@ -266,13 +266,13 @@ namespace AvatarGrandPrix2
                         for (int i = 1; i < 4; i++)
                         {
                             //Has this controller mutated
-                            if (playerChangeTemp[i] != Input.playerControllers[i])
+                            if (playerControllersBeforeChange[i] != Input.playerControllers[i])
                             {
                                 Audio.playSoundEffect(Car.invisibilitySound);
 
                                 //Bring the current player out of the haze
                                 playerChangeZoom[i] = 60 - playerChangeZoom[i];
-                                playerChangePrevious[i] = playerChangeTemp[i];
+                                playerChangePrevious[i] = playerControllersBeforeChange[i];
 
                                 //Prep the new avatar for action
                                 Race.cars[i].avatar.activate(avatarPlayerSelectViewports[i], avatarPlayerSelectProjection);
@@ -329,7 +329,7 @@ namespace AvatarGrandPrix2
                                     {
                                         for (int j = 1; j < 4; j++)
                                         {
-                                            playerChangeTemp[j] = Input.playerControllers[j];
+                                            playerControllersBeforeChange[j] = Input.playerControllers[j];
                                         }
 
                                         //This assumed that the detectionControllerJoining function always detects people with gamers of higher indexes
@@ -344,14 +344,14 @@ namespace AvatarGrandPrix2
                                         //Has this controller mutated
                                         for (int j = 1; j < 4; j++)
                                         {
-                                            if (playerChangeTemp[j] != Input.playerControllers[j])
+                                            if (playerControllersBeforeChange[j] != Input.playerControllers[j])
                                             {
                                                 //Bring the current player out of the haze
                                                 playerChangeZoom[j] = 60 - playerChangeZoom[j];
 
                                                 Audio.playSoundEffect(Car.invisibilitySound);
 
-                                                playerChangePrevious[j] = playerChangeTemp[j];
+                                                playerChangePrevious[j] = playerControllersBeforeChange[j];
                                             }
                                         }
                                     }
@@ -514,7 +514,7 @@ namespace AvatarGrandPrix2
                     else if (Input.stateRightShoulder(true) && !Network.networkSession.AllGamers[Network.getNetworkGamerIndex(false)].IsReady)
                     {
                         networkTracks[Network.getNetworkGamerIndex(false)]++;
-                        if (networkTracks[Network.getNetworkGamerIndex(false)] == 12)
+                        if (networkTracks[Network.getNetworkGamerIndex(false)] == TrackConstants.numberOfTracks)
                             networkTracks[Network.getNetworkGamerIndex(false)] = -1;
                         sendNetworkChosenTrack();
 
@@ -567,7 +567,7 @@ namespace AvatarGrandPrix2
                         }
                         if (networkReadyCounter == 1000000060 && Network.networkSession.IsHost)
                         {
-                            chosenNetworkTrack = networkTracks[networkPlayerTrackSelect] == -1 ? UsefulStuff.random.Next(12) : networkTracks[networkPlayerTrackSelect];
+                            chosenNetworkTrack = networkTracks[networkPlayerTrackSelect] == -1 ? UsefulStuff.random.Next(TrackConstants.numberOfTracks) : networkTracks[networkPlayerTrackSelect];
                             chosenNetworkOrientation = networkOrientation[networkPlayerTrackSelect] == -1 ? UsefulStuff.random.Next(4) : networkOrientation[networkPlayerTrackSelect];
 
                             Network.packetWriter.Write((byte)3);
@@ -618,11 +618,11 @@ namespace AvatarGrandPrix2
                 {
                     if (Input.stateLeftShoulder(true))
                     {
-                        onlineScoresTrack = (onlineScoresTrack + 11) % 12;
+                        onlineScoresTrack = (onlineScoresTrack + 11) % TrackConstants.numberOfTracks;
                     }
                     else if (Input.stateRightShoulder(true))
                     {
-                        onlineScoresTrack = (onlineScoresTrack + 1) % 12;
+                        onlineScoresTrack = (onlineScoresTrack + 1) % TrackConstants.numberOfTracks;
                     }
                     else if (Input.stateLeftTrigger(true))
                     {
