@@ -117,7 +117,7 @@ namespace AvatarGrandPrix2
                     Particle3D.addParticleType(
                         0.15f,
                         1.05f,
-                        kerbRatio,
+                        0.3f,
                         -0.0075f,
                         new Vector3(0.0f, 0.0075f, 0.0f),
                         new Vector3(0.001f),
@@ -230,7 +230,7 @@ namespace AvatarGrandPrix2
                 Avatar.addAvatarAnimationBoneMovement(avatarCelebratingLeftAnimation, 37, 0.0f, 0.0f, -0.25f, 1, 15, false, true);
                 Avatar.addAvatarAnimationBoneMovement(avatarCelebratingLeftAnimation, 51, 0.0f, 0.0f, -0.4f, 1, 15, false, true);
                 Avatar.addAvatarAnimationBoneMovement(avatarCelebratingLeftAnimation, 61, 0.0f, 0.0f, -0.2249994f, 1, 15, false, true);
-                Avatar.addAvatarAnimationBoneMovement(avatarCelebratingLeftAnimation, 19, -0.325f, kerbRatio, 0.125f, 1, 10, false, false);
+                Avatar.addAvatarAnimationBoneMovement(avatarCelebratingLeftAnimation, 19, -0.325f, 0.3f, 0.125f, 1, 10, false, false);
                 Avatar.addAvatarAnimationBoneMovement(avatarCelebratingLeftAnimation, 20, -0.175f, 0.05000047f, 0.7999997f, 1, 10, false, false);
                 Avatar.addAvatarAnimationBoneMovement(avatarCelebratingLeftAnimation, 25, -0.2750002f, -0.05000015f, 0.1749999f, 1, 10, false, false);
                 Avatar.addAvatarAnimationBoneMovement(avatarCelebratingLeftAnimation, 19, -0.45f, 0.425f, 0.125f, 10, 18, false, true);
@@ -612,7 +612,7 @@ namespace AvatarGrandPrix2
                 thumbsUpLeftAnimation = Avatar.addAvatarAnimation(30, avatarDrivingPositionPose, true, true);
                 Avatar.addAvatarAnimationExpressions(thumbsUpLeftAnimation, 0, AvatarEye.Laughing, AvatarEyebrow.Raised, AvatarEye.Laughing, AvatarEyebrow.Raised, AvatarMouth.Laughing);
                 Avatar.addAvatarAnimationInitialBoneMovement(thumbsUpLeftAnimation, 20, -0.025f, -0.6499999f, 0.0f);
-                Avatar.addAvatarAnimationInitialBoneMovement(thumbsUpLeftAnimation, 25, 0.0f, -0.9749997f, kerbRatio);
+                Avatar.addAvatarAnimationInitialBoneMovement(thumbsUpLeftAnimation, 25, 0.0f, -0.9749997f, 0.3f);
                 Avatar.addAvatarAnimationInitialBoneMovement(thumbsUpLeftAnimation, 33, -1.299999f, 0.0f, 0.0f);
                 Avatar.addAvatarAnimationInitialBoneMovement(thumbsUpLeftAnimation, 37, 0.0f, 0.0f, -1.524999f);
                 Avatar.addAvatarAnimationInitialBoneMovement(thumbsUpLeftAnimation, 38, 0.0f, 0.0f, -1.849999f);
@@ -665,9 +665,9 @@ namespace AvatarGrandPrix2
                 shakeHeadAnimation = Avatar.addAvatarAnimation(120, avatarDrivingPositionPose, true, true);
                 Avatar.addAvatarAnimationExpressions(shakeHeadAnimation, 0, AvatarEye.Sad, AvatarEyebrow.Sad, AvatarEye.Sad, AvatarEyebrow.Sad, AvatarMouth.Sad);
                 Avatar.addAvatarAnimationInitialBoneMovement(shakeHeadAnimation, 14, 0.35f, 0.0f, 0.0f);
-                Avatar.addAvatarAnimationInitialBoneMovement(shakeHeadAnimation, 19, kerbRatio, -0.6f, 0.0f);
-                Avatar.addAvatarAnimationBoneMovement(shakeHeadAnimation, 19, kerbRatio, 0.6f, 0.0f, 1, 60, true, true);
-                Avatar.addAvatarAnimationBoneMovement(shakeHeadAnimation, 19, kerbRatio, -0.6f, 0.0f, 60, 120, true, true);
+                Avatar.addAvatarAnimationInitialBoneMovement(shakeHeadAnimation, 19, 0.3f, -0.6f, 0.0f);
+                Avatar.addAvatarAnimationBoneMovement(shakeHeadAnimation, 19, 0.3f, 0.6f, 0.0f, 1, 60, true, true);
+                Avatar.addAvatarAnimationBoneMovement(shakeHeadAnimation, 19, 0.3f, -0.6f, 0.0f, 60, 120, true, true);
 
                 angryAnimation = Avatar.addAvatarAnimation(60, avatarDrivingPositionPose, true, true);
                 Avatar.addAvatarAnimationExpressions(angryAnimation, 0, AvatarEye.Angry, AvatarEyebrow.Angry, AvatarEye.Angry, AvatarEyebrow.Angry, AvatarMouth.Angry);

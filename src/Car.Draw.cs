@@ -391,13 +391,11 @@ namespace AvatarGrandPrix2
             {
                 if (carSpin > 0)
                 {
-                    Matrix skidWorld = leftSkidVertexRelativeToWheel * wheelWorldsWithoutRotationOrCarSpin[i];
-                    Skid.addVertices(skidWorld.Translation, (rightSkidVertexRelativeToWheel * wheelWorldsWithoutRotationOrCarSpin[i]).Translation, (index * 4) + i, index);
+                    Skid.addVertices((leftSkidVertexRelativeToWheel * wheelWorldsWithoutRotationOrCarSpin[i]).Translation, (rightSkidVertexRelativeToWheel * wheelWorldsWithoutRotationOrCarSpin[i]).Translation, (index * 4) + i, index);
                 }
                 else
                 {
-                    Matrix skidWorld = leftSkidVertexRelativeToWheel * wheelWorldsWithoutRotation[i];
-                    Skid.addVertices(skidWorld.Translation, (rightSkidVertexRelativeToWheel * wheelWorldsWithoutRotation[i]).Translation, (index * 4) + i, index);
+                    Skid.addVertices((leftSkidVertexRelativeToWheel * wheelWorldsWithoutRotation[i]).Translation, (rightSkidVertexRelativeToWheel * wheelWorldsWithoutRotation[i]).Translation, (index * 4) + i, index);
                 }
 
                 if ((i == 2 && (Game1.globalAnimationLoopCounter % 2) == 0) || (i == 3 && (Game1.globalAnimationLoopCounter % 2) == 1))

@@ -178,7 +178,7 @@ namespace AvatarGrandPrix2
 	    private void applyForcefieldEffect()
 	    {
 		    float particleYaw = yaw + forcefieldEffect % 60 * Car.carHitOrientationFrameChange + Game1.globalAnimationLoopCounter % 4L * MathHelper.PiOver2;
-		    Vector3 particleOffset = new Vector3((float)(Math.Sin((double)particleYaw) * 0.3), 0f, (float)(Math.Cos((double)particleYaw) * 0.3));
+		    Vector3 particleOffset = new Vector3((float)(Math.Sin(particleYaw) * 0.3), 0f, (float)(Math.Cos(particleYaw) * 0.3));
 		    ParticleEngine3D.addParticle(forcefieldParticle, position + particleOffset, 0f, 0f, 0f, 1f, index, position - lastPosition);
             for (int j = 0; j < Race.carsInThisRace; j++) {
 			    if (j != originalIndex && Race.cars[j].invisibilityEffect < 30 && Vector3.Distance(position, Race.cars[j].position) < 2f) {
@@ -210,24 +210,22 @@ namespace AvatarGrandPrix2
 
         private void setAvatarCarOffset()
         {
-		    Vector3 a;
-		    Vector3 b;
-            Matrix bone = avatar.getBoneWorldRelativeToRoot(62, Car.avatarDrivingPositionPose);
-		    a = bone.Translation;            
-            b = avatar.getBoneWorldRelativeToRoot(67, Car.avatarDrivingPositionPose).Translation;
-		    avatarCarOffset = Matrix.CreateTranslation(fixedAvatarCarOffset - (a + b) / 2f);
-		    avatarSteeringWheelScale = Matrix.CreateScale(Vector3.Distance(a, b) / (0.025f * 0.7f));
+		    Vector3 leftHand;
+		    Vector3 rightHand;
+		    leftHand = avatar.getBoneWorldRelativeToRoot(62, Car.avatarDrivingPositionPose).Translation;            
+            rightHand = avatar.getBoneWorldRelativeToRoot(67, Car.avatarDrivingPositionPose).Translation;
+		    avatarCarOffset = Matrix.CreateTranslation(fixedAvatarCarOffset - (leftHand + rightHand) / 2f);
+		    avatarSteeringWheelScale = Matrix.CreateScale(Vector3.Distance(leftHand, rightHand) / (0.025f * 0.7f));
         }
 
         private void setNetworkAvatarCarOffset()
         {
-            Vector3 a;
-            Vector3 b;
-            Matrix bone = networkAvatar.getBoneWorldRelativeToRoot(62, Car.avatarDrivingPositionPose);
-            a = bone.Translation;
-            b = networkAvatar.getBoneWorldRelativeToRoot(67, Car.avatarDrivingPositionPose).Translation;
-            networkAvatarCarOffset = Matrix.CreateTranslation(fixedAvatarCarOffset - (a + b) / 2f);
-            networkAvatarSteeringWheelScale = Matrix.CreateScale(Vector3.Distance(a, b) / (0.025f * 0.7f));
+            Vector3 leftHand;
+            Vector3 rightHand;
+            leftHand = networkAvatar.getBoneWorldRelativeToRoot(62, Car.avatarDrivingPositionPose).Translation;
+            rightHand = networkAvatar.getBoneWorldRelativeToRoot(67, Car.avatarDrivingPositionPose).Translation;
+            networkAvatarCarOffset = Matrix.CreateTranslation(fixedAvatarCarOffset - (leftHand + rightHand) / 2f);
+            networkAvatarSteeringWheelScale = Matrix.CreateScale(Vector3.Distance(leftHand, rightHand) / (0.025f * 0.7f));
         }
 
         public void celebrateMineOrQuestionMarkOrRocketHit()
@@ -409,7 +407,7 @@ namespace AvatarGrandPrix2
 
                 wheelWorlds[i] = Matrix.CreateFromYawPitchRoll((i < 2) ? frontWheelYaw : 0f, wheelPitch, 0f) * wheelWorldsWithoutRotation[i];
             }
-            steeringWheelWorldMatrix = ((Tournament.tournamentType == Tournament.TournamentType.XBoxLive) ? networkAvatarSteeringWheelScale : avatarSteeringWheelScale) * Matrix.CreateRotationZ(-frontWheelYaw * 6f + 0f) * steeringWheelOffset * world;
+            steeringWheelWorldMatrix = ((Tournament.tournamentType == Tournament.TournamentType.XBoxLive) ? networkAvatarSteeringWheelScale : avatarSteeringWheelScale) * Matrix.CreateRotationZ(-frontWheelYaw * 6f) * steeringWheelOffset * world;
         }
     }
 }

@@ -45,11 +45,11 @@ namespace AvatarGrandPrix2
 
             if (Race.reverseMode)
             {
-                position = new Vector3((gridPosition % 2 == 0 ? kerbRatio : -0.3f) * -1, 0, gridPosition + 0.8f);
+                position = new Vector3((gridPosition % 2 == 0 ? 0.3f : -0.3f) * -1, 0, gridPosition + 0.8f);
             }
             else
             {
-                position = new Vector3((gridPosition % 2 == 0 ? kerbRatio : -0.3f), 0, 7.2f - gridPosition);
+                position = new Vector3((gridPosition % 2 == 0 ? 0.3f : -0.3f), 0, 7.2f - gridPosition);
             }
 
             if (carType == CarType.Human)
@@ -254,15 +254,15 @@ namespace AvatarGrandPrix2
                 }
                 for (int bumps = UsefulStuff.random.Next(15, 20), i = 0; i < bumps; i++)
                 {
-                    float drift = (float)(UsefulStuff.random.NextDouble() * 0.5) + 0.5f;
-                    int startType = UsefulStuff.random.Next(50, turningPoint - 20);
-                    for (int j = startType - (int)(drift * 10); j < startType; j++)
+                    float bumpSize = (float)(UsefulStuff.random.NextDouble() * 0.5) + 0.5f;
+                    int bumpFrame = UsefulStuff.random.Next(50, turningPoint - 20);
+                    for (int j = bumpFrame - (int)(bumpSize * 10); j < bumpFrame; j++)
                     {
-                        CPURevving[j] += drift - (startType - j) / 10f;
+                        CPURevving[j] += bumpSize - (bumpFrame - j) / 10f;
                     }
-                    for (int j = startType; j < startType + (int)(drift * 20); j++)
+                    for (int j = bumpFrame; j < bumpFrame + (int)(bumpSize * 20); j++)
                     {
-                        CPURevving[j] += drift - (j - startType) / 20f;
+                        CPURevving[j] += bumpSize - (j - bumpFrame) / 20f;
                     }
                 }
                 for (int i = turningPoint - 12; i < turningPoint; i++)
@@ -295,12 +295,12 @@ namespace AvatarGrandPrix2
         public void getTrackCollisionIndex(Vector2 testPosition, bool allowOffTrack)
         {
             int fromWhichEnd = Race.reverseMode ? -1 : 1;
-            for (int index2 = 0; index2 <= 20; index2++)
+            for (int quadOffset = 0; quadOffset <= 20; quadOffset++)
             {
                 int startCheckingForward = fromWhichEnd;
-                while (startCheckingForward != (index2 == 0 ? -fromWhichEnd : -fromWhichEnd * 3))
+                while (startCheckingForward != (quadOffset == 0 ? -fromWhichEnd : -fromWhichEnd * 3))
                 {
-                    int currentTrackCollisionIndex = trackCollisionIndex + index2 * startCheckingForward * 10;
+                    int currentTrackCollisionIndex = trackCollisionIndex + quadOffset * startCheckingForward * 10;
                     if (currentTrackCollisionIndex < 0)
                     {
                         currentTrackCollisionIndex += TrackConstants.trackCollision[Race.track].Length - 10;
@@ -379,7 +379,7 @@ namespace AvatarGrandPrix2
                 TrackConstants.trackCollision[Race.track][trackCollisionIndex + 1], TrackConstants.trackCollision[Race.track][trackCollisionIndex + 4],
                 TrackConstants.trackCollision[Race.track][trackCollisionIndex + 11], TrackConstants.trackCollision[Race.track][trackCollisionIndex + 14],
                 percentageBetweenForwardLine, percentageForwardBackward) + (pointInsideFirstHalf
-                ? MathHelper.Clamp(distanceFromDrivableCentre - drivableLeft, 0, 0.1f) : MathHelper.Clamp(distanceFromDrivableCentre - drivableRight, 0, 0.1f)) * kerbRatio;
+                ? MathHelper.Clamp(distanceFromDrivableCentre - drivableLeft, 0, kerbWidth) : MathHelper.Clamp(distanceFromDrivableCentre - drivableRight, 0, kerbWidth)) * kerbRatio;
 
             if (carNotWheels)
             {
@@ -401,15 +401,15 @@ namespace AvatarGrandPrix2
             }
         }
 
-        static Vector2 getLineIntersection(float line1X, float line1Y, float line1Z, float line1W, float line2X, float line2Y, float line2Z, float line2W)
+        static Vector2 getLineIntersection(float line1X1, float line1Y1, float line1X2, float line1Y2, float line2X1, float line2Y1, float line2X2, float line2Y2)
         {
             float t =
-                ((line2Z - line2X) * (line1Y - line2Y) - (line2W - line2Y) * (line1X - line2X)) /
-                ((line2W - line2Y) * (line1Z - line1X) - (line2Z - line2X) * (line1W - line1Y));
+                ((line2X2 - line2X1) * (line1Y1 - line2Y1) - (line2Y2 - line2Y1) * (line1X1 - line2X1)) /
+                ((line2Y2 - line2Y1) * (line1X2 - line1X1) - (line2X2 - line2X1) * (line1Y2 - line1Y1));
             return new Vector2
             (
-                t * (line1Z - line1X) + line1X,
-                t * (line1W - line1Y) + line1Y
+                t * (line1X2 - line1X1) + line1X1,
+                t * (line1Y2 - line1Y1) + line1Y1
             );
         }
     }

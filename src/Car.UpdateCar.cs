@@ -1,6 +1,6 @@
 #region File Description
 //-----------------------------------------------------------------------------
-// Car.cs
+// Car.UpdateCar.cs
 //
 // This class represents a car in the race. It is responsible for actually
 // moving the car, and has code for all the gameplay behaviors of the car,
@@ -47,7 +47,7 @@ namespace AvatarGrandPrix2
 
             if (carType != CarType.NetworkPlayer)
             {
-                yaw += (float)driftAmount / 100.0f - yawTransition;
+                yaw += driftAmount / 100.0f - yawTransition;
 
                 if (lap <= Race.totalLaps && endOfRaceCounter == 0)
                 {
@@ -171,9 +171,9 @@ namespace AvatarGrandPrix2
                 {
                     float lightningSpark = (float)(Math.Sin((lightningEffect / 15.0f) * MathHelper.TwoPi) * (0.1f + 0.2f));
                     float lightningSpark2 = (float)(Math.Cos((lightningEffect / 15.0f) * MathHelper.TwoPi) * (0.1f + 0.2f));
-                    Vector3 lightningAngle = position - lastPosition;
-                    ParticleEngine3D.addParticle(Car.lightningParticle, position + new Vector3(lightningSpark, 0.25f, lightningSpark2), 0.05f, CPUOffLineRandomChange, 0.05f, 1.0f, -1, lightningAngle);
-                    ParticleEngine3D.addParticle(Car.lightningParticle, position + new Vector3(-lightningSpark, 0.25f, -lightningSpark2), 0.05f, CPUOffLineRandomChange, 0.05f, 1.0f, -1, lightningAngle);
+                    Vector3 lightningMovement = position - lastPosition;
+                    ParticleEngine3D.addParticle(Car.lightningParticle, position + new Vector3(lightningSpark, 0.25f, lightningSpark2), 0.05f, 0.005f, 0.05f, 1.0f, -1, lightningMovement);
+                    ParticleEngine3D.addParticle(Car.lightningParticle, position + new Vector3(-lightningSpark, 0.25f, -lightningSpark2), 0.05f, 0.005f, 0.05f, 1.0f, -1, lightningMovement);
                     lightningEffect--;
                 }
                 if (forcefieldEffect > 0)
@@ -198,9 +198,9 @@ namespace AvatarGrandPrix2
                     float targetRevving = (carHit > 0 || carSpin > 0 || Race.networkPaused ? 0.0f : (Gamer.SignedInGamers[Input.intToPlayerIndex(Input.playerControllers[index])] != null && Gamer.SignedInGamers[Input.intToPlayerIndex(Input.playerControllers[index])].GameDefaults.AccelerateWithButtons ? (Input.stateA(false, index) ? 1 : 0) : Input.amountRightTrigger(index)));
                     int i;
                     for (i = 0; i < 20 && revving < targetRevving; i++)
-                        revving += CPUOffLineRandomChange;
+                        revving += 0.005f;
                     for (; i < 10 && revving > targetRevving; i++)
-                        revving -= CPUOffLineRandomChange;
+                        revving -= 0.005f;
                     revving = MathHelper.Clamp(revving, 0.0f, 1.0f);
                     if (maxRevsFrame == -1 && revving > 0.90f)
                         maxRevsFrame = Race.frameCounter;
@@ -288,7 +288,7 @@ namespace AvatarGrandPrix2
                             CPUOffLineAmount = 0.0f;
                     }
                     else if (!autoDriveAfterRace && !Intro.playingIntro)
-                        CPUOffLineAmount = MathHelper.Clamp(CPUOffLineAmount + (float)(((UsefulStuff.random.NextDouble() * 2.0) - 1.0) * 0.005f), -0.1f, 0.1f);
+                        CPUOffLineAmount = MathHelper.Clamp(CPUOffLineAmount + (float)(((UsefulStuff.random.NextDouble() * 2.0) - 1.0) * CPUOffLineRandomChange), -CPUOffLineRange, CPUOffLineRange);
                     accelerating = (carHit == 0 && carSpin == 0);
                     float currentPositionX = position.X, currentPositionZ = position.Z;
                     int originalTrackCollisionIndex = trackCollisionIndex;
@@ -328,7 +328,7 @@ namespace AvatarGrandPrix2
                                         float oldDistance = Vector3.Distance(position + new Vector3(sinYaw * speed, 0.0f, cosYaw * speed), Powerups.powerupPositions[i, j]);
                                         if (distance > oldDistance && distance < 2.1f)
                                         {
-                                            targetYaw += UsefulStuff.transition((2099), 0, (int)(distance * 1000), false, false, 0.6f) * (Powerups.powerupOnRightSideOfTrack[i, j] ? 1 : -1);
+                                            targetYaw += UsefulStuff.transition(2099, 0, (int)(distance * 1000), false, false, 0.6f) * (Powerups.powerupOnRightSideOfTrack[i, j] ? 1 : -1);
                                             powerupChangeTargetYaw = true;
                                         }
                                     }
@@ -446,8 +446,8 @@ namespace AvatarGrandPrix2
                 {
                     if (turningAmount > maximumTurningAmount)
                         turningAmount = maximumTurningAmount;
-                    else if (turningAmount < -0.0225f)
-                        turningAmount = -0.0225f;
+                    else if (turningAmount < -maximumTurningAmount)
+                        turningAmount = -maximumTurningAmount;
                     if (driftFrames >= 60)
                         speedBoost = (Math.Min((driftFrames - 60) / 10, 4)) / 8.0f + 1.25f;
                     driftFrames = 0;
@@ -468,7 +468,7 @@ namespace AvatarGrandPrix2
                     speed = terminalReverseVelocity;
                 if (!accelerating && !braking)
                 {
-                    if (Math.Abs(speed) < CPUOffLineRandomChange)
+                    if (Math.Abs(speed) < 0.005f)
                         speed = 0;
                     else if (speed < 0 && speedBoost <= 1.0f)
                         speed *= 0.9f;
@@ -483,8 +483,8 @@ namespace AvatarGrandPrix2
                 sinYaw = (float)Math.Sin(yaw);
                 cosYaw = (float)Math.Cos(yaw);
                 yaw = originalYaw;
-                position.X += (float)sinYaw * speed;
-                position.Z += (float)cosYaw * speed;
+                position.X += sinYaw * speed;
+                position.Z += cosYaw * speed;
                 if (moveTransition != Vector2.Zero)
                 {
                     if (currentDrift == 0)
@@ -522,18 +522,18 @@ namespace AvatarGrandPrix2
                         yaw += turningAmount * Math.Min(speed / terminalVelocity[Race.CC] * 4.0f, 1.0f);
                         sinYaw = (float)Math.Sin(yaw + networkDriftYaw);
                         cosYaw = (float)Math.Cos(yaw + networkDriftYaw);
-                        position.X += (float)sinYaw * speed;
-                        position.Z += (float)cosYaw * speed;
+                        position.X += sinYaw * speed;
+                        position.Z += cosYaw * speed;
                     }
                 }
                 if (Race.frameCounter > 325)
                 {
-                    int networkCarConnectedToNetwork_orig = networkCarConnectedToNetwork;
+                    int originalNetworkCarConnectedToNetwork = networkCarConnectedToNetwork;
                     if (networkCarConnectedToNetwork == 0 && Game1.globalAnimationLoopCounter % 10 == originalIndex && !Network.fixedPlayerStillConnected(originalIndex))
                         networkCarConnectedToNetwork = 1;
                     if (networkCarConnectedToNetwork > 0)
                     {
-                        if (networkCarConnectedToNetwork_orig == 0)
+                        if (originalNetworkCarConnectedToNetwork == 0)
                         {
                             deactivatePowerup();
                             cancelRunningPowerup();
@@ -550,25 +550,25 @@ namespace AvatarGrandPrix2
                 carMapPositionOffset = new Vector2(position.X * 4.067405f * (Race.mirrorMode ? -1 : 1), position.Z * 4.067405f);
             float leftDeltaWheelsOnGrass = 0.0f;
             float rightDeltaWheelsOnGrass = 0.0f;
-            int frameCounter = 0;
-            while (frameCounter < (manualCall ? 1 : 5))
+            int pointIndex = 0;
+            while (pointIndex < (manualCall ? 1 : 5))
             {
                 Vector2 wheelPosition;
-                if (frameCounter == 0)
+                if (pointIndex == 0)
                     wheelPosition = new Vector2(position.X, position.Z);
-                else if (frameCounter == 1)
+                else if (pointIndex == 1)
                 {
                     if (carType != CarType.NetworkPlayer)
-                        yaw -= (float)driftAmount / 100.0f - yawTransition;
+                        yaw -= driftAmount / 100.0f - yawTransition;
                     Vector2 wheelPositionChange = UsefulStuff.rotateVector(frontLeftWheelOffset, yaw);
                     wheelPosition = new Vector2(position.X + wheelPositionChange.X, position.Z + wheelPositionChange.Y);
                 }
-                else if (frameCounter == 2)
+                else if (pointIndex == 2)
                 {
                     Vector2 wheelPositionChange = UsefulStuff.rotateVector(frontRightWheelOffset, yaw);
                     wheelPosition = new Vector2(position.X + wheelPositionChange.X, position.Z + wheelPositionChange.Y);
                 }
-                else if (frameCounter == 3)
+                else if (pointIndex == 3)
                 {
                     Vector2 wheelPositionChange = UsefulStuff.rotateVector(backLeftWheelOffset, yaw);
                     wheelPosition = new Vector2(position.X + wheelPositionChange.X, position.Z + wheelPositionChange.Y);
@@ -582,9 +582,9 @@ namespace AvatarGrandPrix2
                 getTrackCollisionIndex(wheelPosition, false);
                 if (trackCollisionIndex != -1)
                 {
-                    setHeightAndDistanceFromCentreAndTrackAngle(wheelPosition, frameCounter == 0);
+                    setHeightAndDistanceFromCentreAndTrackAngle(wheelPosition, pointIndex == 0);
                     
-                    if (frameCounter == 0)
+                    if (pointIndex == 0)
                     {
                         if (!networkCarTakingAHit)
                             position.Y = height + UsefulStuff.doubleTransition(0, 60, carHit, true, 0.75f);
@@ -602,7 +602,7 @@ namespace AvatarGrandPrix2
                         }
                         if (carHit == 0 && !networkCarTakingAHit)
                         {
-                            float distanceFromEdgeForBounce = 0.65f + Math.Abs(angleDifference(yaw - ((float)driftAmount / 100.0f - yawTransition), Race.reverseMode ? TrackConstants.trackAnglesActualReverse[Race.track][trackCollisionIndex / 10] : TrackConstants.trackAnglesActual[Race.track][trackCollisionIndex / 10])) * 0.065f;
+                            float distanceFromEdgeForBounce = 0.65f + Math.Abs(angleDifference(yaw - (driftAmount / 100.0f - yawTransition), Race.reverseMode ? TrackConstants.trackAnglesActualReverse[Race.track][trackCollisionIndex / 10] : TrackConstants.trackAnglesActual[Race.track][trackCollisionIndex / 10])) * 0.065f;
                             if (distanceFromEdge < distanceFromEdgeForBounce)
                             {
                                 speedBoost = 1.0f;
@@ -668,10 +668,10 @@ namespace AvatarGrandPrix2
                     }
                     else
                     {
-                        wheelHeights[frameCounter - 1] = height;
+                        wheelHeights[pointIndex - 1] = height;
                         if (onKerb)
                         {
-                            if ((frameCounter % 2) == 1)
+                            if ((pointIndex % 2) == 1)
                                 leftDeltaWheelsOnGrass += 0.0625f;
                             else
                                 rightDeltaWheelsOnGrass += 0.0625f;
@@ -679,7 +679,7 @@ namespace AvatarGrandPrix2
                         }
                     }
                 }
-                if (frameCounter != 0)
+                if (pointIndex != 0)
                     trackCollisionIndex = backupTrackCollisionIndex;
                 if (carType == CarType.Human && TitleScreen.storageStructure.controllerVibration && !Race.networkPaused)
                 {
@@ -687,10 +687,10 @@ namespace AvatarGrandPrix2
                     Input.setControllerVibration(index, leftDeltaWheelsOnGrass * speedModifier, Input.ControllerVibration.Left);
                     Input.setControllerVibration(index, rightDeltaWheelsOnGrass * speedModifier, Input.ControllerVibration.Right);
                 }
-                frameCounter++;
+                pointIndex++;
             }
             if (carType != CarType.NetworkPlayer && !manualCall)
-                yaw += (float)driftAmount / 100.0f - yawTransition;
+                yaw += driftAmount / 100.0f - yawTransition;
             if (carType != CarType.NetworkPlayer && lap <= Race.totalLaps)
             {
                 for (int i = 0; i < 3; i++)
@@ -722,7 +722,7 @@ namespace AvatarGrandPrix2
                                         Network.packetWriter.Write((byte)5);
                                         Network.packetWriter.Write((byte)lap);
                                         if (lap > 1)
-                                            Network.packetWriter.Write((long)lapTimes[lap - 2]);
+                                            Network.packetWriter.Write(lapTimes[lap - 2]);
                                         Network.sendData(SendDataOptions.Reliable);
                                     }
                                 }
@@ -747,7 +747,7 @@ namespace AvatarGrandPrix2
                 int checkpointsPassed = (((!Race.reverseMode && trackCollisionIndex < 100 && position.Z < 8.0f) || (Race.reverseMode && (trackCollisionIndex > TrackConstants.trackCollision[Race.track].Length - 100 || trackCollisionIndex == 0) && position.Z > 0.0f)) && (lastCheckpoint == 2) ? lap + 1 : lap);
                 long originalRacePositionCode = racePositionCode;
                 if (carType != CarType.NetworkPlayer || time <= 0)
-                    racePositionCode = (long)(checkpointsPassed * 100000000000000) + (long)((((Race.reverseMode && trackCollisionIndex == 0) ? TrackConstants.trackCollision[Race.track].Length : trackCollisionIndex) * 1000000000L + (long)(percentageThroughQuad * 10000.0f))) * (Race.reverseMode ? -1 : 1);
+                    racePositionCode = checkpointsPassed * 100000000000000 + (((Race.reverseMode && trackCollisionIndex == 0) ? TrackConstants.trackCollision[Race.track].Length : trackCollisionIndex) * 1000000000L + (long)(percentageThroughQuad * 10000.0f)) * (Race.reverseMode ? -1 : 1);
                 if (carType == CarType.Human)
                 {
                     if (((originalRacePositionCode > racePositionCode) && (speed > 0.0f)) || ((originalRacePositionCode < racePositionCode) && (speed < 0.0f)))
@@ -790,7 +790,7 @@ namespace AvatarGrandPrix2
 
                     float offsetZ = offsetHorizontal;
                     float backupPitch = (afterCarSpin == 0 ? pitchBeforeSpin : (afterCarSpin < 20 ? UsefulStuff.transition(0, 20, afterCarSpin, false, false, (pitch - pitchBeforeSpin)) + pitchBeforeSpin : pitch));
-                    cameraPosition = position + new Vector3(sinYaw * offsetZ, cameraPositionYOffset[cameraAngle] - UsefulStuff.transition(60, 0, endOfRaceCounter, true, true, 1) + UsefulStuff.wave(300, ((int)endOfRaceCounter) % 600, 0.75f, 1) - (backupPitch) * offsetZ, cosYaw * offsetZ);
+                    cameraPosition = position + new Vector3(sinYaw * offsetZ, cameraPositionYOffset[cameraAngle] - UsefulStuff.transition(60, 0, endOfRaceCounter, true, true, 1) + UsefulStuff.wave(300, endOfRaceCounter % 600, 0.75f, 1) - (backupPitch) * offsetZ, cosYaw * offsetZ);
                     cameraTarget = position + cameraTargetOffset[cameraAngle];
                     if (Race.frameCounter < 200)
                     {
@@ -817,7 +817,7 @@ namespace AvatarGrandPrix2
             }
             if (carType != CarType.NetworkPlayer)
             {
-                yaw -= (float)driftAmount / 100.0f;
+                yaw -= driftAmount / 100.0f;
                 sinYaw = (float)Math.Sin(yaw);
                 cosYaw = (float)Math.Cos(yaw);
             }
@@ -827,7 +827,7 @@ namespace AvatarGrandPrix2
             if (!manualCall && carType == CarType.Human && Race.trackRecordAttempt && Race.frameCounter >= 325 && endOfRaceCounter < 60 && Race.frameCounter - 325 < ghostCar.Length)
             {
                 ghostCar[Race.frameCounter - 325] = (long)((pitch + MathHelper.PiOver2) * 128.0f / MathHelper.Pi) 
-                    + (long)((MathHelper.WrapAngle(yaw - (float)driftAmount / 100.0f) + MathHelper.Pi) * 255.0f / MathHelper.TwoPi) * 128 
+                    + (long)((MathHelper.WrapAngle(yaw - driftAmount / 100.0f) + MathHelper.Pi) * 255.0f / MathHelper.TwoPi) * 128 
                     + (long)((roll + MathHelper.PiOver2) * 128.0f / MathHelper.Pi) * 32768 
                     + (long)((position.X + 29.0f) * 16384.0f / 51.0f) * 4194304 
                     + (long)((position.Y + 11.03f) * 4096 / 17.0f) * 68719476736 
@@ -899,21 +899,21 @@ namespace AvatarGrandPrix2
                     if (Tournament.tournamentType == Tournament.TournamentType.XBoxLive)
                     {
                         networkAvatar.setMovement(avatarSpeedBoostingMovement, speedBoostAvatarMoveHeadBack);
-                        networkAvatar.setMovement(avatarDriftingMovement, (float)driftAmount / (24.0f / 2.0f * 10.0f));
+                        networkAvatar.setMovement(avatarDriftingMovement, driftAmount / (24.0f / 2.0f * 10.0f));
                     }
                     else
                     {
                         avatar.setMovement(avatarSpeedBoostingMovement, speedBoostAvatarMoveHeadBack);
-                        avatar.setMovement(avatarDriftingMovement, (float)driftAmount / (24.0f / 2.0f * 10.0f));
+                        avatar.setMovement(avatarDriftingMovement, driftAmount / (24.0f / 2.0f * 10.0f));
                     }
                     if (!Race.qualifyingLap && Race.carsInThisRace > 1 && speed > terminalVelocity[Race.CC] / 2.0f && headTurn == 0.0f && lap > 0 && invisibilityEffect < 30)
                     {
-                        int turnAmount = (Intro.playingIntro ? (int)(Game1.globalAnimationLoopCounter % 8) : UsefulStuff.random.Next(60));
-                        if (turnAmount != originalIndex && turnAmount < Race.carsInThisRace && Race.cars[turnAmount].lap > 0
-                            && Race.cars[turnAmount].speed > terminalVelocity[Race.CC] / 2.0f && Race.cars[turnAmount].invisibilityEffect < 30 &&
-                            Math.Abs(Race.cars[turnAmount].position.X - position.X) < 2.5f && Math.Abs(Race.cars[turnAmount].position.Y - position.Y) < 2.5f
-                            && Math.Abs(Race.cars[turnAmount].position.Z - position.Z) < 2.5f && Race.cars[turnAmount].onRightSideOfTrack != onRightSideOfTrack)
-                            targetHeadTurn = ((Race.cars[turnAmount].racePosition > racePosition ? MathHelper.PiOver4 : sixteenthTurn) * (Race.cars[turnAmount].onRightSideOfTrack ? -1 : 1) + (float)((UsefulStuff.random.NextDouble() * 0.4) - 0.2));
+                        int otherCarIndex = (Intro.playingIntro ? (int)(Game1.globalAnimationLoopCounter % 8) : UsefulStuff.random.Next(60));
+                        if (otherCarIndex != originalIndex && otherCarIndex < Race.carsInThisRace && Race.cars[otherCarIndex].lap > 0
+                            && Race.cars[otherCarIndex].speed > terminalVelocity[Race.CC] / 2.0f && Race.cars[otherCarIndex].invisibilityEffect < 30 &&
+                            Math.Abs(Race.cars[otherCarIndex].position.X - position.X) < 2.5f && Math.Abs(Race.cars[otherCarIndex].position.Y - position.Y) < 2.5f
+                            && Math.Abs(Race.cars[otherCarIndex].position.Z - position.Z) < 2.5f && Race.cars[otherCarIndex].onRightSideOfTrack != onRightSideOfTrack)
+                            targetHeadTurn = ((Race.cars[otherCarIndex].racePosition > racePosition ? MathHelper.PiOver4 : sixteenthTurn) * (Race.cars[otherCarIndex].onRightSideOfTrack ? -1 : 1) + (float)((UsefulStuff.random.NextDouble() * 0.4) - 0.2));
                     }
                     if (headTurn != 0.0f || targetHeadTurn != 0.0f)
                     {
@@ -953,12 +953,12 @@ namespace AvatarGrandPrix2
                     if (invisibilityEffect > 0 && invisibilityEffect < 40)
                     {
                         networkAvatar.scale = 1.25f - Math.Abs(UsefulStuff.transition(0, 40, invisibilityEffect, true, true, 1.5f) - 0.25f);
-                        networkAvatar.world = networkAvatar.world * Matrix.CreateTranslation(0.0f, UsefulStuff.transition(0, 40, invisibilityEffect, true, true, kerbRatio), 0.0f);
+                        networkAvatar.world = networkAvatar.world * Matrix.CreateTranslation(0.0f, UsefulStuff.transition(0, 40, invisibilityEffect, true, true, 0.3f), 0.0f);
                     }
                     else if (invisibilityEffect > 320)
                     {
                         networkAvatar.scale = 1.25f - Math.Abs(UsefulStuff.transition(320, 360, invisibilityEffect, true, true, 1.5f) - 1.25f);
-                        networkAvatar.world = networkAvatar.world * Matrix.CreateTranslation(0.0f, UsefulStuff.transition(360, 320, invisibilityEffect, true, true, kerbRatio), 0.0f);
+                        networkAvatar.world = networkAvatar.world * Matrix.CreateTranslation(0.0f, UsefulStuff.transition(360, 320, invisibilityEffect, true, true, 0.3f), 0.0f);
                     }
                     else
                         networkAvatar.scale = (invisibilityEffect > 0 ? 0 : 1);
@@ -968,12 +968,12 @@ namespace AvatarGrandPrix2
                     if (invisibilityEffect > 0 && invisibilityEffect < 40)
                     {
                         avatar.scale = 1.25f - Math.Abs(UsefulStuff.transition(0, 40, invisibilityEffect, true, true, 1.5f) - 0.25f);
-                        avatar.world = avatar.world * Matrix.CreateTranslation(0.0f, UsefulStuff.transition(0, 40, invisibilityEffect, true, true, kerbRatio), 0.0f);
+                        avatar.world = avatar.world * Matrix.CreateTranslation(0.0f, UsefulStuff.transition(0, 40, invisibilityEffect, true, true, 0.3f), 0.0f);
                     }
                     else if (invisibilityEffect > 320)
                     {
                         avatar.scale = 1.25f - Math.Abs(UsefulStuff.transition(320, 360, invisibilityEffect, true, true, 1.5f) - 1.25f);
-                        avatar.world = avatar.world * Matrix.CreateTranslation(0.0f, UsefulStuff.transition(360, 320, invisibilityEffect, true, true, kerbRatio), 0.0f);
+                        avatar.world = avatar.world * Matrix.CreateTranslation(0.0f, UsefulStuff.transition(360, 320, invisibilityEffect, true, true, 0.3f), 0.0f);
                     }
                     else
                         avatar.scale = (invisibilityEffect > 0 ? 0 : 1);
@@ -985,17 +985,17 @@ namespace AvatarGrandPrix2
                 if (Tournament.tournamentType == Tournament.TournamentType.XBoxLive && carType == CarType.Human && Game1.globalAnimationLoopCounter % 4 == 0 && Race.frameCounter > 90)
                 {
                     Network.packetWriter.Write((byte)4);
-                    Network.packetWriter.Write((float)position.X);
-                    Network.packetWriter.Write((float)position.Y);
-                    Network.packetWriter.Write((float)position.Z);
+                    Network.packetWriter.Write(position.X);
+                    Network.packetWriter.Write(position.Y);
+                    Network.packetWriter.Write(position.Z);
                     Network.packetWriter.Write((byte)(MathHelper.Clamp((MathHelper.WrapAngle(pitch) + MathHelper.Pi) * 256.0f / MathHelper.TwoPi, 0.0f, 255.0f)));
                     Network.packetWriter.Write((byte)(MathHelper.Clamp((MathHelper.WrapAngle(yaw) + MathHelper.Pi) * 256.0f / MathHelper.TwoPi, 0.0f, 255.0f)));
-                    Network.packetWriter.Write((byte)(MathHelper.Clamp((MathHelper.WrapAngle((float)driftAmount / 100.0f - yawTransition) + MathHelper.Pi) * 256.0f / MathHelper.TwoPi, 0.0f, 255.0f)));
+                    Network.packetWriter.Write((byte)(MathHelper.Clamp((MathHelper.WrapAngle(driftAmount / 100.0f - yawTransition) + MathHelper.Pi) * 256.0f / MathHelper.TwoPi, 0.0f, 255.0f)));
                     Network.packetWriter.Write((byte)(MathHelper.Clamp((MathHelper.WrapAngle(roll) + MathHelper.Pi) * 256.0f / MathHelper.TwoPi, 0.0f, 255.0f)));
                     if (Race.frameCounter < 325)
                         Network.packetWriter.Write((byte)MathHelper.Clamp(revving * 64.0f + 160.0f, 0.0f, 255.0f));
                     else
-                        Network.packetWriter.Write((byte)MathHelper.Clamp(((float)speed + terminalVelocity[Race.CC] * 2.0f) / (terminalVelocity[Race.CC] * 4.0f) * 128.0f, 0.0f, 255.0f));
+                        Network.packetWriter.Write((byte)MathHelper.Clamp((speed + terminalVelocity[Race.CC] * 2.0f) / (terminalVelocity[Race.CC] * 4.0f) * 128.0f, 0.0f, 255.0f));
                     Network.packetWriter.Write((byte)MathHelper.Clamp((turningAmount + maximumTurningAmount) / 0.045f * 256.0f, 0.0f, 255.0f));
                     Network.packetWriter.Write((short)trackCollisionIndex);
                     Network.packetWriter.Write((byte)((wheelSkid ? 1 : 0) + (speedBoostSkid ? 2 : 0) + (carSpin > 0 ? 4 : 0) + (carHit > 0 ? 8 : 0)));

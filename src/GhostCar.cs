@@ -48,8 +48,8 @@ namespace AvatarGrandPrix2
 
 		private static int ghostCarModel;
 		private static GhostCar ghostCar;
-		public static GhostCarStructure[] ghostCars = new GhostCarStructure[12];
-		private static int[] ghostCarFiles = new int[12];
+		public static GhostCarStructure[] ghostCars = new GhostCarStructure[TrackConstants.numberOfTracks];
+		private static int[] ghostCarFiles = new int[TrackConstants.numberOfTracks];
 		private static int track, CC, mirrorAndReverseIndex;
 
 		public static Vector2 ghostCarMapPositionOffset;
@@ -229,11 +229,11 @@ namespace AvatarGrandPrix2
 
 				long positionAndRotationData = ghostCars[track].ghostCars[mirrorAndReverseIndex, CC][frame];
 
-				float angle1 = (positionAndRotationData % 128) * (float)(2 * Math.PI / 256) - (float)(Math.PI / 2);
+				float pitch = (positionAndRotationData % 128) * (float)(2 * Math.PI / 256) - (float)(Math.PI / 2);
 				positionAndRotationData /= 128;
-				float angle2 = (positionAndRotationData % 256) * (float)(2 * Math.PI / 256) - (float)Math.PI;
+				float yaw = (positionAndRotationData % 256) * (float)(2 * Math.PI / 256) - (float)Math.PI;
 				positionAndRotationData /= 256;
-				float angle3 = (positionAndRotationData % 128) * (float)(2 * Math.PI / 256) - (float)(Math.PI / 2);
+				float roll = (positionAndRotationData % 128) * (float)(2 * Math.PI / 256) - (float)(Math.PI / 2);
 				positionAndRotationData /= 128;
 				float x = (positionAndRotationData % 16384) * (51 / 16384f) - 29;
 				positionAndRotationData /= 16384;
@@ -241,7 +241,7 @@ namespace AvatarGrandPrix2
 				positionAndRotationData /= 4096;
 				float z = (positionAndRotationData % 16384) * (72 / 16384f) - 27;
 
-				GameModelManager.models[ghostCarModel].rotate(angle1, angle2, angle3);
+				GameModelManager.models[ghostCarModel].rotate(pitch, yaw, roll);
 				GameModelManager.models[ghostCarModel].position(x, y, z);
 
 				ghostCarMapPositionOffset = new Vector2(x * 4.067405f * (Race.mirrorMode ? -1 : 1), z * 4.067405f);
