@@ -28,9 +28,9 @@ namespace AvatarGrandPrix2
         static Texture2D[] logo2 = new Texture2D[4];
         static Texture2D logo2White;
         public static int animationLoopCounter = 0;
-        static readonly int[] introTrackOrder = new int[12] { 0, 7, 10, 6, 1, 5, 3, 8, 4, 2, 9, 11 };
+        static readonly int[] introTrackOrder = new int[TrackConstants.numberOfTracks] { 0, 7, 10, 6, 1, 5, 3, 8, 4, 2, 9, 11 };
         public static SoundEffectInstance engineSoundEffectInstance;
-        static readonly Vector3[] initialTrackPosition = new Vector3[12]
+        static readonly Vector3[] initialTrackPosition = new Vector3[TrackConstants.numberOfTracks]
         {
             new Vector3(0, 1.175f, 8.877f),             // beach
             Vector3.One,                                // castle
@@ -45,7 +45,7 @@ namespace AvatarGrandPrix2
             Vector3.One,                                    // training
             -Vector3.One                                    // temple
         };
-        static readonly Vector3[] initialTrackTarget = new Vector3[12]
+        static readonly Vector3[] initialTrackTarget = new Vector3[TrackConstants.numberOfTracks]
         {
             new Vector3(0, -29.875f, -62.273f),             // beach
             Vector3.One,                                    // castle
@@ -60,7 +60,7 @@ namespace AvatarGrandPrix2
             Vector3.One,                                    // training
             -Vector3.One                                    // temple
         };
-        static readonly Vector3[] finalTrackPosition = new Vector3[12]
+        static readonly Vector3[] finalTrackPosition = new Vector3[TrackConstants.numberOfTracks]
         {
             new Vector3(0.177074f, 0.1522931f, 8.844486f),      // beach
             Vector3.One,                                        // castle
@@ -75,7 +75,7 @@ namespace AvatarGrandPrix2
             Vector3.One,                                        // training
             -Vector3.One                                        // temple
         };
-        static readonly Vector3[] finalTrackTarget = new Vector3[12]
+        static readonly Vector3[] finalTrackTarget = new Vector3[TrackConstants.numberOfTracks]
         {
             new Vector3(-0.01362111f, 0.0044084f, 0.006053829f),// beach
             Vector3.One,                                        // castle
@@ -90,7 +90,7 @@ namespace AvatarGrandPrix2
             Vector3.One,                                        // training
             -Vector3.One                                        // temple
         };
-        static readonly Vector3[,] trackCarPositions = new Vector3[12, 8] {
+        static readonly Vector3[,] trackCarPositions = new Vector3[TrackConstants.numberOfTracks, 8] {
             {       // beach
                     new Vector3(-0.3f, 0, 4.2f),
                     new Vector3(-0.3f, 0, 6.2f),
@@ -212,7 +212,7 @@ namespace AvatarGrandPrix2
                     new Vector3(-12.25631f, 0.4288769f, 35.76446f)
                 }
         };
-        static readonly int[,] trackCollisionIndexValues = new int[12, 8] {
+        static readonly int[,] trackCollisionIndexValues = new int[TrackConstants.numberOfTracks, 8] {
             { 0, 0, 0, 0, 0, 0, 0, 0 },             // beach
             { 930, 800, 1020, 970, 950, 960, 1100, 920 },   // castle
             { 1670, 1670, 1760, 1550, 1450, 1890, 1610, 1710 }, // city
@@ -226,7 +226,7 @@ namespace AvatarGrandPrix2
             { 0, 0, 50, 1010, 30, 0, 0, 0 },                // training
             { 1420, 1420, 1420, 1420, 1420, 1420, 1420, 1420 }              // temple
         };
-        static readonly float[,] CPUOffLineAmount = new float[12, 8] {
+        static readonly float[,] CPUOffLineAmount = new float[TrackConstants.numberOfTracks, 8] {
             { 0, 0, 0, 0, 0, 0, 0, 0 },         // beach
             { -0.09f, 0.08693956f, 0.08196656f, 0.02093367f, 0.07143638f, -0.001845988f, -0.03791828f, 0.02414409f },   // castle
             { 0.03f, 0.08482583f, 0.09330273f, 0.02325069f, -0.08450294f, 0.0263583f, -0.06148271f, -0.01979119f}, // city 
@@ -240,8 +240,8 @@ namespace AvatarGrandPrix2
             { 0.001f, -0.09287579f, 0, 0.08704809f, 0.03172284f, -0.04590074f, 0.03031402f, 0.01951575f },      // training
             { 0, 0.0239852f, 0.04408877f, -0.08315419f, -0.03623147f, -0.04379785f, -0.09077278f, 0.09455282f }   // temple
         };
-        static readonly int[] forcePowerupType1 = new int[12] { 4, 3, -1, 1, 4, 4, 9, 6, 6, 5, 4, 4 };
-        static readonly int[] forcePowerupType2 = new int[12] { 4, 4, -1, 4, 4, 4, 2, 3, 4, 4, 4, 4 };
+        static readonly int[] forcePowerupType1 = new int[TrackConstants.numberOfTracks] { 4, 3, -1, 1, 4, 4, 9, 6, 6, 5, 4, 4 };
+        static readonly int[] forcePowerupType2 = new int[TrackConstants.numberOfTracks] { 4, 4, -1, 4, 4, 4, 2, 3, 4, 4, 4, 4 };
         static int[] framesWithPowerup = new int[8] { int.MinValue, int.MinValue, int.MinValue, int.MinValue, int.MinValue, int.MinValue, int.MinValue, int.MinValue };
         static Vector3 finalCameraPosition;
         static Vector3 finalCameraTarget;
@@ -359,8 +359,8 @@ namespace AvatarGrandPrix2
             }
             else if (animationLoopCounter >= frameTracksBegin)
             {
-                if (animationLoopCounter - frameTracksBegin < 12 * framesPerTrack
-                    && (animationLoopCounter - frameTracksBegin) % framesPerTrack == 01)
+                if (animationLoopCounter - frameTracksBegin < TrackConstants.numberOfTracks * framesPerTrack
+                    && (animationLoopCounter - frameTracksBegin) % framesPerTrack == 1)
                 {
                     Race.track = introTrackOrder[((animationLoopCounter - frameTracksBegin) / framesPerTrack)];
                     TitleScreen.showTrackBackground(Race.track);
@@ -406,7 +406,7 @@ namespace AvatarGrandPrix2
                     if (animationLoopCounter > 680)
                         Audio.playSoundEffect(Car.invisibilitySound);
                 }
-                else if (animationLoopCounter - frameTracksBegin > 108f)
+                else if (animationLoopCounter - frameTracksBegin > 108)
                 {
                     for (int z = 0; z < 8; ++z)
                     {
@@ -422,12 +422,12 @@ namespace AvatarGrandPrix2
                     }
                     Race.calculateCarCollisions();
                 }
-                if (animationLoopCounter - frameTracksBegin < 12 * framesPerTrack + 120)
+                if (animationLoopCounter - frameTracksBegin < TrackConstants.numberOfTracks * framesPerTrack + 120)
                 {
                     float volume;
-                    if (animationLoopCounter - frameTracksBegin > 12 * framesPerTrack)
+                    if (animationLoopCounter - frameTracksBegin > TrackConstants.numberOfTracks * framesPerTrack)
                     {
-                        volume = UsefulStuff.transition(frameTracksBegin + 12 * framesPerTrack + 150, frameTracksBegin + 12 * framesPerTrack, animationLoopCounter, false, false, .5f);
+                        volume = UsefulStuff.transition(frameTracksBegin + TrackConstants.numberOfTracks * framesPerTrack + 150, frameTracksBegin + TrackConstants.numberOfTracks * framesPerTrack, animationLoopCounter, false, false, .5f);
                     }
                     else
                     {
@@ -435,7 +435,7 @@ namespace AvatarGrandPrix2
                     }
                     Race.setCarSoundEffectVolumes(volume);
                 }
-                else if (animationLoopCounter - frameTracksBegin == 12 * framesPerTrack + 120)
+                else if (animationLoopCounter - frameTracksBegin == TrackConstants.numberOfTracks * framesPerTrack + 120)
                 {
                     for (int z = 0; z < Race.carsInThisRace; ++z)
                     {
@@ -445,9 +445,9 @@ namespace AvatarGrandPrix2
                     }
                 }
 
-                if (animationLoopCounter - frameTracksBegin < 12 * framesPerTrack)
+                if (animationLoopCounter - frameTracksBegin < TrackConstants.numberOfTracks * framesPerTrack)
                 {
-                    if (animationLoopCounter > 680 && animationLoopCounter - frameTracksBegin < framesPerTrack * 12 - 90)
+                    if (animationLoopCounter > 680 && animationLoopCounter - frameTracksBegin < framesPerTrack * TrackConstants.numberOfTracks - 90)
                     {
                         Camera.wideScreenProjection = Matrix.CreatePerspectiveFieldOfView(MathHelper.PiOver4 * UsefulStuff.doubleTransition(0, framesPerTrack, (animationLoopCounter - frameTracksBegin) % framesPerTrack, true, 6, .1f, 1), 1.7777778f, .05f, 100);
                     }
@@ -538,7 +538,7 @@ namespace AvatarGrandPrix2
                         }
                         Game1.cameras[0].setView(position, target);
                     }
-                    if (animationLoopCounter - frameTracksBegin == 12 * framesPerTrack - 1)
+                    if (animationLoopCounter - frameTracksBegin == TrackConstants.numberOfTracks * framesPerTrack - 1)
                     {
                         finalCameraPosition = Game1.cameras[0].position;
                         finalCameraTarget = Game1.cameras[0].target;
@@ -546,9 +546,9 @@ namespace AvatarGrandPrix2
                 }
                 else
                 {
-                    Game1.cameras[0].setView(UsefulStuff.positionTransition(0, 150, animationLoopCounter - frameTracksBegin - 12 * framesPerTrack, true, true, finalCameraPosition.X, finalCameraPosition.Y, finalCameraPosition.Z,
+                    Game1.cameras[0].setView(UsefulStuff.positionTransition(0, 150, animationLoopCounter - frameTracksBegin - TrackConstants.numberOfTracks * framesPerTrack, true, true, finalCameraPosition.X, finalCameraPosition.Y, finalCameraPosition.Z,
                                                                             -14.8882f, 12.57857f, 6.083109f),
-                                             UsefulStuff.positionTransition(0, 150, animationLoopCounter - frameTracksBegin - 12 * framesPerTrack, true, true, finalCameraTarget.X, finalCameraTarget.Y, finalCameraTarget.Z,
+                                             UsefulStuff.positionTransition(0, 150, animationLoopCounter - frameTracksBegin - TrackConstants.numberOfTracks * framesPerTrack, true, true, finalCameraTarget.X, finalCameraTarget.Y, finalCameraTarget.Z,
                                                                             -1.149261f, -9.847006f, 40.49725f));
                 }
             }
@@ -628,7 +628,7 @@ namespace AvatarGrandPrix2
             }
 
             if (animationLoopCounter > 680
-                && animationLoopCounter < frameTracksBegin + (12 - 1) * framesPerTrack + 20)
+                && animationLoopCounter < frameTracksBegin + (TrackConstants.numberOfTracks - 1) * framesPerTrack + 20)
             {
                 UsefulStuff.fadeScreen(0, 5, (animationLoopCounter - frameTracksBegin) % framesPerTrack, false);
 
@@ -712,10 +712,10 @@ namespace AvatarGrandPrix2
             for (int z = 0; z < logo2.Length; ++z)
             {
                 int f = Math.Max(130 + z * 20 - frame, 0);
-                float v = UsefulStuff.transition(0, 130, f, false);
+                float spiralDistance = UsefulStuff.transition(0, 130, f, false);
                 Vector2 p = logo2Positions[z] + new Vector2(
-                            (float)Math.Sin(f / 8f) * 500 * v,
-                            (float)Math.Cos(f / 8f) * 500 * v);
+                            (float)Math.Sin(f / 8f) * 500 * spiralDistance,
+                            (float)Math.Cos(f / 8f) * 500 * spiralDistance);
 
                 float a = UsefulStuff.transition(130, 0, f, false);
 

@@ -84,7 +84,7 @@ namespace AvatarGrandPrix2
             Game1.loadProgress = 0.9337f;
 
             for (byte i = 0; i < 3; i++)
-                Podium.GPTrophies[i] = GameModelManager.addModel(game.Content.Load<Model>("models\\GPTrophy" + (int)i), GameModel.Lights.Three, GameModel.ShadowMode.CastDrawAndRender);
+                Podium.GPTrophies[i] = GameModelManager.addModel(game.Content.Load<Model>("models\\GPTrophy" + i), GameModel.Lights.Three, GameModel.ShadowMode.CastDrawAndRender);
 
             Game1.loadProgress = 0.9478f;
 

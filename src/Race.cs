@@ -748,8 +748,8 @@ namespace AvatarGrandPrix2
                     }
 
                     int i5 = (int)UsefulStuff.transition(201, 171, raceResultsCounter - Tournament.previousTournamentPositions[c] * 3, true, true, -500);
-                    int i6 = Tournament.previousTournamentPoints[c] + (qualifyingLap ? Math.Min(pointsGained, Tournament.pointsForQualifyingPositions[carsInThisRace - 2][cars[c].racePosition]) : Math.Min(pointsGained, Tournament.pointsForFinishingPositions[carsInThisRace - 2][cars[c].racePosition] + (Tournament.fastestLapCarIndex == c ? 2 : 0)));
-                    string tournamentPointsTotalString = i6 < Tournament.pointsStrings.GetLength(0) ? Tournament.pointsStrings[i6, 0] : i6 + " Pts";
+                    int tournamentPointsTotal = Tournament.previousTournamentPoints[c] + (qualifyingLap ? Math.Min(pointsGained, Tournament.pointsForQualifyingPositions[carsInThisRace - 2][cars[c].racePosition]) : Math.Min(pointsGained, Tournament.pointsForFinishingPositions[carsInThisRace - 2][cars[c].racePosition] + (Tournament.fastestLapCarIndex == c ? 2 : 0)));
+                    string tournamentPointsTotalString = tournamentPointsTotal < Tournament.pointsStrings.GetLength(0) ? Tournament.pointsStrings[tournamentPointsTotal, 0] : tournamentPointsTotal + " Pts";
 
                     //Draw old position number
                     if (raceResultsStatisticsCounter != 60)
@@ -769,35 +769,35 @@ namespace AvatarGrandPrix2
 
                     if (raceResultsStatisticsCounter > 0)
                     {
-                        int i8 = Tournament.previousTournamentPositions[c] * 50 + i5 + i4 + yOffset - 5;
+                        int statisticsY = Tournament.previousTournamentPositions[c] * 50 + i5 + i4 + yOffset - 5;
 
-                        Text.drawText(gamerTag, 0, 1371 - scorebarX, i8, textColour2, textOutlineColour);
-                        Text.drawText(Tournament.tournamentTotalTimesString[c], 0, 1890 - scorebarX, i8, textColour, textOutlineColour);
-                        i8 += 17;
+                        Text.drawText(gamerTag, 0, 1371 - scorebarX, statisticsY, textColour2, textOutlineColour);
+                        Text.drawText(Tournament.tournamentTotalTimesString[c], 0, 1890 - scorebarX, statisticsY, textColour, textOutlineColour);
+                        statisticsY += 17;
 
                         for (int d = 0; d < carsInThisRace; d++)
                         {
-                            Text.drawText(racePositionStatistics[d], 0, 1371 - scorebarX + d * 110, i8, Car.racePositionColours[d] * yTransition, textOutlineColour);
-                            Text.drawText(Tournament.tournamentFinishingPositions[c, d].ToString(), 0, 1371 - scorebarX + d * 110 + racePositionStatisticsWidths[d], i8, Car.racePositionColours[d] * yTransition, textOutlineColour);
+                            Text.drawText(racePositionStatistics[d], 0, 1371 - scorebarX + d * 110, statisticsY, Car.racePositionColours[d] * yTransition, textOutlineColour);
+                            Text.drawText(Tournament.tournamentFinishingPositions[c, d].ToString(), 0, 1371 - scorebarX + d * 110 + racePositionStatisticsWidths[d], statisticsY, Car.racePositionColours[d] * yTransition, textOutlineColour);
                         }
-                        i8 += 17;
+                        statisticsY += 17;
 
-                        Text.drawText(tournamentPointsTotalString, 0, 1371 - scorebarX, i8, textColour, textOutlineColour);
-                        Text.drawText(Tournament.tournamentTotalFastestLapsString[c], 0, 1504 - scorebarX, i8, textColour, textOutlineColour);
+                        Text.drawText(tournamentPointsTotalString, 0, 1371 - scorebarX, statisticsY, textColour, textOutlineColour);
+                        Text.drawText(Tournament.tournamentTotalFastestLapsString[c], 0, 1504 - scorebarX, statisticsY, textColour, textOutlineColour);
 
                         if (cars[c].carType == Car.CarType.Human)
                         {
-                            Text.drawText(totalRaceStatistics[c], 0, 1634 - scorebarX, i8, textColour, textOutlineColour);
+                            Text.drawText(totalRaceStatistics[c], 0, 1634 - scorebarX, statisticsY, textColour, textOutlineColour);
                         }
 
                         int startX = 1887 - scorebarX;
                         if (Tournament.tournamentRecentForm[c].Count > 0)
                         {
-                            Text.drawText("Recent:", 0, startX, i8, textColour, textOutlineColour);
+                            Text.drawText("Recent:", 0, startX, statisticsY, textColour, textOutlineColour);
                             startX += (int)Text.fonts[0].MeasureString("Recent:").X + 10;
                             for (int d = Tournament.tournamentRecentForm[c].Count - 1; d >= 0; d--)
                             {
-                                Text.drawText(Tournament.tournamentRecentForm[c][d].ToString(), 0, startX, i8, Car.racePositionColours[Tournament.tournamentRecentForm[c][d] - 1] * yTransition, textOutlineColour);
+                                Text.drawText(Tournament.tournamentRecentForm[c][d].ToString(), 0, startX, statisticsY, Car.racePositionColours[Tournament.tournamentRecentForm[c][d] - 1] * yTransition, textOutlineColour);
                                 startX += 19;
                             }
                         }
@@ -892,9 +892,9 @@ namespace AvatarGrandPrix2
             Race.raceResultsCounter = 0;
             Race.raceResultsStatisticsCounter = 0;
             Race.raceStarted = Tournament.tournamentType == Tournament.TournamentType.TestDrive;
-            Race.frameCounter = Tournament.tournamentType == Tournament.TournamentType.TestDrive ? 500 : (byte)0;
+            Race.frameCounter = Tournament.tournamentType == Tournament.TournamentType.TestDrive ? 500 : 0;
             Race.trackRecordAttempt = totalLaps == 1 && (qualifyingLap || carsInThisRace == 1) && powerups == PowerupModes.Off;
-            Race.firstHumanCarOnLastLap = totalLaps == 1 ? (firstHumanCarOnLastLap = 1000000) : 0;
+            Race.firstHumanCarOnLastLap = totalLaps == 1 ? 1000000 : 0;
             Race.firstHumanCarFinished = 0;
             Race.firstHumanCarIndex = -1;
             Race.paused = -1;
@@ -948,7 +948,7 @@ namespace AvatarGrandPrix2
 
 
             gridMapPosition = new Vector2(0.0f, reverseMode ? 0.0f : 32.53924f);
-            GameModelManager.shadowRenderTargetType = (GameModelManager.ShadowRenderTargetType)(qualifyingLap ? 1 : 0);
+            GameModelManager.shadowRenderTargetType = qualifyingLap ? GameModelManager.ShadowRenderTargetType.OnePerCamera : GameModelManager.ShadowRenderTargetType.One;
             TrackConstants.turnShadowsOnForTrack(track);
 
             if (Race.qualifyingLap)
@@ -1095,10 +1095,10 @@ namespace AvatarGrandPrix2
             Race.timeTrialTargetString = "Target Time: " + Race.timeTrialTargetStringWithoutPrefix;
             Race.timeTrialTargetStringShort = "Target: " + Race.timeTrialTargetStringWithoutPrefix;
 
-            int track5thFastestTime = TitleScreen.getOnlineScoreboardIndex(track, CC, mirrorMode, reverseMode);
-            if (Race.trackRecordAttempt && OnlineScores.onlineScoresStructure.localHighScoreScores[track5thFastestTime].Count > 0)
+            int onlineScoreboardIndex = TitleScreen.getOnlineScoreboardIndex(track, CC, mirrorMode, reverseMode);
+            if (Race.trackRecordAttempt && OnlineScores.onlineScoresStructure.localHighScoreScores[onlineScoreboardIndex].Count > 0)
             {
-                Race.trackRecordTargetString = "Track Record: " + Race.timeToString("", OnlineScores.onlineScoresStructure.localHighScoreScores[track5thFastestTime][0], -1) + " - " + OnlineScores.onlineScoresStructure.localHighScoreNames[track5thFastestTime][0];
+                Race.trackRecordTargetString = "Track Record: " + Race.timeToString("", OnlineScores.onlineScoresStructure.localHighScoreScores[onlineScoreboardIndex][0], -1) + " - " + OnlineScores.onlineScoresStructure.localHighScoreNames[onlineScoreboardIndex][0];
             }
             else
             {
@@ -1536,7 +1536,7 @@ namespace AvatarGrandPrix2
             //If qualifyingLap is false at this point, then a race must have just finished and the actual results have just been updated: otherwise update qualifyingPositions
             if (Race.qualifyingLap == false)
             {
-                TitleScreen.storageStructure.nextRaceMusic = (byte)((TitleScreen.storageStructure.nextRaceMusic + 1) % 3);
+                TitleScreen.storageStructure.nextRaceMusic = (byte)((TitleScreen.storageStructure.nextRaceMusic + 1) % raceSongs.Length);
             }
             else
             {
@@ -1901,7 +1901,7 @@ namespace AvatarGrandPrix2
 
         private static void updateTournamentWins()
         {
-            int gridPositions = (Race.mirrorMode ? 1 : 0) + (Race.reverseMode ? 2 : 0);
+            int mirrorAndReverse = (Race.mirrorMode ? 1 : 0) + (Race.reverseMode ? 2 : 0);
             bool updated = false;
 
             if (Tournament.tournamentType == Tournament.TournamentType.GrandPrix)
@@ -1914,19 +1914,19 @@ namespace AvatarGrandPrix2
                         {
                             if (TitleScreen.storageStructure.gamerTags[i] == Input.getGamerTagPlayerIndex(c))
                             {
-                                if (Tournament.tournamentPoints[c] > TitleScreen.storageStructure.grandPrixTournamentPoints[i][Race.CC, gridPositions])
+                                if (Tournament.tournamentPoints[c] > TitleScreen.storageStructure.grandPrixTournamentPoints[i][Race.CC, mirrorAndReverse])
                                 {
-                                    TitleScreen.storageStructure.grandPrixTournamentPoints[i][Race.CC, gridPositions] = (byte)Tournament.tournamentPoints[c];
+                                    TitleScreen.storageStructure.grandPrixTournamentPoints[i][Race.CC, mirrorAndReverse] = (byte)Tournament.tournamentPoints[c];
                                     updated = true;
                                 }
-                                if (Tournament.tournamentPositions[c] < TitleScreen.storageStructure.grandPrixTournamentPositions[i][Race.CC, gridPositions])
+                                if (Tournament.tournamentPositions[c] < TitleScreen.storageStructure.grandPrixTournamentPositions[i][Race.CC, mirrorAndReverse])
                                 {
-                                    if (Tournament.tournamentPositions[c] == 0 && TitleScreen.storageStructure.grandPrixTournamentPositions[i][Race.CC, gridPositions] != 0)
+                                    if (Tournament.tournamentPositions[c] == 0 && TitleScreen.storageStructure.grandPrixTournamentPositions[i][Race.CC, mirrorAndReverse] != 0)
                                     {
                                         TitleScreen.storageStructure.stars[i]++;
                                     }
 
-                                    TitleScreen.storageStructure.grandPrixTournamentPositions[i][Race.CC, gridPositions] = (byte)Tournament.tournamentPositions[c];
+                                    TitleScreen.storageStructure.grandPrixTournamentPositions[i][Race.CC, mirrorAndReverse] = (byte)Tournament.tournamentPositions[c];
                                     updated = true;
                                 }
                                 break;
@@ -1941,14 +1941,14 @@ namespace AvatarGrandPrix2
                 {
                     if (TitleScreen.storageStructure.gamerTags[i] == Input.getGamerTagPlayerIndex(0))
                     {
-                        if (Tournament.tournamentTotalTimes[0] < TitleScreen.storageStructure.timeTrialTournamentTimes[i][Race.CC, gridPositions])
+                        if (Tournament.tournamentTotalTimes[0] < TitleScreen.storageStructure.timeTrialTournamentTimes[i][Race.CC, mirrorAndReverse])
                         {
-                            if (TitleScreen.storageStructure.timeTrialTournamentTimes[i][Race.CC, gridPositions] == long.MaxValue)
+                            if (TitleScreen.storageStructure.timeTrialTournamentTimes[i][Race.CC, mirrorAndReverse] == long.MaxValue)
                             {
                                 TitleScreen.storageStructure.stars[i]++;
                             }
 
-                            TitleScreen.storageStructure.timeTrialTournamentTimes[i][Race.CC, gridPositions] = Tournament.tournamentTotalTimes[0];
+                            TitleScreen.storageStructure.timeTrialTournamentTimes[i][Race.CC, mirrorAndReverse] = Tournament.tournamentTotalTimes[0];
                             updated = true;
                         }
                         break;
@@ -1982,7 +1982,7 @@ namespace AvatarGrandPrix2
             }
 
             short receivedPoints = packetReader.ReadInt16();
-            Tournament.tournamentPoints[senderIndex] = receivedPoints < 0 ? (short)0 : receivedPoints;
+            Tournament.tournamentPoints[senderIndex] = receivedPoints < 0 ? 0 : receivedPoints;
             for (int c = 0; c < 8; c++)
             {
                 Tournament.tournamentFinishingPositions[senderIndex, c] = packetReader.ReadInt16();
@@ -2022,22 +2022,22 @@ namespace AvatarGrandPrix2
                             }
                             else if (Tournament.tournamentPoints[c] == Tournament.tournamentPoints[d])
                             {
-                                bool difference = true;
+                                bool tiedOnFinishingPositions = true;
                                 for (int e = 0; e < 8; e++)
                                 {
                                     if (Tournament.tournamentFinishingPositions[c, e] > Tournament.tournamentFinishingPositions[d, e])
                                     {
                                         Tournament.tournamentPositions[c]--;
-                                        difference = false;
+                                        tiedOnFinishingPositions = false;
                                         break;
                                     }
                                     else if (Tournament.tournamentFinishingPositions[c, e] < Tournament.tournamentFinishingPositions[d, e])
                                     {
-                                        difference = false;
+                                        tiedOnFinishingPositions = false;
                                         break;
                                     }
                                 }
-                                if (difference)
+                                if (tiedOnFinishingPositions)
                                 {
                                     if (Tournament.tournamentTotalTimes[c] < Tournament.tournamentTotalTimes[d] || (Tournament.tournamentTotalTimes[c] == Tournament.tournamentTotalTimes[d] && c < d))
                                     {

@@ -115,7 +115,7 @@ namespace AvatarGrandPrix2
                 lastSkipViaYButton = true;
                 if (testDriveCounter / 60 == 10)
                 {
-                    Powerups.assignPowerup(0, 3);
+                    Powerups.assignPowerup(0, (int)Powerups.PowerupType.Rocket);
                 }
             }
 
@@ -179,14 +179,14 @@ namespace AvatarGrandPrix2
             int currentHeight = testDriveTextTop;
             int index = testDriveCounter / 60;
             int lines;
-            bool aw = Input.playerSignedIn(0) &&
+            bool accelerateWithButtons = Input.playerSignedIn(0) &&
                     Gamer.SignedInGamers[Input.intToPlayerIndex(Input.playerControllers[0])].GameDefaults.AccelerateWithButtons;
-            bool bw = Input.playerSignedIn(0) &&
+            bool brakeWithButtons = Input.playerSignedIn(0) &&
                     Gamer.SignedInGamers[Input.intToPlayerIndex(Input.playerControllers[0])].GameDefaults.BrakeWithButtons;
 
-            if (aw && testDriveInstructionsAccelerateWithButtons[index] != "")
+            if (accelerateWithButtons && testDriveInstructionsAccelerateWithButtons[index] != "")
                 lines = testDriveInstructionsSplitAccelerateWithButtons[index].Length;
-            else if (bw && testDriveInstructionsBrakeWithButtons[index] != "")
+            else if (brakeWithButtons && testDriveInstructionsBrakeWithButtons[index] != "")
                 lines = testDriveInstructionsSplitBrakeWithButtons[index].Length;
             else
                 lines = testDriveInstructionsSplit[index].Length;
@@ -195,11 +195,11 @@ namespace AvatarGrandPrix2
                 Color.Black * aVal * 0.5f);
             for (int i = 0; i < lines; ++i)
             {
-                if (aw && testDriveInstructionsAccelerateWithButtons[index] != "")
+                if (accelerateWithButtons && testDriveInstructionsAccelerateWithButtons[index] != "")
                 {
                     Text.drawText(testDriveInstructionsSplitAccelerateWithButtons[index][i], 0, -1000271, currentHeight, Color.White * aVal, Color.Black * aVal, 1f, 0.7f, SpriteEffects.None);
                 }
-                else if (bw && testDriveInstructionsBrakeWithButtons[index] != "")
+                else if (brakeWithButtons && testDriveInstructionsBrakeWithButtons[index] != "")
                 {
                     Text.drawText(testDriveInstructionsSplitBrakeWithButtons[index][i], 0, -1000271, currentHeight, Color.White * aVal, Color.Black * aVal, 1f, 0.7f, SpriteEffects.None);
                 }

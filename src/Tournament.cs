@@ -44,7 +44,7 @@ namespace AvatarGrandPrix2
         private static Race.CPUCars quickRaceCPUCarQuality;
         public static string fastestLapTimeString;
         public static int fastestLapCarIndex;
-        public static int[] trackOrder = new int[12];
+        public static int[] trackOrder = new int[TrackConstants.numberOfTracks];
         public static bool hadFirstRace = false;
         public static int timeTrialLives;
         public static bool lostALifeThisRace = false;
@@ -307,23 +307,23 @@ namespace AvatarGrandPrix2
                             else if (tournamentPoints[k] == tournamentPoints[m])
                             {
                                 // Points tie - the team with the most top finishes (in position order) is considered best
-                                bool next = true;
+                                bool tiedOnFinishingPositions = true;
                                 for (int n = 0; n < 8; n++)
                                 {
                                     if (tournamentFinishingPositions[k, n] > tournamentFinishingPositions[m, n])
                                     {
                                         tournamentPositions[k]--;
-                                        next = false;
+                                        tiedOnFinishingPositions = false;
                                         break;
                                     }
                                     else if (tournamentFinishingPositions[k, n] < tournamentFinishingPositions[m, n])
                                     {
-                                        next = false;
+                                        tiedOnFinishingPositions = false;
                                         break;
                                     }
                                 }
 
-                                if (next && (tournamentTotalTimes[k] < tournamentTotalTimes[m] || (tournamentTotalTimes[k] == tournamentTotalTimes[m] && k < m)))
+                                if (tiedOnFinishingPositions && (tournamentTotalTimes[k] < tournamentTotalTimes[m] || (tournamentTotalTimes[k] == tournamentTotalTimes[m] && k < m)))
                                 {
                                     // They finished all races in the same positions - strange but ok
                                     // If it's still equal, they can only be
@@ -462,7 +462,7 @@ namespace AvatarGrandPrix2
         public static void setTracksInOrder()
         {
             // set tracks in natural order
-            for (int k = 0; k < 12; k++)
+            for (int k = 0; k < TrackConstants.numberOfTracks; k++)
             {
                 trackOrder[k] = k;
             }
@@ -475,8 +475,8 @@ namespace AvatarGrandPrix2
             // Quickly shuffle the elements around
             for (int k = 0; k < 10000; k++)
             {
-                int m = UsefulStuff.random.Next(12);
-                int n = UsefulStuff.random.Next(12);
+                int m = UsefulStuff.random.Next(TrackConstants.numberOfTracks);
+                int n = UsefulStuff.random.Next(TrackConstants.numberOfTracks);
                 if (m != n)
                 {
                     int t = trackOrder[m];
@@ -488,7 +488,7 @@ namespace AvatarGrandPrix2
 
         private static int getNextTournamentTrack(int currentTrack)
         {
-            for (int i = 0; i < 11; i++)
+            for (int i = 0; i < TrackConstants.numberOfTracks - 1; i++)
             {
                 if (trackOrder[i] == currentTrack)
                 {
