@@ -70,9 +70,9 @@ namespace AvatarGrandPrix2
         static int[] powerupBoxVertexOffset = new int[19];
         static int[,] powerupVertexOffsets = new int[powerupTypes, 4];
         static int[] powerupBoxesState = new int[maxPowerupBoxes];
-        public static int[,] powerupsState = new int[powerupTypes, 3];
-        static float[,] powerupInitialHeight = new float[powerupTypes, 3], powerupTargetHeight = new float[powerupTypes, 3];
-        static int[,] powerupsParentCars = new int[powerupTypes, 3];
+        public static int[,] powerupsState = new int[powerupTypes, maxPowerupsOfOneType];
+        static float[,] powerupInitialHeight = new float[powerupTypes, maxPowerupsOfOneType], powerupTargetHeight = new float[powerupTypes, maxPowerupsOfOneType];
+        static int[,] powerupsParentCars = new int[powerupTypes, maxPowerupsOfOneType];
 
         /// <summary>
         /// Stores vertex information for the powerups.  Powerup boxes first, then the powerups drawn with a z-buffer;
@@ -89,11 +89,11 @@ namespace AvatarGrandPrix2
         public static SoundEffect questionMarkSound;
         static int explosionParticle, blueSparkParticle;
         static SoundEffect magnetSound, magnetExplodeSound;
-        static Car[] rocketControlCars = new Car[3], bombControlCars = new Car[3];
+        static Car[] rocketControlCars = new Car[maxPowerupsOfOneType], bombControlCars = new Car[maxPowerupsOfOneType];
         static SoundEffect fireRocketSound;
         public static SoundEffect thunderSound;
         static SoundEffect shieldOnSound, shieldOffSound, dropItemSound, rollingBombSound;
-        static SoundEffectInstance[] rollingBombSoundEffectInstance = new SoundEffectInstance[3];
+        static SoundEffectInstance[] rollingBombSoundEffectInstance = new SoundEffectInstance[maxPowerupsOfOneType];
         public static bool[,] powerupOnRightSideOfTrack = new bool[powerupTypes, maxPowerupsOfOneType];
         //two buffers of each kind, alternated every frame.
         static DynamicVertexBuffer dynamicVertexBufferZBuffer1, dynamicVertexBufferZBuffer2,
@@ -145,25 +145,25 @@ namespace AvatarGrandPrix2
 
             //particle types that can appear anywhere are set up here.
             {
-                float initialSize = 0.15f, sizeChange = 1.075f, maxLifetime = 0.5f, postMaxAlphaChange = -0.02f;
-                Vector3 acceleration = new Vector3(0, 0.005f, 0), rotationChangePerUpdate = new Vector3(0.001f, 0.0002f, 0.001f);
-                float maxRotationDistance = 0.125f;
-                Vector2[] extractedUVs = new Vector2[4] {
+                float startingScale = 0.15f, scaleMultiplier = 1.075f, startingAlpha = 0.5f, alphaChange = -0.02f;
+                Vector3 positionChange = new Vector3(0, 0.005f, 0), randomPositionChange = new Vector3(0.001f, 0.0002f, 0.001f);
+                float textureScale = 0.125f;
+                Vector2[] textureCoordinates = new Vector2[4] {
 			        new Vector2(0.25f, 0), new Vector2(0.375f, 0), new Vector2(0.25f, 0.125f), new Vector2(0.375f, 0.125f) };
-                explosionParticle = Particle3D.addParticleType(initialSize, sizeChange, maxLifetime, postMaxAlphaChange,
-                    acceleration, rotationChangePerUpdate, maxRotationDistance, extractedUVs);
+                explosionParticle = Particle3D.addParticleType(startingScale, scaleMultiplier, startingAlpha, alphaChange,
+                    positionChange, randomPositionChange, textureScale, textureCoordinates);
 
-                initialSize = 0.15f;
-                sizeChange = 1.05f;
-                maxLifetime = 0.3f;
-                postMaxAlphaChange = -0.0075f;
-                acceleration = Vector3.Zero;
-                rotationChangePerUpdate = new Vector3(0.005f);
-                maxRotationDistance = 0.125f;
-                extractedUVs = new Vector2[4] {
+                startingScale = 0.15f;
+                scaleMultiplier = 1.05f;
+                startingAlpha = 0.3f;
+                alphaChange = -0.0075f;
+                positionChange = Vector3.Zero;
+                randomPositionChange = new Vector3(0.005f);
+                textureScale = 0.125f;
+                textureCoordinates = new Vector2[4] {
 			        new Vector2(0.25f, 0.25f), new Vector2(0.375f, 0.25f), new Vector2(0.25f, 0.375f), new Vector2(0.375f, 0.375f) };
-                blueSparkParticle = Particle3D.addParticleType(initialSize, sizeChange, maxLifetime, postMaxAlphaChange,
-                    acceleration, rotationChangePerUpdate, maxRotationDistance, extractedUVs);
+                blueSparkParticle = Particle3D.addParticleType(startingScale, scaleMultiplier, startingAlpha, alphaChange,
+                    positionChange, randomPositionChange, textureScale, textureCoordinates);
             }
 
             //Set up cars for controlling items
@@ -175,7 +175,7 @@ namespace AvatarGrandPrix2
 
             /*Set up vertexdeclaration for powerups*/
             Game1.loadProgress = 0.6307f;
-            float[] powerupBox, powerup;
+            float[] powerupBox;
             powerupBox = convertModelToFloatData(game.Content.Load<Model>("models\\powerup"), true, false, true);
             for (int j = 0; j < maxPowerupBoxes + 1; j++)
             {
@@ -437,8 +437,8 @@ namespace AvatarGrandPrix2
                         }
                         bombControlCars[j].frontWheelYaw = MathHelper.Clamp(bombControlCars[j].frontWheelYaw, -0.2f, 0.2f);
                         bombControlCars[j].yaw = (Race.reverseMode ?
-                            TrackConstants.trackAnglesActualReverse[Race.track][bombControlCars[j].trackCollisionIndex / powerupTypes] :
-                            TrackConstants.trackAnglesActual[Race.track][bombControlCars[j].trackCollisionIndex / powerupTypes]) +
+                            TrackConstants.trackAnglesActualReverse[Race.track][bombControlCars[j].trackCollisionIndex / TrackConstants.collisionStride] :
+                            TrackConstants.trackAnglesActual[Race.track][bombControlCars[j].trackCollisionIndex / TrackConstants.collisionStride]) +
                             bombControlCars[j].frontWheelYaw;
                         float carSpeedMultiplier = 0.3f - UsefulStuff.transition(0, 30, powerupsState[i, j], false, false, 0.1f);
                         bombControlCars[j].sinYaw = (float)Math.Sin(bombControlCars[j].yaw) * carSpeedMultiplier;
@@ -480,7 +480,7 @@ namespace AvatarGrandPrix2
                                     powerupsState[l, k] = powerupLifeFrames + 1;
                                     powerupsState[i, j] = powerupLifeFrames + 1;
                                     rollingBombSoundEffectInstance[j].Volume = 0;
-                                    for (int m = 0; m < powerupTypes; m++)
+                                    for (int m = 0; m < 10; m++)
                                     {
                                         ParticleEngine3D.addParticle(explosionParticle, bombControlCars[j].position, 0.2f, 0.1f, 0.2f, 1.75f, -1, Vector3.Zero);
                                     }
@@ -549,10 +549,10 @@ namespace AvatarGrandPrix2
                     else if (i == (int)PowerupType.Magnet && powerupsState[i, j] >= 0)
                     {
                         powerupPositions[i, j] = Race.cars[powerupsParentCars[i, j]].position + hoveringPowerupYOffset;
-                        powerupPositions[i, j].Y += UsefulStuff.wave(15, (int)Math.Min(powerupsState[i, j], 60), 0.015f, 0);
+                        powerupPositions[i, j].Y += UsefulStuff.wave(15, Math.Min(powerupsState[i, j], 60), 0.015f, 0);
 
                         float magnetAmount = UsefulStuff.wave(20, powerupsState[i, j], 0.25f, 0);
-                        float scaleAmount = UsefulStuff.transition(1, 60, (int)Math.Min(powerupsState[i, j], 60), true, true, 0.6f) + 1;
+                        float scaleAmount = UsefulStuff.transition(1, 60, Math.Min(powerupsState[i, j], 60), true, true, 0.6f) + 1;
                         if (ZBufferArray[i])
                         {
                             for (int k = powerupVertexOffsets[i, j]; k < powerupVertexOffsets[i, j + 1]; k++)
@@ -1019,7 +1019,7 @@ namespace AvatarGrandPrix2
                     chosenPowerupInstance = getNextFreePowerupInstance(chosenPowerupType, true);
                     if (chosenPowerupInstance == -1)
                     {
-                        chosenPowerupType = 4;
+                        chosenPowerupType = (int)PowerupType.Lightning;
                         chosenPowerupInstance = getNextFreePowerupInstance(chosenPowerupType, true);
                     }
                 }
@@ -1119,11 +1119,11 @@ namespace AvatarGrandPrix2
                     Race.cars[index].lightningEffect = 15;
                     if (Tournament.tournamentType == Tournament.TournamentType.XBoxLive)
                     {
-                        Race.cars[index].networkAvatar.startAnimation(Car.avatarLightningAnimation, powerupTypes, Avatar.AvatarAnimationType.PlayImmediately);
+                        Race.cars[index].networkAvatar.startAnimation(Car.avatarLightningAnimation, 10, Avatar.AvatarAnimationType.PlayImmediately);
                     }
                     else
                     {
-                        Race.cars[index].avatar.startAnimation(Car.avatarLightningAnimation, powerupTypes, Avatar.AvatarAnimationType.PlayImmediately);
+                        Race.cars[index].avatar.startAnimation(Car.avatarLightningAnimation, 10, Avatar.AvatarAnimationType.PlayImmediately);
                     }
                     for (int i = 0; i < Race.carsInThisRace; i++)
                     {
@@ -1172,12 +1172,12 @@ namespace AvatarGrandPrix2
                         if (Tournament.tournamentType == Tournament.TournamentType.XBoxLive)
                         {
                             Race.cars[index].networkAvatar.startAnimation(Car.avatarUseMagnetAnimation,
-                                powerupTypes, Avatar.AvatarAnimationType.PlayImmediately);
+                                10, Avatar.AvatarAnimationType.PlayImmediately);
                         }
                         else
                         {
                             Race.cars[index].avatar.startAnimation(Car.avatarUseMagnetAnimation,
-                                powerupTypes, Avatar.AvatarAnimationType.PlayImmediately);
+                                10, Avatar.AvatarAnimationType.PlayImmediately);
                         }
                     }
                     else if ((PowerupType)powerupType == PowerupType.Rocket)
@@ -1185,7 +1185,7 @@ namespace AvatarGrandPrix2
                         powerupInitialHeight[powerupType, powerupInstance] = hoveringPowerupYOffset.Y + hoverHeight.Y;
                         powerupTargetHeight[powerupType, powerupInstance] = powerupHeightOffGround[powerupType];
                         rocketControlCars[powerupInstance].position = Race.cars[index].position;
-                        rocketControlCars[powerupInstance].yaw = Race.cars[index].yaw - (float)Race.cars[index].driftAmount / 100;
+                        rocketControlCars[powerupInstance].yaw = Race.cars[index].yaw - Race.cars[index].driftAmount / 100;
                         rocketControlCars[powerupInstance].sinYaw = (float)Math.Sin(rocketControlCars[powerupInstance].yaw) * 0.25f;
                         rocketControlCars[powerupInstance].cosYaw = (float)Math.Cos(rocketControlCars[powerupInstance].yaw) * 0.25f;
                         rocketControlCars[powerupInstance].trackCollisionIndex = Race.cars[index].trackCollisionIndex;
@@ -1209,8 +1209,8 @@ namespace AvatarGrandPrix2
                         powerupTargetHeight[powerupType, powerupInstance] = powerupHeightOffGround[powerupType];
                         bombControlCars[powerupInstance].position = Race.cars[index].position;
                         bombControlCars[powerupInstance].yaw = Race.reverseMode ?
-                            TrackConstants.trackAnglesActualReverse[Race.track][Race.cars[index].trackCollisionIndex / powerupTypes] :
-                            TrackConstants.trackAnglesActual[Race.track][Race.cars[index].trackCollisionIndex / powerupTypes];
+                            TrackConstants.trackAnglesActualReverse[Race.track][Race.cars[index].trackCollisionIndex / TrackConstants.collisionStride] :
+                            TrackConstants.trackAnglesActual[Race.track][Race.cars[index].trackCollisionIndex / TrackConstants.collisionStride];
                         bombControlCars[powerupInstance].sinYaw = (float)Math.Sin(bombControlCars[powerupInstance].yaw) * 0.3f;
                         bombControlCars[powerupInstance].cosYaw = (float)Math.Cos(bombControlCars[powerupInstance].yaw) * 0.3f;
                         bombControlCars[powerupInstance].trackCollisionIndex = Race.cars[index].trackCollisionIndex;
@@ -1263,13 +1263,13 @@ namespace AvatarGrandPrix2
                         if (Tournament.tournamentType == Tournament.TournamentType.XBoxLive)
                         {
                             Race.cars[index].networkAvatar.startAnimation(UsefulStuff.random.Next(2) == 0 ? Car.
-                                dropItemLeftAnimation : Car.dropItemRightAnimation, powerupTypes,
+                                dropItemLeftAnimation : Car.dropItemRightAnimation, 10,
                                 Avatar.AvatarAnimationType.PlayImmediately);
                         }
                         else
                         {
                             Race.cars[index].avatar.startAnimation(UsefulStuff.random.Next(2) == 0 ? Car.
-                                dropItemLeftAnimation : Car.dropItemRightAnimation, powerupTypes,
+                                dropItemLeftAnimation : Car.dropItemRightAnimation, 10,
                                 Avatar.AvatarAnimationType.PlayImmediately);
                         }
                     }
@@ -1296,7 +1296,7 @@ namespace AvatarGrandPrix2
                 case PowerupType.Bomb:
                     if (powerupType == ((int)PowerupType.Bomb))
                     {
-                        for (int i = 0; i < powerupTypes; i++)
+                        for (int i = 0; i < 10; i++)
                         {
                             ParticleEngine3D.addParticle(explosionParticle, position, 0.2f, 0.1f, 0.2f, 1.75f, -1, Vector3.Zero);
                         }
@@ -1329,12 +1329,12 @@ namespace AvatarGrandPrix2
                             if (Tournament.tournamentType == Tournament.TournamentType.XBoxLive)
                             {
                                 Race.cars[carIndex].networkAvatar.startAnimation(Car.questionMarkEffectAnimation,
-                                    powerupTypes, Avatar.AvatarAnimationType.PlayImmediately);
+                                    10, Avatar.AvatarAnimationType.PlayImmediately);
                             }
                             else
                             {
                                 Race.cars[carIndex].avatar.startAnimation(Car.questionMarkEffectAnimation,
-                                    powerupTypes, Avatar.AvatarAnimationType.PlayImmediately);
+                                    10, Avatar.AvatarAnimationType.PlayImmediately);
                             }
                         }
                     }
