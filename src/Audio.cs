@@ -49,8 +49,7 @@ namespace AvatarGrandPrix2
 
         public static SoundEffectInstance getSoundEffectInstance(SoundEffect s)
         {
-            SoundEffectInstance temp = s.CreateInstance();
-            return temp;
+            return s.CreateInstance();
         }
 
         public static void playSoundEffectInstance(SoundEffectInstance s)
@@ -358,31 +357,31 @@ namespace AvatarGrandPrix2
             List<string> split = new List<string>();
             if (fonts[size].MeasureString(text).X * scale > width)
             {
-                string temp = "";
+                string currentLine = "";
                 while (true)
                 {
                     int position = text.IndexOf(" ") + 1;
                     if (position == 0)
                     {
-                        if (fonts[size].MeasureString(temp + text).X * scale > width)
+                        if (fonts[size].MeasureString(currentLine + text).X * scale > width)
                         {
-                            split.Add(temp);
+                            split.Add(currentLine);
                             split.Add(text);
                         }
                         else
                         {
-                            split.Add(temp + text);
+                            split.Add(currentLine + text);
                         }
                         break;
                     }
-                    if (fonts[size].MeasureString(temp + text.Substring(0, position)).X * scale > width)
+                    if (fonts[size].MeasureString(currentLine + text.Substring(0, position)).X * scale > width)
                     {
-                        split.Add(temp);
-                        temp = text.Substring(0, position);
+                        split.Add(currentLine);
+                        currentLine = text.Substring(0, position);
                     }
                     else
                     {
-                        temp += text.Substring(0, position);
+                        currentLine += text.Substring(0, position);
                     }
                     text = text.Substring(position);
                 }
@@ -391,12 +390,12 @@ namespace AvatarGrandPrix2
             {
                 split.Add(text);
             }
-            string[] temp2 = new string[split.Count];
+            string[] lines = new string[split.Count];
             for (int i = 0; i < split.Count; i++)
             {
-                temp2[i] = split[i].ToString().Trim(); // items are just strings, and we need items as strings, shouldn't do it this way but it works...
+                lines[i] = split[i].ToString().Trim(); // items are just strings, and we need items as strings, shouldn't do it this way but it works...
             }
-            return temp2;
+            return lines;
         }
 
         // Dynamic text (StringBuilder)

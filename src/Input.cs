@@ -546,19 +546,19 @@ namespace AvatarGrandPrix2
                     framesSinceLastButtonPress=0;
                 }
 
-                int playspace = 0;
+                int controllerIndex = 0;
                 for (int i = 0; i < 4; i++)
                 {
-                    GamePad.SetVibration((PlayerIndex)i, controllerVibrationLeft[playspace], controllerVibrationRight[playspace]);
-                    if (controllerVibrationLeft[playspace] > 0)
+                    GamePad.SetVibration((PlayerIndex)i, controllerVibrationLeft[controllerIndex], controllerVibrationRight[controllerIndex]);
+                    if (controllerVibrationLeft[controllerIndex] > 0)
                     {
-                        controllerVibrationLeft[playspace] = Math.Max(controllerVibrationLeft[playspace] - 0.02f, 0);
+                        controllerVibrationLeft[controllerIndex] = Math.Max(controllerVibrationLeft[controllerIndex] - 0.02f, 0);
                     }
-                    if (controllerVibrationRight[playspace] > 0)
+                    if (controllerVibrationRight[controllerIndex] > 0)
                     {
-                        controllerVibrationRight[playspace] = Math.Max(controllerVibrationRight[playspace] - 0.02f, 0);
+                        controllerVibrationRight[controllerIndex] = Math.Max(controllerVibrationRight[controllerIndex] - 0.02f, 0);
                     }
-                    playspace++;
+                    controllerIndex++;
                 }
             
         }

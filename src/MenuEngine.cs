@@ -380,7 +380,7 @@ namespace AvatarGrandPrix2
                 if (calledFromLeaveMenu)
                 {
                     //change menu now the effect has played
-                    if (queuedMenu != null) { resetMenu(Convert.ToString(queuedMenu), false); queuedMenu = null; }
+                    if (queuedMenu != null) { resetMenu(queuedMenu, false); queuedMenu = null; }
                     //didn't change menu so leave the menus
                     else { menuCounter = int.MinValue; currentMenu = -1; }
                     //back to normal
@@ -576,7 +576,7 @@ namespace AvatarGrandPrix2
             //background transition
             if (menuBackgroundAlphaLevels[currentMenu] != 0)
             {
-                UsefulStuff.blackBackground(UsefulStuff.transition((0), menuTransitionFrames, counter, false, false,  menuBackgroundAlphaLevels[currentMenu]));
+                UsefulStuff.blackBackground(UsefulStuff.transition(0, menuTransitionFrames, counter, false, false,  menuBackgroundAlphaLevels[currentMenu]));
             }
 
             //title, with transition logic
@@ -587,16 +587,16 @@ namespace AvatarGrandPrix2
 
             //menu items
             //index among the menu items that are drawn
-            int selectedMenuItemIndex = -1;
+            int drawnMenuItemIndex = -1;
             for (int i = 0; i < menuItems[currentMenu].Count; i++)
             {
                 //only draw if trial mode only is false or trial mode is active
                 if ((!menuItemTrialModeOnly[currentMenu][i] || Guide.IsTrialMode))
                 {
-                    selectedMenuItemIndex++;
+                    drawnMenuItemIndex++;
                     //write out menu items
-                    menuItemFollowingTextX[i] = menuItemsLeft + menuItemsLeftSpacing * (selectedMenuItemIndex) + menuItemTransitionLeft - (int)UsefulStuff.transition(-menuItemFrameChanges * (menuItems[currentMenu].Count - selectedMenuItemIndex), menuTransitionFrames - menuItemFrameChanges * (menuItems[currentMenu].Count - selectedMenuItemIndex), counter, true, true, menuItemTransitionLeft);
-                    menuItemFollowingTextY[i] = menuItemsTop + menuItemsTopSpacing * (selectedMenuItemIndex) + menuItemTransitionTop - (int)UsefulStuff.transition(-menuItemFrameChanges * (menuItems[currentMenu].Count - selectedMenuItemIndex), menuTransitionFrames - menuItemFrameChanges * (menuItems[currentMenu].Count - selectedMenuItemIndex), counter, true, true, menuItemTransitionTop);
+                    menuItemFollowingTextX[i] = menuItemsLeft + menuItemsLeftSpacing * (drawnMenuItemIndex) + menuItemTransitionLeft - (int)UsefulStuff.transition(-menuItemFrameChanges * (menuItems[currentMenu].Count - drawnMenuItemIndex), menuTransitionFrames - menuItemFrameChanges * (menuItems[currentMenu].Count - drawnMenuItemIndex), counter, true, true, menuItemTransitionLeft);
+                    menuItemFollowingTextY[i] = menuItemsTop + menuItemsTopSpacing * (drawnMenuItemIndex) + menuItemTransitionTop - (int)UsefulStuff.transition(-menuItemFrameChanges * (menuItems[currentMenu].Count - drawnMenuItemIndex), menuTransitionFrames - menuItemFrameChanges * (menuItems[currentMenu].Count - drawnMenuItemIndex), counter, true, true, menuItemTransitionTop);
                     bool enabled = menuItemEnabledDelegates[currentMenu][i] == null ? true : menuItemEnabledDelegates[currentMenu][i]();
                     Text.drawText(menuItems[currentMenu][i], (byte)menuItemFontSize, menuItemFollowingTextX[i], menuItemFollowingTextY[i], (i == currentMenuItem ? menuItemSelectedColour * (enabled ? 1 : 0.5f) : menuItemUnselectedColour * (enabled ? 1 : 0.5f)), Color.Black * (enabled ? 1 : 0.5f));
                     //store where the following text starts

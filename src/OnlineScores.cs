@@ -149,8 +149,8 @@ namespace AvatarGrandPrix2
                 }
             }
 
-            Network.addReadDataDelegateFunction((byte)networkScoreDataCode, new Network.ReadData(onlineScoreDataReceived), false, false);
-            Network.addReadDataDelegateFunction((byte)networkScoreDataReceivedCode, new Network.ReadData(onlineScoreDataReceivedConfirmed), false, false);
+            Network.addReadDataDelegateFunction(networkScoreDataCode, new Network.ReadData(onlineScoreDataReceived), false, false);
+            Network.addReadDataDelegateFunction(networkScoreDataReceivedCode, new Network.ReadData(onlineScoreDataReceivedConfirmed), false, false);
 
             OnlineScores.sendReceiveRegisterAnSaveThread.Start();
 
@@ -315,7 +315,7 @@ namespace AvatarGrandPrix2
                 receiveDataPacketReaders.Add(packetReader);
             if (senderIndex != -1)
             {
-                Network.packetWriter.Write((byte)networkScoreDataReceivedCode);
+                Network.packetWriter.Write(networkScoreDataReceivedCode);
                 Network.packetWriter.Write(Input.getGamerTagPlayerIndex(0));
                 Network.sendData(SendDataOptions.Reliable, Network.networkSession.AllGamers[senderIndex]);
                 if (diagnostics)

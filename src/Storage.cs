@@ -654,8 +654,7 @@ namespace AvatarGrandPrix2
 				}
 				else if (structureFields[fileIndex][i].FieldType == typeof(long))
 				{
-					long array = (long)fieldObject;
-					byte[] output = BitConverter.GetBytes(array);
+					byte[] output = BitConverter.GetBytes((long)fieldObject);
 					for (int x = 0; x < output.Length; x++)
 						outputByteList.Add(output[x]);
 				}

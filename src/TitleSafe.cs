@@ -61,20 +61,20 @@ namespace AvatarGrandPrix2
                     changesMade = false;
                     counter++;
                 }
-                else if (Input.movingLeft(false, playerIndex) && Game1.globalAnimationLoopCounter % 2L == 0L && horizontalCutOff > 0)
+                else if (Input.movingLeft(false, playerIndex) && Game1.globalAnimationLoopCounter % 2 == 0 && horizontalCutOff > 0)
                 {
                     horizontalCutOff--;
                 }
-                else if (Input.movingRight(false, playerIndex) && Game1.globalAnimationLoopCounter % 2L == 0L && horizontalCutOff < 128)
+                else if (Input.movingRight(false, playerIndex) && Game1.globalAnimationLoopCounter % 2 == 0 && horizontalCutOff < 128)
                 {
                     horizontalCutOff++;
                 }
 
-                if (Input.movingUp(false, playerIndex) && Game1.globalAnimationLoopCounter % 2L == 0L && verticalCutOff > 0)
+                if (Input.movingUp(false, playerIndex) && Game1.globalAnimationLoopCounter % 2 == 0 && verticalCutOff > 0)
                 {
                     verticalCutOff--;
                 }
-                else if (Input.movingDown(false, playerIndex) && Game1.globalAnimationLoopCounter % 2L == 0L && verticalCutOff < 72)
+                else if (Input.movingDown(false, playerIndex) && Game1.globalAnimationLoopCounter % 2 == 0 && verticalCutOff < 72)
                 {
                     verticalCutOff++;
                 }
@@ -110,36 +110,36 @@ namespace AvatarGrandPrix2
                 return;
             }
 
-            float transition_ = UsefulStuff.doubleTransition(0, 60, counter, false, 1f);
-            Color colour_ = Color.White * transition_;
-            Color shadowColour_ = Color.Black * transition_;
-            UsefulStuff.blackBackground(transition_);
-            Game1.spriteBatch.Draw(Game1.whiteScreen, Vector2.Zero, new Rectangle(0, 0, 1280, 72), Color.White * transition_ * 0.25f);
-            Game1.spriteBatch.Draw(Game1.whiteScreen, new Vector2(0, 648), new Rectangle(0, 0, 1280, 72), Color.White * transition_ * 0.25f);
-            Game1.spriteBatch.Draw(Game1.whiteScreen, new Vector2(0, 72), new Rectangle(0, 0, 128, 576), Color.White * transition_ * 0.25f);
-            Game1.spriteBatch.Draw(Game1.whiteScreen, new Vector2(1152, 72), new Rectangle(0, 0, 128, 576), Color.White * transition_ * 0.25f);
-            Game1.spriteBatch.Draw(cornerImage, new Vector2(horizontalCutOff, verticalCutOff), null, colour_, 0,
+            float transition = UsefulStuff.doubleTransition(0, 60, counter, false, 1f);
+            Color colour = Color.White * transition;
+            Color shadowColour = Color.Black * transition;
+            UsefulStuff.blackBackground(transition);
+            Game1.spriteBatch.Draw(Game1.whiteScreen, Vector2.Zero, new Rectangle(0, 0, 1280, 72), Color.White * transition * 0.25f);
+            Game1.spriteBatch.Draw(Game1.whiteScreen, new Vector2(0, 648), new Rectangle(0, 0, 1280, 72), Color.White * transition * 0.25f);
+            Game1.spriteBatch.Draw(Game1.whiteScreen, new Vector2(0, 72), new Rectangle(0, 0, 128, 576), Color.White * transition * 0.25f);
+            Game1.spriteBatch.Draw(Game1.whiteScreen, new Vector2(1152, 72), new Rectangle(0, 0, 128, 576), Color.White * transition * 0.25f);
+            Game1.spriteBatch.Draw(cornerImage, new Vector2(horizontalCutOff, verticalCutOff), null, colour, 0,
                 Vector2.Zero, cornerImageScale, SpriteEffects.None, 0f);
             Game1.spriteBatch.Draw(cornerImage, new Vector2(1280 - horizontalCutOff - (cornerImage.Width * cornerImageScale),
-                verticalCutOff), null, colour_, 0,
+                verticalCutOff), null, colour, 0,
                 Vector2.Zero, cornerImageScale, SpriteEffects.None, 0f);
             Game1.spriteBatch.Draw(cornerImage, new Vector2(horizontalCutOff, 720 - verticalCutOff - (cornerImage.Height * cornerImageScale)),
-                null, colour_, 0, Vector2.Zero, cornerImageScale, SpriteEffects.None, 0f);
+                null, colour, 0, Vector2.Zero, cornerImageScale, SpriteEffects.None, 0f);
             Game1.spriteBatch.Draw(cornerImage, new Vector2(1280 - horizontalCutOff - (cornerImage.Width * cornerImageScale),
                 720 - verticalCutOff - (cornerImage.Height * cornerImageScale)),
-                null, colour_, 0, Vector2.Zero, cornerImageScale, SpriteEffects.None, 0f);
+                null, colour, 0, Vector2.Zero, cornerImageScale, SpriteEffects.None, 0f);
 
-            int y_ = -999999 - (int)((spacing / 2.0f) * explanationText.Length);
+            int y = -999999 - (int)((spacing / 2.0f) * explanationText.Length);
             for (int i = 0; i < explanationText.Length; i++)
             {
-                Text.drawText(explanationText[i], 0, -999999, y_, colour_, shadowColour_);
-                y_ += spacing;
+                Text.drawText(explanationText[i], 0, -999999, y, colour, shadowColour);
+                y += spacing;
             }
 
-            y_ += spacing;
-            Text.drawText(buttonText, 1, -999999, y_, colour_, shadowColour_);
-            y_ = 720 - y_ - 2000718 - spacing;
-            Text.drawText(title, 1, -999999, y_, colour_, shadowColour_);
+            y += spacing;
+            Text.drawText(buttonText, 1, -999999, y, colour, shadowColour);
+            y = 720 - y - 2000718 - spacing;
+            Text.drawText(title, 1, -999999, y, colour, shadowColour);
             base.Draw(gameTime);
         }
 

@@ -42,7 +42,7 @@ namespace AvatarGrandPrix2
 
 			if ((useTrigonometryAtStart && currentValue <= midPoint) || (useTrigonometryAtEnd && currentValue > midPoint))
 			{
-				return (float)(Math.Sin((float)((currentValue - minValue) / (float)(maxValue - minValue)) * MathHelper.Pi - MathHelper.PiOver2) / 2 + 0.5) * scale;
+				return (float)(Math.Sin((currentValue - minValue) / (float)(maxValue - minValue) * MathHelper.Pi - MathHelper.PiOver2) / 2 + 0.5) * scale;
 			}
 			else
 			{
@@ -79,7 +79,7 @@ namespace AvatarGrandPrix2
 
 			returnValue = useTrigonometry ?
 				(float)(Math.Sin(((float)(currentValue - minValue) / (float)(maxValue - minValue)) * MathHelper.PiOver2) * scale) :
-                (float)((float)(currentValue - minValue) / (float)(maxValue - minValue)) * scale;
+                (float)(currentValue - minValue) / (float)(maxValue - minValue) * scale;
 
 			return returnValue;
 		}
@@ -113,7 +113,7 @@ namespace AvatarGrandPrix2
 
 			returnValue = useTrigonometry ?
 				(float)(Math.Sin(((float)(currentValue - minValue) / (float)(maxValue - minValue)) * MathHelper.PiOver2) * scale) :
-                (float)((float)(currentValue - minValue) / (float)(maxValue - minValue)) * scale;
+                (float)(currentValue - minValue) / (float)(maxValue - minValue) * scale;
 
 			return MathHelper.Clamp(returnValue, resultMin, resultMax);
 		}
