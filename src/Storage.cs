@@ -478,7 +478,8 @@ namespace AvatarGrandPrix2
 					{
 						for (int y = 0; y < array.GetLength(1); y++)
 						{
-							int numberOfBytesThatWillBeRequired = array[x, y].Length;
+							byte[] s = Encoding.UTF8.GetBytes(array[x, y]);
+							int numberOfBytesThatWillBeRequired = s.Length;
 							for (int j = 0; j < bytesForStringLengths[fileIndex]; j++)
 							{
 								outputByteList.Add((byte)(numberOfBytesThatWillBeRequired % 256));
@@ -488,8 +489,7 @@ namespace AvatarGrandPrix2
 							{
 								throw new Exception("BS: String too long for number of bytes specified");
 							}
-							for (int j = 0; j < array[x, y].Length; j++)
-								outputByteList.Add((byte)array[x, y][j]);
+							outputByteList.AddRange(s);
 						}
 					}
 				}
@@ -548,7 +548,8 @@ namespace AvatarGrandPrix2
 
 						for (int k = 0; k < list[j].Count; k++)
 						{
-							int numberOfBytesThatWillBeRequired = list[j][k].Length;
+							byte[] s = Encoding.UTF8.GetBytes(list[j][k]);
+							int numberOfBytesThatWillBeRequired = s.Length;
 							for (int x = 0; x < bytesForStringLengths[fileIndex]; x++)
 							{
 								outputByteList.Add((byte)(numberOfBytesThatWillBeRequired % 256));
@@ -558,8 +559,7 @@ namespace AvatarGrandPrix2
 							{
 								throw new Exception("BS: String too long for number of bytes specified");
 							}
-							for (int x = 0; x < list[j][k].Length; x++)
-								outputByteList.Add((byte)list[j][k][x]);
+							outputByteList.AddRange(s);
 						}
 					}
 				}
@@ -612,7 +612,8 @@ namespace AvatarGrandPrix2
 
 					for (int j = 0; j < array.Length; j++)
 					{
-						int numberOfBytesThatWillBeRequired = array[j].Length;
+						byte[] s = Encoding.UTF8.GetBytes(array[j]);
+						int numberOfBytesThatWillBeRequired = s.Length;
 						for (int x = 0; x < bytesForStringLengths[fileIndex]; x++)
 						{
 							outputByteList.Add((byte)(numberOfBytesThatWillBeRequired % 256));
@@ -622,8 +623,7 @@ namespace AvatarGrandPrix2
 						{
 							throw new Exception("BS: String too long for number of bytes specified");
 						}
-						for (int x = 0; x < array[j].Length; x++)
-							outputByteList.Add((byte)array[j][x]);
+						outputByteList.AddRange(s);
 					}
 				}
 				else if (structureFields[fileIndex][i].FieldType == typeof(List<long>[,]))
@@ -667,7 +667,8 @@ namespace AvatarGrandPrix2
 
 					for (int j = 0; j < list.Count; j++)
 					{
-						int numberOfBytesThatWillBeRequired = list[j].Length;
+						byte[] s = Encoding.UTF8.GetBytes(list[j]);
+						int numberOfBytesThatWillBeRequired = s.Length;
 						for (int x = 0; x < bytesForStringLengths[fileIndex]; x++)
 						{
 							outputByteList.Add((byte)(numberOfBytesThatWillBeRequired % 256));
@@ -677,8 +678,7 @@ namespace AvatarGrandPrix2
 						{
 							throw new Exception("BS: String too long for number of bytes specified");
 						}
-						for (int x = 0; x < list[j].Length; x++)
-							outputByteList.Add((byte)list[j][x]);
+						outputByteList.AddRange(s);
 					}
 				}
 				else if (structureFields[fileIndex][i].FieldType == typeof(List<int>))
